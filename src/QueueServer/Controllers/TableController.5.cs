@@ -1,0 +1,436 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Threading.Tasks;
+using System.Web.Http;
+using Jil;
+using MySql.Data.MySqlClient;
+using QueueServer.Models;
+using TLibs;
+using TWebApi;
+using static QueueServer.Program;
+
+namespace QueueServer.Controllers
+{
+	public partial class TableController : ApiController
+	{
+		#region -- Request --
+
+		#region -- RequestFieldFromId --
+
+		struct RequestFieldFromId
+		{
+			public string TableName;
+			public string Field;
+			public uint Id;
+		}
+
+		#endregion
+
+		#region -- RequestFieldsFromId --
+
+		struct RequestFieldsFromId
+		{
+			public string TableName;
+			public string Fields;
+			public uint Id;
+		}
+
+		#endregion
+
+		#region -- RequestIdCheckExist --
+
+		struct RequestIdCheckExist
+		{
+			public string Table;
+			public string Cond;
+		}
+
+		#endregion
+
+		#region -- RequestIdName --
+
+		struct RequestIdName
+		{
+			public string TableName;
+			public string Name;
+			public bool AutoCode;
+		}
+
+		#endregion
+
+		#region -- RequestNonQuery --
+
+		struct RequestNonQuery
+		{
+			public string Sql;
+			public byte Multiple;
+			public byte ExecAfter;
+			public byte ExecPar;
+			public uint UserId;
+			public byte UserType;
+			public byte ActForm;
+			public string ActInfo;
+			public Parameter[] Pars;
+		}
+
+		#endregion
+
+		#region -- RequestRetrieveFile --
+
+		struct RequestRetrieveFile
+		{
+			public string Name;
+			public string File;
+		}
+
+		#endregion
+
+		#endregion
+
+		#region -- Function --
+
+		#region -- GetField --
+
+		public async Task<IHttpActionResult> GetField()
+		{
+			try
+			{
+				#region Paramètre
+
+				RequestFieldFromId req = (await TWebUtil.RequestJson<RequestFieldFromId>(Request));
+
+				#endregion
+
+				object value = TableController.Db.ExecScalar(
+					"SELECT " +
+					req.Field +
+					" FROM " +
+					req.TableName +
+					" WHERE Id=?Id",
+					new MySqlParameter("?Id", MySqlDbType.UInt32, req.Id));
+
+				return TWebUtil.OkJson(value == null ? String.Empty : value.ToString());
+			}
+			catch (Exception e)
+			{
+				return e.Result();
+			}
+		}
+
+		#endregion
+
+		#region -- GetFields --
+
+		public async Task<IHttpActionResult> GetFields()
+		{
+			try
+			{
+				#region Paramètre
+
+				RequestFieldsFromId req = (await TWebUtil.RequestJson<RequestFieldsFromId>(Request));
+
+				MySqlParameter param = new MySqlParameter("?Id", MySqlDbType.UInt32, req.Id);
+
+				#endregion
+
+				string[] result = new string[0];
+
+				using (MySqlDataReader dr = TableController.Db.ExecReader(
+					"SELECT " +
+						req.Fields +
+					" FROM " +
+						req.TableName +
+					" WHERE Id=?Id",
+					param))
+				{
+					if (dr.Read())
+					{
+						int count = dr.FieldCount;
+						result = new string[count];
+
+						for (int i = 0; i < count; ++i)
+							result[i] = dr.GetValue(i).ToString();
+					}
+				}
+
+				return TWebUtil.OkJson(result);
+			}
+			catch (Exception e)
+			{
+				return e.Result();
+			}
+		}
+
+		#endregion
+
+		#region -- RecordExist --
+
+		public async Task<IHttpActionResult> RecordExist()
+		{
+			try
+			{
+				#region Paramètre
+
+				RequestIdCheckExist req = (await TWebUtil.RequestJson<RequestIdCheckExist>(Request));
+
+				#endregion
+
+				return TWebUtil.OkJson(TableController.Db.ExecScalar(
+					"SELECT Id FROM " +
+						req.Table +
+					" WHERE " +
+						req.Cond +
+					" LIMIT 1") != null ? 1 : 0);
+			}
+			catch (Exception e)
+			{
+				return e.Result();
+			}
+		}
+
+		#endregion
+
+		#region -- InsertOrUpdate --
+
+		public async Task<IHttpActionResult> InsertOrUpdate()
+		{
+			try
+			{
+				#region Paramètre
+
+				RequestIdName param = (await TWebUtil.RequestJson<RequestIdName>(Request));
+
+				var nameParam = new MySqlParameter("?Name", MySqlDbType.VarChar, param.Name);
+
+				#endregion
+
+				Object id = TableController.Db.ExecScalar(
+					"SELECT Id FROM " +
+						param.TableName +
+					" WHERE Name=?Name",
+					nameParam);
+
+				if (id != null)
+					return Ok(Jil.JSON.Serialize(Convert.ToUInt32(id)));
+
+				string codeBar = param.AutoCode ? CreateCodeEan13(TableController.Db, param.TableName, getFirstTableName(param.Name), "") : "";
+
+				long lastId;
+				int row;
+
+				if (param.AutoCode)
+					TableController.Db.ExecNonQuery("INSERT INTO " +
+															param.TableName +
+														" (Name, CodeBar) " +
+													" VALUES" +
+														" (?Name, ?CodeBar)",
+													out lastId,
+													out row,
+													new MySqlParameter("?CodeBar", MySqlDbType.VarChar, codeBar),
+													nameParam);
+				else
+					TableController.Db.ExecNonQuery("INSERT INTO " +
+															param.TableName +
+														" (Name)" +
+													" VALUES" +
+														" (?Name)",
+													out lastId,
+													out row,
+													nameParam);
+
+				return Ok(Jil.JSON.Serialize((uint)lastId));
+			}
+			catch (Exception e)
+			{
+				return e.Result();
+			}
+		}
+
+		#endregion
+
+		#region -- NonQuery --
+
+		public async Task<IHttpActionResult> NonQuery()
+		{
+			try
+			{
+				#region Paramètre
+
+				RequestNonQuery param = (await TWebUtil.RequestJson<RequestNonQuery>(Request));
+
+				string sql = param.Sql.Replace('\r', ' ');
+
+				int arrayLen = param.ExecPar == (byte)ExecParam.ExecAll ? param.Pars.Length : param.ExecPar;
+				MySqlParameter[] collParams = new MySqlParameter[0];
+
+				if (arrayLen > 0)
+				{
+					collParams = new MySqlParameter[arrayLen];
+					for (int i = 0; i < arrayLen; ++i)
+					{
+						int datatype = param.Pars[i].Type;
+
+						collParams[i] = new MySqlParameter(param.Pars[i].Name,
+							TWebUtil.SqlDataTypes[datatype],
+							((Func<string, object>[])TWebUtil.ParamValue)[datatype](param.Pars[i].Value));
+					}
+				}
+
+				#endregion
+
+				#region Multiple Query
+
+				if (param.Multiple != 0)
+				{
+					for (;;)
+					{
+						int nextQueryPos = sql.IndexOf(';');
+
+						if (nextQueryPos == -1)
+							break;
+
+						TableController.Db.ExecNonQuery(sql.Substring(0, nextQueryPos), collParams);
+
+						sql = sql.Substring(nextQueryPos + 1);
+					}
+				}
+
+				#endregion
+
+				long lastId;
+				int row;
+				TableController.Db.ExecNonQuery(sql, out lastId, out row, collParams);
+
+				//Exec After function
+				if (0 != param.ExecAfter)
+					Program.ExecAfter[param.ExecAfter].Func(TableController.Db, param.Pars, param.ExecPar, SqlTranType.NonQuery, (uint)lastId);
+
+				//check action exempted session
+				if (0 != param.UserId)
+					TableController.Db.CommitAction(param.UserId, param.UserType, param.ActForm, (byte)MyAction.NonQuery, (0 == lastId ? "" : "Id:" + lastId) + param.ActInfo);
+
+				return Ok(Jil.JSON.Serialize(new long[] { lastId, row }));
+			}
+			catch (Exception e)
+			{
+				return e.Result();
+			}
+		}
+
+		#endregion
+
+		#region -- Upload --
+
+		public async Task<IHttpActionResult> Upload()
+		{
+			#region Param
+
+			int exAftrInfo = 0;
+			MultipartFormDataStreamProvider provider = new MultipartFormDataStreamProvider(Database.UploadPath);
+
+			#endregion
+
+			try
+			{
+				#region Nama File
+
+				if (!Request.Content.IsMimeMultipartContent())
+					throw new HttpResponseException(HttpStatusCode.UnsupportedMediaType);
+
+				await Request.Content.ReadAsMultipartAsync(provider);
+
+				foreach (MultipartFileData file in provider.FileData)
+				{
+					var header = provider.FormData;
+					exAftrInfo = Convert.ToInt32(header["ExAftrInfo"]);
+
+					int exAftrUpld = Convert.ToInt32(header["ExAftrUpld"]);
+
+					TableController.ErrorDb.CommitError(exAftrInfo, Program.ExecAfterUpload[exAftrUpld].Func(TableController.Db, file.LocalFileName, header).ToString());
+
+					break;
+				}
+
+				#endregion
+
+				return Ok<object>(null);
+			}
+			catch (Exception e)
+			{
+				if (0 != exAftrInfo)
+					TableController.ErrorDb.CommitError(exAftrInfo, e.Message + ((e.InnerException == null) ? String.Empty : ("\n" + e.InnerException.Message)) + (TLibs.TApp.IsDebug ? "\n    " + e.StackTrace.Replace("\n", "\n    ") : String.Empty));
+
+				return Content(HttpStatusCode.BadRequest, String.Empty);
+			}
+		}
+
+		#endregion
+
+		#region -- SelectError --
+
+		public async Task<IHttpActionResult> SelectError()
+		{
+			try
+			{
+				#region Param
+
+				int ExAftrInfo = (await TWebUtil.RequestJson<int>(Request));
+
+				string errorStr = String.Empty;
+
+				if (!TableController.ErrorDb.SelectError(ExAftrInfo, out errorStr))
+					errorStr = String.Empty;
+
+				#endregion
+
+				return Ok(Jil.JSON.Serialize(errorStr));
+			}
+			catch (Exception e)
+			{
+				return e.Result();
+			}
+		}
+
+		#endregion
+
+		#region -- RetrieveFile --
+
+		public async Task<IHttpActionResult> RetrieveFile()
+		{
+			try
+			{
+				RequestRetrieveFile req = (await TWebUtil.RequestJson<RequestRetrieveFile>(Request));
+
+				string path = req.Name + "\\" + req.File;
+
+				byte[] image = File.ReadAllBytes(Database.UploadPath + path);
+
+				HttpResponseMessage result = new HttpResponseMessage(HttpStatusCode.OK)
+				{
+					Content = new ByteArrayContent(image)
+				};
+				result.Content.Headers.ContentType =
+					new MediaTypeHeaderValue("application/octet-stream");
+				result.Content.Headers.ContentDisposition =
+					new ContentDispositionHeaderValue("attachment")
+					{
+						FileName = path
+					};
+
+				return ResponseMessage(result);
+			}
+			catch (Exception e)
+			{
+				return e.Result();
+			}
+		}
+
+		#endregion
+
+		#endregion
+	}
+}
