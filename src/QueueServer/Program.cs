@@ -10,7 +10,7 @@ using TWebApi;
 namespace QueueServer {
     public class Program {
 
-        public static string CalvanorDb = string.Empty;
+        public static string SiasDb = string.Empty;
         public static string PosDb = string.Empty;
 
         /// <summary>
@@ -30,6 +30,7 @@ namespace QueueServer {
         public static Func<TConnection, String, NameValueCollection, String>[] ExecAfterUpload = HO.B(IL.B(392));
 
         private static HttpClientHandler emsClientHandler = EP.B();
+        public static readonly TLock TraLock = new TLock();
 
         static Program() {
             // Each lookup table is filled slot by slot, and several slots share the same value.

@@ -19,7 +19,7 @@ namespace QueueServer {
             TApp.UpgradeVersion = "8.3.6.15";
             JP.B(FL.B(166), FL.B(215), FL.B(264), FL.B(279));
 
-            Program.CalvanorDb = TApp.AppSettingValue("POS_DB_CONN", FL.B(321));
+            Program.SiasDb = TApp.AppSettingValue("POS_DB_CONN", FL.B(321));
             Program.PosDb = TApp.AppSettingValue("POS_DB_CONN2", string.Empty);
             string serverUrl = TApp.AppSettingValue("EMS_URL", KP.B() + FL.B(366));
             // Trailing slashes are trimmed before the suffix is appended.

@@ -42,7 +42,7 @@ namespace QueueServer
                             SerialNo = reader.GetUInt32(3),
                             RandNo = rand,
                             CardType = cardType,
-                            Photo = Convert.ToInt32(reader.GetValue(4)),
+                            Photo = Convert.ToUInt32(reader.GetValue(4)),
                             Filename = reader.GetValue(5).ToString()
                         };
                         Clients.Caller.reply(MsgId(), "card:" + JSON.Serialize(rec, Options.Default).Trim());
@@ -122,6 +122,58 @@ namespace QueueServer
                     new MySqlParameter("@id", MySqlDbType.VarChar) { Value = Context.ConnectionId });
                 Clients.Caller.update(MsgId(), nameof(CloseCounter));
                 Broadcast("offline:" + lane, Role.Admin, Role.Display);
+            }
+            catch (Exception e)
+            {
+                ShowError(e);
+            }
+        }
+
+        private static readonly TLock callLock = new TLock();
+
+        /// <summary>CallNext officeId counter lane [flag]: the counter calls the office's next ticket.</summary>
+        void CallNext(string[] data)
+        {
+            byte officeId = Str.AsByte(data[1]);
+            CallState state = new CallState
+            {
+                OfficeId = officeId,
+                Counter = Convert.ToUInt16(data[2]),
+                Lane = data[3],
+                Flag = data.Length > 4 ? Convert.ToInt32(data[4]) : 0,
+                Date = DateTime.Now,
+                QueueParam = new MySqlParameter("@no", MySqlDbType.UInt32)
+            };
+            try
+            {
+                state.Update(callLock);
+                if (state.QueueId == 0)
+                {
+                    SendInfo("no_waiting:" + officeId);
+                    return;
+                }
+                CalledRec called = new CalledRec { Date = DateTime.Now.ToInt(), QueueId = state.QueueId, Called = (int)DateTime.Now.TimeOfDay.TotalSeconds };
+                lastCalled[officeId] = called;
+                CalledRec first = GetFirstCalled(officeId);
+                if (first.Date == 0)
+                {
+                    first = called;
+                    firstCalled[officeId] = called;
+                }
+                ClientRec rec;
+                if (clients.TryGetValue(Context.ConnectionId, out rec) && rec.Office != null)
+                {
+                    rec.Office.QueueId = state.QueueId;
+                }
+                UncalledRec issued = GetLastIssued(officeId);
+                int waiting = issued.Date == 0 ? 0 : (int)(issued.QueueId - state.QueueId);
+                string output = string.Format("called:{0}:{1}:{2}:{3}:{4}", officeId, state.CallTo, state.Lane, state.Counter, waiting);
+                Broadcast(output, Role.Display);
+                SendToOffice(output, officeId);
+                if (state.NextId > state.QueueId)
+                {
+                    SendWaitNotice(officeId, first.Called, called.Called, first.QueueId, called.QueueId, state.NextId, (byte)(state.NextId - state.QueueId));
+                }
             }
             catch (Exception e)
             {

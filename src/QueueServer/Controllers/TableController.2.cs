@@ -20,6 +20,11 @@ namespace QueueServer.Controllers {
 
 		public partial class RequestUpdateFields {
 		}
+		public partial class RequestUpdateField {
+			public string Field;
+			public int columnField;
+			public string ListId;
+		}
 		public class RequestDeleteRecord {
 			public string TableName;
 			public string TranTables;
@@ -191,8 +196,8 @@ namespace QueueServer.Controllers {
 			try {
 				RequestLoginData request = await TWebUtil.RequestJson<RequestLoginData>(Request);
 
-				string sql = Program.UserSql[request.Select];
-				if (request.Select == (byte)USER_TYPE.Employee)
+				string sql = Program.UserSql[request.Select]();
+				if (request.Select == (byte)CardType.Employee)
 					sql += request.TableName;
 				sql = "SELECT Id,Password,PinCode,`" + TApp.Database + "`.autho.Role,`" + TApp.Database + "`.autho.Password FROM " + sql + " LEFT JOIN `" + TApp.Database + "`.autho ON " + sql + "." + request.PpField + "=`" + TApp.Database + "`.autho.Id WHERE `" + request.Cond + "`=?cond";
 

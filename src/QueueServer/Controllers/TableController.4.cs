@@ -34,43 +34,7 @@ public partial class TableController : ApiController
     }
   }
 
-  public async Task<IHttpActionResult> Query()
-  {
-    try
-    {
-      RequestQuery requestQuery = await TWebUtil.RequestJson<RequestQuery>(Request);
-      string strSql = requestQuery.Sql.Replace('"', '`');
-      MySqlParameter[] pars = ToParameters(requestQuery.Pars, 0);
-      List<string[]> table = new List<string[]>();
-      MySqlDataReader mySqlDataReader = conn.Query(strSql, pars);
-      try
-      {
-        int fieldCount = mySqlDataReader.FieldCount;
-        while (mySqlDataReader.Read())
-        {
-          string[] array = new string[fieldCount];
-          for (int i = 0; i < fieldCount; i += 1)
-          {
-            array[i] = Convert.ToString(mySqlDataReader[i]);
-          }
-          table.Add(array);
-        }
-      }
-      finally
-      {
-        if (mySqlDataReader != null)
-        {
-          mySqlDataReader.Dispose();
-        }
-      }
-      return TWebUtil.OkJson<List<string[]>>(table);
-    }
-    catch (Exception ex)
-    {
-      return ErrHandle(ex);
-    }
-  }
-
+  [HttpPost, Route("queryprogress")]
   public async Task<IHttpActionResult> QueryProgress()
   {
     try
@@ -226,6 +190,7 @@ public partial class TableController : ApiController
     }
   }
 
+  [HttpPost, Route("idfromfld")]
   public async Task<IHttpActionResult> IdFromField()
   {
     try

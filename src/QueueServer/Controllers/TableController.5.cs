@@ -17,80 +17,6 @@ namespace QueueServer.Controllers
 {
 	public partial class TableController : ApiController
 	{
-		#region -- Request --
-
-		#region -- RequestFieldFromId --
-
-		struct RequestFieldFromId
-		{
-			public string TableName;
-			public string Field;
-			public uint Id;
-		}
-
-		#endregion
-
-		#region -- RequestFieldsFromId --
-
-		struct RequestFieldsFromId
-		{
-			public string TableName;
-			public string Fields;
-			public uint Id;
-		}
-
-		#endregion
-
-		#region -- RequestIdCheckExist --
-
-		struct RequestIdCheckExist
-		{
-			public string Table;
-			public string Cond;
-		}
-
-		#endregion
-
-		#region -- RequestIdName --
-
-		struct RequestIdName
-		{
-			public string TableName;
-			public string Name;
-			public bool AutoCode;
-		}
-
-		#endregion
-
-		#region -- RequestNonQuery --
-
-		struct RequestNonQuery
-		{
-			public string Sql;
-			public byte Multiple;
-			public byte ExecAfter;
-			public byte ExecPar;
-			public uint UserId;
-			public byte UserType;
-			public byte ActForm;
-			public string ActInfo;
-			public Parameter[] Pars;
-		}
-
-		#endregion
-
-		#region -- RequestRetrieveFile --
-
-		struct RequestRetrieveFile
-		{
-			public string Name;
-			public string File;
-		}
-
-		#endregion
-
-		#endregion
-
 		#region -- Function --
 
 		#region -- GetField --
@@ -111,7 +37,7 @@ namespace QueueServer.Controllers
 					" FROM " +
 					req.TableName +
 					" WHERE Id=?Id",
-					new MySqlParameter("?Id", MySqlDbType.UInt32, req.Id));
+					TConnection.Par("?Id", MySqlDbType.UInt32, req.Id));
 
 				return TWebUtil.OkJson(value == null ? String.Empty : value.ToString());
 			}
@@ -133,7 +59,7 @@ namespace QueueServer.Controllers
 
 				RequestFieldsFromId req = (await TWebUtil.RequestJson<RequestFieldsFromId>(Request));
 
-				MySqlParameter param = new MySqlParameter("?Id", MySqlDbType.UInt32, req.Id);
+				MySqlParameter param = TConnection.Par("?Id", MySqlDbType.UInt32, req.Id);
 
 				#endregion
 
@@ -204,7 +130,7 @@ namespace QueueServer.Controllers
 
 				RequestIdName param = (await TWebUtil.RequestJson<RequestIdName>(Request));
 
-				var nameParam = new MySqlParameter("?Name", MySqlDbType.VarChar, param.Name);
+				var nameParam = TConnection.Par("?Name", MySqlDbType.VarChar, param.Name);
 
 				#endregion
 
@@ -230,7 +156,7 @@ namespace QueueServer.Controllers
 														" (?Name, ?CodeBar)",
 													out lastId,
 													out row,
-													new MySqlParameter("?CodeBar", MySqlDbType.VarChar, codeBar),
+													TConnection.Par("?CodeBar", MySqlDbType.VarChar, codeBar),
 													nameParam);
 				else
 					TableController.Db.ExecNonQuery("INSERT INTO " +
@@ -254,6 +180,9 @@ namespace QueueServer.Controllers
 
 		#region -- NonQuery --
 
+		[BasicAuthenticationFilter]
+		[HttpPost]
+		[Route("nonquery")]
 		public async Task<IHttpActionResult> NonQuery()
 		{
 			try
@@ -274,7 +203,7 @@ namespace QueueServer.Controllers
 					{
 						int datatype = param.Pars[i].Type;
 
-						collParams[i] = new MySqlParameter(param.Pars[i].Name,
+						collParams[i] = TConnection.Par(param.Pars[i].Name,
 							TWebUtil.SqlDataTypes[datatype],
 							((Func<string, object>[])TWebUtil.ParamValue)[datatype](param.Pars[i].Value));
 					}
@@ -307,11 +236,11 @@ namespace QueueServer.Controllers
 
 				//Exec After function
 				if (0 != param.ExecAfter)
-					Program.ExecAfter[param.ExecAfter].Func(TableController.Db, param.Pars, param.ExecPar, SqlTranType.NonQuery, (uint)lastId);
+					Program.ExecAfter[param.ExecAfter](TableController.Db, param.Pars, param.ExecPar, SqlTranType.NonQuery, (uint)lastId);
 
 				//check action exempted session
 				if (0 != param.UserId)
-					TableController.Db.CommitAction(param.UserId, param.UserType, param.ActForm, (byte)MyAction.NonQuery, (0 == lastId ? "" : "Id:" + lastId) + param.ActInfo);
+					TableController.Db.CommitAction(param.UserId, param.UserType, param.ActForm, (byte)SqlTranType.NonQuery, (0 == lastId ? "" : "Id:" + lastId) + param.ActInfo);
 
 				return Ok(Jil.JSON.Serialize(new long[] { lastId, row }));
 			}
@@ -350,7 +279,7 @@ namespace QueueServer.Controllers
 
 					int exAftrUpld = Convert.ToInt32(header["ExAftrUpld"]);
 
-					TableController.ErrorDb.CommitError(exAftrInfo, Program.ExecAfterUpload[exAftrUpld].Func(TableController.Db, file.LocalFileName, header).ToString());
+					TableController.ErrorDb.CommitError(exAftrInfo, Program.ExecAfterUpload[exAftrUpld](TableController.Db, file.LocalFileName, header).ToString());
 
 					break;
 				}
@@ -399,13 +328,14 @@ namespace QueueServer.Controllers
 
 		#region -- RetrieveFile --
 
+		[HttpPost, Route("retrievefile")]
 		public async Task<IHttpActionResult> RetrieveFile()
 		{
 			try
 			{
 				RequestRetrieveFile req = (await TWebUtil.RequestJson<RequestRetrieveFile>(Request));
 
-				string path = req.Name + "\\" + req.File;
+				string path = req.SaveFolder + "\\" + req.FileName;
 
 				byte[] image = File.ReadAllBytes(Database.UploadPath + path);
 

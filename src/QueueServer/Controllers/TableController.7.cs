@@ -29,12 +29,13 @@ namespace QueueServer.Controllers {
             return "`" + (name ?? String.Empty).Replace("`", "``") + "`";
         }
 
+        [HttpPost, Route("getsignatories")]
         public async Task<IHttpActionResult> GetSignatories() {
             try {
                 var req = await TWebUtil.RequestJson<RequestGetSignatories>(Request);
                 uint user_id = req.UserId;
                 byte user_type = req.UserType;
-                string act_form = req.ActForm;
+                byte act_form = req.ActForm;
                 List<NoNamePosition> result = new List<NoNamePosition>();
                 MySqlParameter p_CoId = new MySqlParameter("@p_user_id", MySqlDbType.UInt32) { Value = user_id };
                 MySqlParameter p_UserType = new MySqlParameter("@p_user_type", MySqlDbType.Byte) { Value = user_type };
@@ -54,6 +55,7 @@ namespace QueueServer.Controllers {
             } catch (Exception ex) { return Fail(ex); }
         }
 
+        [HttpPost, Route("newcode")]
         public async Task<IHttpActionResult> NewCode() {
             try {
                 var req = await TWebUtil.RequestJson<RequestNewCode>(Request);

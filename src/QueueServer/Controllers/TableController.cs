@@ -10,6 +10,7 @@ using TWebApi;
 
 namespace QueueServer.Controllers
 {
+    [RoutePrefix("api/Table")]
     public partial class TableController : ApiController
     {
         static readonly TLibs.TConnection conn = Do.RP();
@@ -34,7 +35,7 @@ namespace QueueServer.Controllers
             public byte[] Sql;
             public string OtherFields;
             public string Cond;
-            public RequestParam[] Pars;
+            public MySql.Data.MySqlClient.MySqlParameter[] Pars;
         }
         public class RequestSearchCode
         {
@@ -43,7 +44,7 @@ namespace QueueServer.Controllers
             public byte[] Sql;
             public string OtherFields;
             public string Cond;
-            public RequestParam[] Pars;
+            public MySql.Data.MySqlClient.MySqlParameter[] Pars;
         }
         public class RequestSearchNext
         {
@@ -53,7 +54,7 @@ namespace QueueServer.Controllers
             public string OtherFields;
             public string Operator;
             public string Cond;
-            public RequestParam[] Pars;
+            public MySql.Data.MySqlClient.MySqlParameter[] Pars;
         }
         public class RequestSearchLike
         {
@@ -64,7 +65,7 @@ namespace QueueServer.Controllers
             public string OtherFields;
             public byte IsWhere;
             public string Cond;
-            public RequestParam[] Pars;
+            public MySql.Data.MySqlClient.MySqlParameter[] Pars;
         }
         public class RequestChangePassword
         {
@@ -104,13 +105,13 @@ namespace QueueServer.Controllers
             public byte ActForm;
             public string ActInfo;
         }
-        public class RequestUpdateField
+        public partial class RequestUpdateField
         {
             public string TableName;
             public uint Id;
             public RequestParam Par;
         }
-        public class RequestUpdateFields
+        public partial class RequestUpdateFields
         {
             public string TableName;
             public uint Id;
@@ -403,51 +404,6 @@ namespace QueueServer.Controllers
             return Content(System.Net.HttpStatusCode.NotFound, requestParams);
         }
 
-        //POST: api/Table/updatefield
-        [BasicAuthenticationFilter]
-        [HttpPost]
-        [Route("updatefield")]
-        public async Task<IHttpActionResult> UpdateField()
-        {
-            return Content(System.Net.HttpStatusCode.NotFound, "");
-        }
-
-        //POST: api/Table/updatefields
-        [BasicAuthenticationFilter]
-        [HttpPost]
-        [Route("updatefields")]
-        public async Task<IHttpActionResult> UpdateFields()
-        {
-            return Content(System.Net.HttpStatusCode.NotFound, "");
-        }
-
-        //POST: api/Table/deleterecord
-        [BasicAuthenticationFilter]
-        [HttpPost]
-        [Route("deleterecord")]
-        public async Task<IHttpActionResult> DeleteRecord()
-        {
-            return ChangeRecordCustom(0);
-        }
-
-        //POST: api/Table/newtranid
-        [BasicAuthenticationFilter]
-        [HttpPost]
-        [Route("newtranid")]
-        public async Task<IHttpActionResult> NewTranId()
-        {
-            return NewTran(true, false).Result;
-        }
-
-        //POST: api/Table/newtranno
-        [BasicAuthenticationFilter]
-        [HttpPost]
-        [Route("newtranno")]
-        public async Task<IHttpActionResult> NewTranNo()
-        {
-            return NewTran(false, false).Result;
-        }
-
         //POST: api/Table/tranexist
         [HttpPost]
         [Route("tranexist")]
@@ -478,39 +434,6 @@ namespace QueueServer.Controllers
         //POST: api/Table/query
         [HttpPost, Route("query")]
         public async Task<IHttpActionResult> Query()
-        {
-            string resultMessage;
-            if (this.GetSimpleRequestInput(out TWebApi.RequestQueryParam requestParams, true, out resultMessage))
-            {
-                byte status = conn.BeginTransTableRead(out string errMess);
-                if (status==0)
-                {
-                    if (!requestParams.Sql.Q(conn, out TLibs.TList<string> rows, out resultMessage) || rows == null)
-                        conn.Clear(out resultMessage);
-                    conn.TableUnlock();
-                    if (rows == null)
-                    {
-                        List<string> s = new List<string>();
-                        s.Add(resultMessage);
-                        return PartialContent<List<string>>(s);
-                    }
-                    if (rows.Count>0)
-                        return Ok<string[]>(new string[] { requestParams.Sql[0]==(byte)TWebApi.QueryType.Scalar ? String.Join(TLibs.TConvert.S3N, rows) : TLibs.TJson.Str(rows) });
-                    return Ok<string[]>(new string[] { requestParams.Sql[0]==(byte)TWebApi.QueryType.Scalar ? "" : TLibs.TJson.E<string>(rows) });
-                }
-                else
-                {
-                    List<string> s = new List<string>();
-                    s.Add(errMess);
-                    return PartialContent<List<string>>(s);
-                }
-            }
-            return PartialContent<string>(resultMessage);
-        }
-
-        //POST: api/Table/queryprogress
-        [HttpPost, Route("queryprogress")]
-        public async Task<IHttpActionResult> QueryProgress()
         {
             string resultMessage;
             if (this.GetSimpleRequestInput(out TWebApi.RequestQueryParam requestParams, true, out resultMessage))
@@ -671,39 +594,6 @@ namespace QueueServer.Controllers
             return PartialContent<string>(resultMessage);
         }
 
-        //POST: api/Table/idfromfld
-        [HttpPost, Route("idfromfld")]
-        public async Task<IHttpActionResult> IdFromField()
-        {
-            string resultMessage;
-            if (this.GetSimpleRequestInput(out TWebApi.RequestQueryScalarParam requestParams, true, out resultMessage))
-            {
-                byte status = conn.BeginTransTableRead(out string errMess);
-                if (status==0)
-                {
-                    if (!requestParams.Sql.QScalar(conn, out string response))
-                        resultMessage=conn.LastError;
-                    conn.TableUnlock();
-                    if (response == null)
-                    {
-                        List<string> s = new List<string>();
-                        s.Add(resultMessage);
-                        return PartialContent<List<string>>(s);
-                    }
-                    if (response!="")
-                        return Ok<string>(response);
-                    return Ok<string[]>(new string[] { "" });
-                }
-                else
-                {
-                    List<string> s = new List<string>();
-                    s.Add(errMess);
-                    return PartialContent<List<string>>(s);
-                }
-            }
-            return PartialContent<string>(resultMessage);
-        }
-
         //POST: api/Table/fldfromid
         [HttpPost, Route("fldfromid")]
         public async Task<IHttpActionResult> FieldFromId()
@@ -775,7 +665,7 @@ namespace QueueServer.Controllers
         [Route("checkexist")]
         public async Task<IHttpActionResult> CheckExist()
         {
-            return conn.NonQuery_CheckExist(Req.TableName, Req.Field, Req.Value, out string resultMessage) == 0 ? (IHttpActionResult)Ok<string>(resultMessage) : PartialContent<string>(resultMessage);
+            return await RecordExist();
         }
 
         //POST: api/Table/idname
@@ -817,19 +707,9 @@ namespace QueueServer.Controllers
                     return PartialContent<string>(errorMessage);
                 }
                 else
-                    return Content(System.Net.HttpStatusCode.NotFound, Req);
+                    return Content(System.Net.HttpStatusCode.NotFound, requestParam);
             }
             return InternalServerError();
-        }
-
-        //POST: api/Table/nonquery
-        [BasicAuthenticationFilter]
-        [HttpPost]
-        [Route("nonquery")]
-        public async Task<IHttpActionResult> NonQuery()
-        {
-            long result = conn.NonQuery(Req.Sql, Req.Pars);
-            return result >= 0 ? (IHttpActionResult)Ok<long>(result) : PartialContent<string>(conn.LastError);
         }
 
         //POST: api/Table/uploadfile
@@ -838,16 +718,7 @@ namespace QueueServer.Controllers
         [Route("uploadfile")]
         public async Task<IHttpActionResult> UploadFile()
         {
-            HttpFileCollection hfc = HttpContext.Current.Request.Files;
-            if (hfc.Count>0)
-            {
-                int fileTransfer = F.CreateNew(Req.UserId, out uint Id);
-                if (fileTransfer>0)
-                {
-                    TLibs.TConvert.SaveString(null, "uploadurl_" + Id.ToString().PadLeft(10, '0'));
-                }
-            }
-            return PartialContent<string>("");
+            return await Upload();
         }
 
         //POST: api/Table/uploadresult
@@ -855,37 +726,14 @@ namespace QueueServer.Controllers
         [Route("uploadresult")]
         public async Task<IHttpActionResult> uploadResult()
         {
-            HttpFileCollection hfc = HttpContext.Current.Request.Files;
-            if (hfc.Count>0)
-            {
-                int fileTransfer = F.CreateNew(Req.UserId, out uint Id);
-                if (fileTransfer>0)
-                {
-                    TLibs.TConvert.SaveString(null, "uploadurl_" + Id.ToString().PadLeft(10, '0'));
-                }
-            }
-            return PartialContent<string>("");
-        }
-
-        //POST: api/Table/retrievefile
-        [HttpPost, Route("retrievefile")]
-        public async Task<IHttpActionResult> RetrieveFile()
-        {
-            if (GetSingleTextRequestInput(out string text, out string remoteIP))
-            {
-                return PartialContent<string>(conn.LastError=global::QueueServer.TMaintenanceController.LastError);
-            }
-            return PartialContent<string>("");
+            return await SelectError();
         }
 
         //POST: api/Table/downloadfile
         [HttpPost, Route("downloadfile")]
         public async Task<IHttpActionResult> DownloadFile()
         {
-            if (GetSingleTextRequestInput(out string text, out string remoteIP))
-            {
-            }
-            return PartialContent<string>("");
+            return await GetFile();
         }
 
         //GET: api/Table/version
@@ -976,7 +824,7 @@ namespace QueueServer.Controllers
         [HttpPost]
         public async Task<IHttpActionResult> MarkValue()
         {
-            return PartialContent<string>(conn.LastError);
+            return await PostMarkValue();
         }
 
         //POST: api/Table/marktime
@@ -984,7 +832,7 @@ namespace QueueServer.Controllers
         [HttpPost]
         public async Task<IHttpActionResult> MarkDateMin()
         {
-            return PartialContent<string>(conn.LastError);
+            return await PostMarkTime();
         }
 
         //POST: api/Table/countsubaccts
@@ -992,7 +840,7 @@ namespace QueueServer.Controllers
         [Route("countsubaccts")]
         public async Task<IHttpActionResult> CountSubAccts()
         {
-            return PartialContent<string>(conn.LastError);
+            return await PostCountSubAccts();
         }
 
         //POST: api/Table/savesignatories
@@ -1000,25 +848,7 @@ namespace QueueServer.Controllers
         [HttpPost, Route("savesignatories")]
         public async Task<IHttpActionResult> SaveSignatories()
         {
-            return PartialContent<string>(conn.LastError);
-        }
-
-        //POST: api/Table/getsignatories
-        [HttpPost, Route("getsignatories")]
-        public async Task<IHttpActionResult> GetSignatories()
-        {
-            return PartialContent<string>(conn.LastError);
-        }
-
-        //POST: api/Table/newcode
-        [HttpPost, Route("newcode")]
-        public async Task<IHttpActionResult> NewCode()
-        {
-            if (this.GetSimpleRequestInput(out RequestQueryScalarParam ReqParam, true, out string actionResult) && !(ReqParam.Pars[0].Value is DateTime? (DateTime?)ReqParam.Pars[0].Value : null).HasValue)
-            {
-                ReqParam.Pars[0].Value=ReqParam.Pars[0].GetDateTime(SiaData.TDbType.DateTimeUTC).ToLocalIndex();
-            }
-            return actionResult!="" ? ReturnJsonMessage(actionResult) : (IHttpActionResult)Ok<TWebApi.RequestQueryScalarParam>(ReqParam);
+            return await PostSaveSignatories();
         }
 
         #endregion

@@ -14,7 +14,9 @@ namespace QueueServer.Controllers
 {
     public partial class TableController : ApiController
     {
+        [BasicAuthenticationFilter]
         [HttpPost]
+        [Route("updatefield")]
         public async Task<IHttpActionResult> UpdateField()
         {
             try
@@ -30,7 +32,9 @@ namespace QueueServer.Controllers
             }
         }
 
+        [BasicAuthenticationFilter]
         [HttpPost]
+        [Route("updatefields")]
         public async Task<IHttpActionResult> UpdateFields()
         {
             try
@@ -49,7 +53,9 @@ namespace QueueServer.Controllers
             }
         }
 
+        [BasicAuthenticationFilter]
         [HttpPost]
+        [Route("deleterecord")]
         public async Task<IHttpActionResult> DeleteRecord()
         {
             try
@@ -77,7 +83,7 @@ namespace QueueServer.Controllers
                 a.ExecuteReturnCountString($"DELETE FROM `{req.TableName}` WHERE Id = {req.Id}{req.Cond}", out long _, out int count);
                 if (req.ExecAfter != 0)
                 {
-                    Program.ExecAfter[req.ExecAfter](a, req.ExecPars, 0, SqlTranType.DELETE_BATCH, req.Id);
+                    Program.ExecAfter[req.ExecAfter](a, req.ExecPars, 0, SqlTranType.Delete, req.Id);
                 }
                 UserLogController.InsertUserLog(a, req.UserId, req.UserType, req.ActForm, UserLogController.ACT_DELETE, "Id = " + req.Id + req.ActInfo);
 
@@ -89,7 +95,9 @@ namespace QueueServer.Controllers
             }
         }
 
+        [BasicAuthenticationFilter]
         [HttpPost]
+        [Route("newtranid")]
         public async Task<IHttpActionResult> NewTranId()
         {
             try
@@ -121,7 +129,9 @@ namespace QueueServer.Controllers
             }
         }
 
+        [BasicAuthenticationFilter]
         [HttpPost]
+        [Route("newtranno")]
         public async Task<IHttpActionResult> NewTranNo()
         {
             try
@@ -158,26 +168,6 @@ namespace QueueServer.Controllers
                     }
                 });
                 return Ok<string>(JSON.Serialize(r, TWebUtil.JO));
-            }
-            catch (Exception x)
-            {
-                return x.IError();
-            }
-        }
-
-        [HttpPost]
-        public async Task<IHttpActionResult> TranExist()
-        {
-            try
-            {
-                RequestTranExist req = await TWebUtil.RequestJson<RequestTranExist>(Request);
-                MySqlParameter par = TConnection.Par("@TranNo", MySqlDbType.Int32, req.TranNo);
-                object o;
-                if ((o = a.ExecuteReadString($"SELECT Id FROM `{req.TableName}` WHERE {req.TranField} = @TranNo{(req.Cond.Length == 0 ? string.Empty : (" AND " + req.Cond))}", par)) != null)
-                {
-                    return Ok<int>((int)o);
-                }
-                return IEntity();
             }
             catch (Exception x)
             {
