@@ -81,25 +81,17 @@ namespace Microsoft.AspNet.SignalR.Hubs
                 switch (verb)
                 {
                     case "connect":
-                        id = Guid.NewGuid().ToString();
-                        Hub.Queues[id] = new ConcurrentQueue<HubMessage>();
-                        Hub.Create(context.Request["hub"], id).OnConnected().Wait();
-                        answer = id;
+                        answer = Hub.Connect(context.Request["hub"]);
                         break;
                     case "invoke":
                         string body = new System.IO.StreamReader(context.Request.InputStream).ReadToEnd();
                         answer = Hub.Invoke(context.Request["hub"], id, context.Request["method"], string.IsNullOrWhiteSpace(body) ? new JArray() : JArray.Parse(body));
                         break;
                     case "poll":
-                        List<HubMessage> messages = new List<HubMessage>();
-                        if (Hub.Queues.TryGetValue(id ?? "", out ConcurrentQueue<HubMessage> queue))
-                            while (queue.TryDequeue(out HubMessage m))
-                                messages.Add(m);
-                        answer = messages;
+                        answer = Hub.Poll(id);
                         break;
                     case "disconnect":
-                        Hub.Create(context.Request["hub"], id).OnDisconnected(true).Wait();
-                        Hub.Queues.TryRemove(id, out ConcurrentQueue<HubMessage> _);
+                        Hub.Disconnect(context.Request["hub"], id);
                         answer = id;
                         break;
                     default:
@@ -140,6 +132,31 @@ namespace Microsoft.AspNet.SignalR
         }
 
         internal static IEnumerable<string> Members(string group) => GroupMembers.TryGetValue(group, out var members) ? members.Keys.ToList() : new List<string>();
+
+        /// <summary>A new connection to the hub: OnConnected runs; the answer is its connection id.</summary>
+        public static string Connect(string hubName)
+        {
+            string id = Guid.NewGuid().ToString();
+            Queues[id] = new ConcurrentQueue<HubMessage>();
+            Create(hubName, id).OnConnected().Wait();
+            return id;
+        }
+
+        /// <summary>The messages queued for the connection since the last poll.</summary>
+        public static List<HubMessage> Poll(string connectionId)
+        {
+            List<HubMessage> messages = new List<HubMessage>();
+            if (Queues.TryGetValue(connectionId ?? "", out ConcurrentQueue<HubMessage> queue))
+                while (queue.TryDequeue(out HubMessage m))
+                    messages.Add(m);
+            return messages;
+        }
+
+        public static void Disconnect(string hubName, string connectionId)
+        {
+            Create(hubName, connectionId).OnDisconnected(true).Wait();
+            Queues.TryRemove(connectionId, out ConcurrentQueue<HubMessage> _);
+        }
 
         /// <summary>A new instance of the hub class of that name, for one call of that connection.</summary>
         public static Hub Create(string hubName, string connectionId)

@@ -1,0 +1,169 @@
+-- QueueServer's database: its user, the tables that the code names and one procedure for each fixed
+-- procedure name that it calls, with the parameters it passes and the columns it reads, in that order.
+CREATE DATABASE IF NOT EXISTS queueserver CHARACTER SET utf8mb4;
+CREATE USER IF NOT EXISTS 'queue'@'127.0.0.1' IDENTIFIED BY 'queue-pass';
+CREATE USER IF NOT EXISTS 'queue'@'localhost' IDENTIFIED BY 'queue-pass';
+GRANT ALL PRIVILEGES ON queueserver.* TO 'queue'@'127.0.0.1';
+GRANT ALL PRIVILEGES ON queueserver.* TO 'queue'@'localhost';
+USE queueserver;
+
+CREATE TABLE IF NOT EXISTS users (
+  Id INT UNSIGNED AUTO_INCREMENT PRIMARY KEY,
+  Code VARCHAR(32) NOT NULL UNIQUE,
+  Name VARCHAR(100) NOT NULL DEFAULT '',
+  Role TINYINT UNSIGNED NOT NULL DEFAULT 0,
+  Office TINYINT UNSIGNED NOT NULL DEFAULT 0,
+  Password CHAR(32) NOT NULL DEFAULT ''
+);
+-- The first administrator: code admin, password admin. Change it after the first login.
+INSERT IGNORE INTO users (Id, Code, Name, Role, Office, Password) VALUES (1, 'admin', 'Administrator', 1, 0, md5('admin'));
+
+CREATE TABLE IF NOT EXISTS offices (
+  Id TINYINT UNSIGNED AUTO_INCREMENT PRIMARY KEY,
+  Name VARCHAR(100) NOT NULL DEFAULT '',
+  Code VARCHAR(16) NOT NULL DEFAULT '',
+  MaxNo INT UNSIGNED NOT NULL DEFAULT 0,
+  State TINYINT UNSIGNED NOT NULL DEFAULT 0
+);
+
+CREATE TABLE IF NOT EXISTS check_device (
+  id VARCHAR(64) PRIMARY KEY,
+  roleid TINYINT UNSIGNED NOT NULL DEFAULT 0,
+  officeid TINYINT UNSIGNED NOT NULL DEFAULT 0,
+  officename VARCHAR(100) NOT NULL DEFAULT '',
+  lane VARCHAR(32) NOT NULL DEFAULT '',
+  queueid INT UNSIGNED NOT NULL DEFAULT 0,
+  ed INT NOT NULL DEFAULT 0
+);
+
+CREATE TABLE IF NOT EXISTS person_tickets (
+  Person INT UNSIGNED PRIMARY KEY,
+  Office SMALLINT UNSIGNED NOT NULL DEFAULT 0,
+  Date INT NOT NULL DEFAULT 0
+);
+
+CREATE TABLE IF NOT EXISTS action_history (
+  Id INT UNSIGNED AUTO_INCREMENT PRIMARY KEY,
+  UserId INT UNSIGNED NOT NULL DEFAULT 0,
+  UserType TINYINT UNSIGNED NOT NULL DEFAULT 0,
+  FormId TINYINT UNSIGNED NOT NULL DEFAULT 0,
+  ActionId TINYINT UNSIGNED NOT NULL DEFAULT 0,
+  ActionInfo TEXT,
+  Created TIMESTAMP NOT NULL DEFAULT CURRENT_TIMESTAMP
+);
+
+CREATE TABLE IF NOT EXISTS sys_trannos (
+  TranType TINYINT UNSIGNED NOT NULL,
+  StationId SMALLINT UNSIGNED NOT NULL DEFAULT 0,
+  TranNo INT UNSIGNED NOT NULL DEFAULT 0,
+  PRIMARY KEY (TranType, StationId)
+);
+
+CREATE TABLE IF NOT EXISTS trans (
+  Id INT UNSIGNED AUTO_INCREMENT PRIMARY KEY,
+  TranNo INT UNSIGNED NOT NULL DEFAULT 0,
+  StationId SMALLINT UNSIGNED NOT NULL DEFAULT 0,
+  User SMALLINT UNSIGNED NOT NULL DEFAULT 0,
+  Code VARCHAR(32) NOT NULL DEFAULT '',
+  Name VARCHAR(100) NOT NULL DEFAULT ''
+);
+
+CREATE TABLE IF NOT EXISTS tbl_signatory (
+  UserId INT UNSIGNED NOT NULL,
+  UserType TINYINT UNSIGNED NOT NULL,
+  ActForm TINYINT UNSIGNED NOT NULL,
+  Seq TINYINT UNSIGNED NOT NULL,
+  Name VARCHAR(100) NOT NULL DEFAULT '',
+  Position VARCHAR(100) NOT NULL DEFAULT '',
+  Suffix VARCHAR(100) NOT NULL DEFAULT '',
+  Type SMALLINT UNSIGNED NOT NULL DEFAULT 0,
+  PRIMARY KEY (UserId, UserType, ActForm, Seq)
+);
+
+CREATE TABLE IF NOT EXISTS autho (
+  Id INT UNSIGNED PRIMARY KEY,
+  Role TINYINT UNSIGNED NOT NULL DEFAULT 0,
+  Password CHAR(32) NOT NULL DEFAULT ''
+);
+
+CREATE TABLE IF NOT EXISTS isto (
+  Id INT UNSIGNED NOT NULL,
+  TableName VARCHAR(64) NOT NULL,
+  Destination VARCHAR(255) NOT NULL DEFAULT '',
+  PRIMARY KEY (Id, TableName)
+);
+
+CREATE TABLE IF NOT EXISTS upload_errors (
+  Id INT PRIMARY KEY,
+  Error TEXT
+);
+
+CREATE TABLE IF NOT EXISTS images (
+  Id INT UNSIGNED AUTO_INCREMENT PRIMARY KEY,
+  FileName VARCHAR(255) NOT NULL DEFAULT ''
+);
+
+-- The store's records that the table API works on (Product and Dept).
+CREATE TABLE IF NOT EXISTS products (
+  Id INT UNSIGNED AUTO_INCREMENT PRIMARY KEY,
+  Code VARCHAR(32) NOT NULL DEFAULT '',
+  Name VARCHAR(100) NOT NULL DEFAULT '',
+  CodeBar VARCHAR(13) NOT NULL DEFAULT '',
+  Parent INT UNSIGNED NOT NULL DEFAULT 0,
+  Price DECIMAL(12,2) NOT NULL DEFAULT 0,
+  Mark SMALLINT NOT NULL DEFAULT 0,
+  MarkUser INT UNSIGNED NOT NULL DEFAULT 0,
+  ActiveFlag TINYINT NOT NULL DEFAULT 1,
+  LastChangeDate DATE NULL,
+  LastChangeTime DATETIME NULL,
+  ChangeUserId INT UNSIGNED NULL
+);
+
+CREATE TABLE IF NOT EXISTS depts (
+  Id INT UNSIGNED AUTO_INCREMENT PRIMARY KEY,
+  Code VARCHAR(32) NOT NULL DEFAULT '',
+  Name VARCHAR(100) NOT NULL DEFAULT '',
+  CodeBar VARCHAR(13) NOT NULL DEFAULT ''
+);
+
+DELIMITER //
+CREATE OR REPLACE PROCEDURE select_clients()
+  SELECT id, roleid, officeid, officename, lane, queueid, ed FROM check_device //
+CREATE OR REPLACE PROCEDURE save_client(p_id VARCHAR(64), p_roleid TINYINT UNSIGNED, p_officeid TINYINT UNSIGNED, p_officename VARCHAR(100), p_lane VARCHAR(32), p_queueid INT UNSIGNED, p_time INT)
+  REPLACE INTO check_device (id, roleid, officeid, officename, lane, queueid, ed) VALUES (p_id, p_roleid, p_officeid, p_officename, p_lane, p_queueid, p_time) //
+CREATE OR REPLACE PROCEDURE close_counter(p_id VARCHAR(64))
+  UPDATE check_device SET queueid = 0 WHERE id = p_id //
+CREATE OR REPLACE PROCEDURE select_login(p_code VARCHAR(32), p_password VARCHAR(100))
+  SELECT u.Id, u.Role, u.Office, IFNULL(o.Name, ''), IFNULL(o.Code, '') FROM users u LEFT JOIN offices o ON o.Id = u.Office
+   WHERE u.Code = p_code AND u.Password = md5(p_password) //
+CREATE OR REPLACE PROCEDURE insert_user(p_no INT UNSIGNED, p_code VARCHAR(32), p_name VARCHAR(100), p_role TINYINT UNSIGNED, p_office SMALLINT UNSIGNED, p_password CHAR(32))
+  INSERT INTO users (Code, Name, Role, Office, Password) VALUES (p_code, p_name, p_role, p_office, p_password) //
+CREATE OR REPLACE PROCEDURE update_user(p_no INT UNSIGNED, p_code VARCHAR(32), p_name VARCHAR(100), p_role TINYINT UNSIGNED, p_office SMALLINT UNSIGNED, p_password CHAR(32))
+  UPDATE users SET Code = p_code, Name = p_name, Role = p_role, Office = p_office,
+    Password = IF(p_password = md5(''), Password, p_password) WHERE Id = p_no //
+CREATE OR REPLACE PROCEDURE delete_user(p_no INT UNSIGNED)
+  DELETE FROM users WHERE Id = p_no //
+CREATE OR REPLACE PROCEDURE reset_password(p_no INT UNSIGNED, p_password CHAR(32))
+  UPDATE users SET Password = p_password WHERE Id = p_no //
+CREATE OR REPLACE PROCEDURE insert_office(p_no SMALLINT UNSIGNED, p_name VARCHAR(100), p_code VARCHAR(16), p_maxno INT UNSIGNED, p_state TINYINT UNSIGNED)
+  INSERT INTO offices (Name, Code, MaxNo, State) VALUES (p_name, p_code, p_maxno, p_state) //
+CREATE OR REPLACE PROCEDURE update_office(p_no SMALLINT UNSIGNED, p_name VARCHAR(100), p_code VARCHAR(16), p_maxno INT UNSIGNED, p_state TINYINT UNSIGNED)
+  UPDATE offices SET Name = p_name, Code = p_code, MaxNo = p_maxno, State = p_state WHERE Id = p_no //
+CREATE OR REPLACE PROCEDURE update_office_state(p_no SMALLINT UNSIGNED, p_state TINYINT UNSIGNED)
+  UPDATE offices SET State = p_state WHERE Id = p_no //
+CREATE OR REPLACE PROCEDURE delete_office(p_no SMALLINT UNSIGNED)
+  DELETE FROM offices WHERE Id = p_no //
+CREATE OR REPLACE PROCEDURE select_offices()
+  SELECT Id, Name, Code, MaxNo FROM offices ORDER BY Id //
+CREATE OR REPLACE PROCEDURE select_office_by_code(p_code VARCHAR(16))
+  SELECT Id FROM offices WHERE Code = p_code //
+CREATE OR REPLACE PROCEDURE select_board_offices()
+  SELECT Id, Name, Code, MaxNo, State FROM offices ORDER BY Id //
+CREATE OR REPLACE PROCEDURE select_board_queue()
+  SELECT queueid, lane, officename, officeid, roleid FROM check_device WHERE queueid > 0 ORDER BY officeid, lane //
+CREATE OR REPLACE PROCEDURE clear_person_ticket(p_person INT UNSIGNED, p_date INT)
+  DELETE FROM person_tickets WHERE Person = p_person AND Date = p_date //
+CREATE OR REPLACE PROCEDURE SEL_SIGNATORIES(p_user_id INT UNSIGNED, p_user_type TINYINT UNSIGNED, p_act_form VARCHAR(10))
+  SELECT Seq, Name, Position, Suffix, Type FROM tbl_signatory
+   WHERE UserId = p_user_id AND UserType = p_user_type AND ActForm = p_act_form ORDER BY Seq //
+DELIMITER ;

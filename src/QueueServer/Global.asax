@@ -1,0 +1,1 @@
+<%@ Application Inherits="QueueServer.WebApiApplication" Language="C#" %>
