@@ -68,6 +68,13 @@ CREATE TABLE IF NOT EXISTS trans (
   Name VARCHAR(100) NOT NULL DEFAULT ''
 );
 
+-- The lines of a transaction: they reference products, and a product that they reference can't be deleted.
+CREATE TABLE IF NOT EXISTS tran_lines (
+  TranId INT UNSIGNED NOT NULL,
+  ProductId INT UNSIGNED NOT NULL,
+  Qty INT NOT NULL DEFAULT 1
+);
+
 CREATE TABLE IF NOT EXISTS tbl_signatory (
   UserId INT UNSIGNED NOT NULL,
   UserType TINYINT UNSIGNED NOT NULL,

@@ -50,7 +50,7 @@ namespace QueueServer.Controllers
 				if (x.ExecAfter != 0) // Если есть запрос на выполнение функции в случае удачной вставки записи (по категориям отчетов).
 					Program.ExecAfter[x.ExecAfter] (TableController.conn, x.Pars, x.ExecPar, SqlTranType.Update, (uint)newId);
 
-				conn.ExecSql ("insert into action_history (UserId,UserType,FormId,ActionId,ActionInfo) values(@uid,@ut,@fid,@aid,concat('Создана запись Id=',cast(@id as char),'. ',@inf))", x.UserId, x.UserType, x.ActForm, (byte)ActType.Create, $"Создана запись Id={newId}. {x.ActInfo}");
+				conn.ExecSql ("insert into action_history (UserId,UserType,FormId,ActionId,ActionInfo) values(@uid,@ut,@fid,@aid,concat('Создана запись Id=',cast(@id as char),'. ',@inf))", x.UserId, x.UserType, x.ActForm, (byte)ActType.Create, newId, x.ActInfo);
 
 				return Ok (JSON.Serialize(newId));
 			} catch (Exception ex) { return Exception (ex); }
@@ -95,7 +95,7 @@ namespace QueueServer.Controllers
 				if (x.ExecAfter != 0) // Если есть запрос на выполнение функции в случае удачной вставки записи (по категориям отчетов).
 					Program.ExecAfter[x.ExecAfter] (TableController.conn, x.Pars, x.ExecPar, SqlTranType.Update, x.Id);
 
-				conn.ExecSql ("insert into action_history (UserId,UserType,FormId,ActionId,ActionInfo) values(@uid,@ut,@fid,@aid,concat('Изменен реквизит Id=',cast(@id as char),'. ',@inf))", x.UserId, x.UserType, x.ActForm, (byte)ActType.Update, $"Изменен реквизит Id={x.Id}. {x.ActInfo}");
+				conn.ExecSql ("insert into action_history (UserId,UserType,FormId,ActionId,ActionInfo) values(@uid,@ut,@fid,@aid,concat('Изменен реквизит Id=',cast(@id as char),'. ',@inf))", x.UserId, x.UserType, x.ActForm, (byte)ActType.Update, x.Id, x.ActInfo);
 
 				return Ok (JSON.Serialize(count));
 			} catch (Exception ex) { return Exception (ex); }

@@ -190,7 +190,7 @@ public partial class TableController : ApiController
     }
   }
 
-  [HttpPost, Route("idfromfld")]
+  [HttpPost, Route("idfromfld"), Route("IdFromField")]
   public async Task<IHttpActionResult> IdFromField()
   {
     try

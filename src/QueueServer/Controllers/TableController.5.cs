@@ -21,6 +21,7 @@ namespace QueueServer.Controllers
 
 		#region -- GetField --
 
+		[HttpPost]
 		public async Task<IHttpActionResult> GetField()
 		{
 			try
@@ -51,6 +52,7 @@ namespace QueueServer.Controllers
 
 		#region -- GetFields --
 
+		[HttpPost]
 		public async Task<IHttpActionResult> GetFields()
 		{
 			try

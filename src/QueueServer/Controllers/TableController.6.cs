@@ -12,6 +12,7 @@ namespace QueueServer.Controllers
 {
     public partial class TableController : ApiController
     {
+        [HttpPost]
         public async Task<IHttpActionResult> GetRetrieveFile()
         {
             try
@@ -25,6 +26,7 @@ namespace QueueServer.Controllers
                 return ex.CreateError();
             }
         }
+        [HttpPost]
         public async Task<IHttpActionResult> GetFile()
         {
             try
