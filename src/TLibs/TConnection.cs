@@ -29,7 +29,8 @@ namespace TLibs
 
         public string ConnectionString => string.IsNullOrEmpty(connectionString) ? Program.SiasDb : connectionString;
         public string LastError { get { return lastError ?? string.Empty; } set { lastError = value; } }
-        public string UploadPath => TApp.AppSettingValue("UPLOAD_PATH", Path.Combine(Path.GetTempPath(), "queueserver")).TrimEnd('/', '\\') + "/";
+        /// <summary>The folder of uploaded files (setting UPLOAD_PATH), made when missing; it ends with '/'.</summary>
+        public string UploadPath => Directory.CreateDirectory(TApp.AppSettingValue("UPLOAD_PATH", Path.Combine(Path.GetTempPath(), "queueserver"))).FullName.TrimEnd('/') + "/";
 
         #region core
         private MySqlCommand Command(string sql, object[] values, out bool owned)
