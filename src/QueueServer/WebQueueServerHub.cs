@@ -120,6 +120,7 @@ namespace QueueServer
                 case nameof(SendOptions): SendOptions(r); break;
                 case "ServerTime": Clients.Caller.reply(MsgId(), string.Concat("time:", DateTime.Now.Ticks)); break;
                 case nameof(SaveSetting): SaveSetting(r); break;
+                case nameof(SendOfficeQueue): SendOfficeQueue(r); break;
             }
         }
 
