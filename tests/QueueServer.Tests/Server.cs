@@ -7,6 +7,9 @@ using System.Web.Http;
 using MySql.Data.MySqlClient;
 using QueueServer;
 using TLibs;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace QueueServer.Tests
 {
@@ -28,6 +31,8 @@ namespace QueueServer.Tests
         });
 
         public static HttpClient Client => client.Value;
+
+        public static void Init() => Assert.NotNull(client.Value);
 
         public static TConnection Conn => client.Value == null ? null : new TConnection(Db);
 
