@@ -50,7 +50,7 @@ namespace QueueServer.Tests
         public void NewRecordInsertsLogsAndRefusesADuplicate()
         {
             string code = Unique("N");
-            string record = $"{{\"TableName\":\"products\",\"Pars\":[{{\"Name\":\"Code\",\"Type\":0,\"Value\":\"{code}\"}},{{\"Name\":\"Name\",\"Type\":0,\"Value\":\"New\"}}],\"UniqIndex\":8,\"UserId\":1,\"ActInfo\":\" {code}\"}}";
+            string record = $"{{\"TableName\":\"products\",\"Pars\":[{{\"Name\":\"Code\",\"Type\":0,\"Value\":\"{code}\"}},{{\"Name\":\"Name\",\"Type\":0,\"Value\":\"{code}\"}}],\"UniqIndex\":8,\"UserId\":1,\"ActInfo\":\" {code}\"}}";
             JObject made = JObject.Parse(Post("newrecord", record, true).Item2);
             Assert.Equal(code, Conn.GetStr("SELECT Code FROM products WHERE Id=" + made["Key"]));
             Assert.Equal("Id:" + made["Key"] + " " + code, Conn.GetStr("SELECT ActionInfo FROM action_history ORDER BY Id DESC LIMIT 1"));
