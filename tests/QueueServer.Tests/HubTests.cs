@@ -1,0 +1,145 @@
+using System.Collections.Generic;
+using System.Linq;
+using Microsoft.AspNet.SignalR;
+using Newtonsoft.Json.Linq;
+using Xunit;
+using static QueueServer.Tests.Server;
+
+namespace QueueServer.Tests
+{
+    /// <summary>The hub driven through the SignalR stand-in, as its clients drive it.</summary>
+    public class HubTests
+    {
+        const string HubName = "WebQueueServerHub";
+
+        static string Connect(string login = null)
+        {
+            Init();
+            string id = Hub.Connect(HubName);
+            if (login != null)
+                Send(id, "Login " + login);
+            Messages(id);
+            return id;
+        }
+
+        static void Send(string id, string command) => Hub.Invoke(HubName, id, "ExecCmd", new JArray(command));
+
+        /// <summary>What came to the connection since the last call, as "method text".</summary>
+        static List<string> Messages(string id) => Hub.Poll(id).Select(m => m.Method + " " + m.Args.Last()).ToList();
+
+        static string User(byte role, byte office = 0)
+        {
+            string code = Unique("h");
+            Conn.ExecSql("INSERT INTO users (Code, Role, Office, Password) VALUES (@c, @r, @o, md5('pw'))", code, role, office);
+            return code + " pw L1";
+        }
+
+        [Fact]
+        public void ConnectSendsConfigTimeAndSettingsAndDisconnectCleansTheDevice()
+        {
+            Init();
+            string id = Hub.Connect(HubName);
+            List<string> messages = Messages(id);
+            Assert.StartsWith("reply config:queueserver:", messages[0]);
+            Assert.StartsWith("reply time:", messages[1]);
+            Assert.Equal(3, messages.Count(m => m.StartsWith("notify error:") && m.Contains("select_setting ")));
+            Send(id, "Login admin admin L1");
+            Assert.NotNull(Conn.GetStr("SELECT id FROM check_device WHERE id=@id", new MySql.Data.MySqlClient.MySqlParameter("@id", id)));
+            Hub.Disconnect(HubName, id);
+            Assert.Null(Conn.GetStr("SELECT id FROM check_device WHERE id=@id", new MySql.Data.MySqlClient.MySqlParameter("@id", id)));
+        }
+
+        [Fact]
+        public void AfterInitializeRestoresTheSavedClientsAndDropsOldOnes()
+        {
+            string restored = Connect(), sender = Connect("admin admin L1");
+            Conn.ExecSql("REPLACE INTO check_device (id, roleid, ed) VALUES (@a, 1, @t), ('old-device', 1, 20000101)", restored, System.DateTime.Now.ToString("yyyyMMdd"));
+            WebQueueServerHub.AfterInitialize();
+            Assert.Null(Conn.GetStr("SELECT id FROM check_device WHERE id='old-device'"));
+            Send(sender, "DeleteUser 999999");
+            Assert.Equal(new[] { "update user_deleted:999999" }, Messages(restored));
+        }
+
+        [Fact]
+        public void LoginAnswersEachRoleAndRefusesABadPassword()
+        {
+            string id = Connect();
+            Send(id, "Login admin admin L1");
+            Assert.Equal(new[] { "update login:1:1:0::" }, Messages(id));
+            Send(id, "Login " + User(4).Replace("L1", "X"));
+            Assert.Matches(@"^update login:\d+:4:0::$", Messages(id).Single());
+            Send(id, "Login admin wrong L1");
+            Assert.Equal(new[] { "notify info:login_failed" }, Messages(id));
+        }
+
+        [Fact]
+        public void UsersAreSavedResetAndDeletedWithBroadcastsToAdminsAndGuards()
+        {
+            string admin = Connect("admin admin L1"), guard = Connect(User(3)), display = Connect(User(4));
+            string code = Unique("n");
+            Send(admin, $"SaveUser 0 {code} Nina 2 0 secret");
+            string id = Conn.GetStr("SELECT Id FROM users WHERE Code=@c AND Password=md5('secret')", new MySql.Data.MySqlClient.MySqlParameter("@c", code));
+            string saved = $"update user:{id}:{code}:Nina:2:0";
+            Assert.Equal(new[] { saved }, Messages(admin));
+            Assert.Equal(new[] { saved }, Messages(guard));
+            Assert.Empty(Messages(display));
+            Send(admin, $"ResetPassword {id}");
+            string password = Messages(admin).Single().Substring("update password:".Length);
+            Assert.NotNull(Conn.GetStr($"SELECT Id FROM users WHERE Id={id} AND Password=md5(@p)", new MySql.Data.MySqlClient.MySqlParameter("@p", password)));
+            Send(admin, $"DeleteUser {id}");
+            Assert.Equal(new[] { $"update user_deleted:{id}" }, Messages(guard));
+            Assert.Null(Conn.GetStr($"SELECT Id FROM users WHERE Id={id}"));
+        }
+
+        [Fact]
+        public void OfficesAreSavedAndTheirStateBroadcastToDisplays()
+        {
+            string admin = Connect("admin admin L1"), display = Connect(User(4));
+            Conn.ExecSql("REPLACE INTO offices (Id, Name, Code, MaxNo, State) VALUES (200, 'Desk', 'W', 10, 1)");
+            Send(admin, "SaveOffice 200 Returns W 50 1");
+            Assert.Equal(new[] { "update office:200:Returns:W:50:1" }, Messages(display));
+            Send(admin, "SetOfficeState 200 Returns W W1 0");
+            Assert.Equal(new[] { "update office_state:200:Returns:W:W1:0" }, Messages(display));
+            Assert.Equal("0", Conn.GetStr("SELECT State FROM offices WHERE Id=200"));
+            Send(admin, "SendBoard");
+            Assert.Contains("|200", Messages(admin).Last());
+            Send(admin, "DeleteOffice 200");
+            Assert.Equal(new[] { "update office_deleted:200" }, Messages(display));
+            Send(admin, "SendOfficeQueue W");
+            Assert.Equal("notify info:office_not_found", Messages(admin).Last());
+        }
+
+        [Fact]
+        public void NoticesAlertsAndTimeReachTheirRoles()
+        {
+            string admin = Connect("admin admin L1"), guard = Connect(User(3)), display = Connect(User(4));
+            Send(admin, "SendNotice hello");
+            Assert.Equal(new[] { "update notice:hello" }, Messages(display));
+            Assert.Empty(Messages(guard));
+            Send(admin, "SendAlert fire");
+            Assert.Equal(new[] { "update alert:fire" }, Messages(guard));
+            Assert.Equal(new[] { "update alert:fire" }, Messages(display));
+            Send(admin, "ServerTime");
+            Assert.StartsWith("reply time:", Messages(admin).Single());
+        }
+
+        [Fact]
+        public void TheTestHubBroadcastsToEveryone()
+        {
+            Init();
+            string one = Hub.Connect("TY"), other = Hub.Connect("TY");
+            Hub.Invoke("TY", one, "Test", new JArray("hi"));
+            Assert.Equal(new[] { "addNewMessageToMePage hi" }, Messages(other));
+        }
+
+        [Fact]
+        public void QueueStatementsThatNameAnOfficeReportTheServersError()
+        {
+            string user = Connect(User(2, 1));
+            Send(user, "TakeNumber 1 Ann C 0");
+            Assert.Equal(new[] { "notify error:PROCEDURE queueserver.insert_ticket_1_entry does not exist" }, Messages(user));
+            Send(user, "CallNext 1 3 C3");
+            Assert.Equal(new[] { "notify error:PROCEDURE queueserver.select_call_1_state does not exist" }, Messages(user));
+        }
+    }
+}
