@@ -50,7 +50,6 @@ namespace Microsoft.AspNet.SignalR.Hubs
         public dynamic Caller => new ClientProxy(() => new[] { caller });
         public dynamic All => new ClientProxy(() => Hub.Queues.Keys.ToList());
         public dynamic Client(string connectionId) => new ClientProxy(() => new[] { connectionId });
-        public dynamic Group(string groupName) => new ClientProxy(() => Hub.Members(groupName));
     }
 
     public class GroupManager
@@ -130,8 +129,6 @@ namespace Microsoft.AspNet.SignalR
                 group.TryRemove(Context.ConnectionId, out bool _);
             return Task.CompletedTask;
         }
-
-        internal static IEnumerable<string> Members(string group) => GroupMembers.TryGetValue(group, out var members) ? members.Keys.ToList() : new List<string>();
 
         /// <summary>A new connection to the hub: OnConnected runs; the answer is its connection id.</summary>
         public static string Connect(string hubName)

@@ -47,6 +47,20 @@ namespace QueueServer.Tests
         }
 
         [Fact]
+        public void TwinSearchesOfTheThirdFile()
+        {
+            string code = Unique("W");
+            uint first = Product(code + "1", code + " one"), second = Product(code + "2", code + " two");
+            string sql = Base64("select Code,Name from products");
+            Assert.Equal($"\"[\\\"{code}2\\\",\\\"{code} two\\\"]\"", Post("TableSearchNext", $"{{\"TableName\":\"products\",\"Code\":\"{first}\",\"Operator\":\">\",\"Cond\":\"Code LIKE '{code}%'\",\"Sql\":\"{sql}\"}}").Item2);
+            Assert.Equal($"[[\"{code}1\",\"{code} one\"],[\"{code}2\",\"{code} two\"]]", Post("TableSearchLike", $"{{\"TableName\":\"products\",\"Field\":\"Name\",\"Value\":\"{code}\",\"Sql\":\"{sql}\"}}").Item2);
+            Assert.Equal($"[[\"{code} two\"]]", Post("TableGet", $"{{\"TableName\":\"products\",\"Field\":\"Name\",\"Cond\":\"Id={second}\"}}").Item2);
+            string id = Post("InsertOrUpdate", $"{{\"TableName\":\"depts\",\"Name\":\"{code}\",\"AutoCode\":true}}").Item2;
+            Assert.Equal(id, Post("InsertOrUpdate", $"{{\"TableName\":\"depts\",\"Name\":\"{code}\",\"AutoCode\":true}}").Item2);
+            Assert.Matches("^[0-9]{13}$", Conn.GetStr("SELECT CodeBar FROM depts WHERE Id=" + id.Trim('"')));
+        }
+
+        [Fact]
         public void NewRecordInsertsLogsAndRefusesADuplicate()
         {
             string code = Unique("N");
@@ -78,6 +92,8 @@ namespace QueueServer.Tests
             Assert.Equal("2.50", Conn.GetStr("SELECT Price FROM products WHERE Id=" + id));
             Assert.Equal("\"1\"", Post("RecordUpdate", $"{{\"TableName\":\"products\",\"Id\":{id},\"ExecPar\":255,\"Pars\":[{{\"Name\":\"Name\",\"Type\":0,\"Value\":\"Twin\"}}]}}", true).Item2);
             Assert.Equal("Twin", Conn.GetStr("SELECT Name FROM products WHERE Id=" + id));
+            Assert.Equal(HttpStatusCode.OK, Post("RecordUpdateField", $"{{\"TableName\":\"products\",\"Field\":\"Mark\",\"columnField\":5,\"ListId\":\"{id}\"}}").Item1);
+            Assert.Equal("-5", Conn.GetStr("SELECT Mark FROM products WHERE Id=" + id));
         }
 
         [Fact]

@@ -42,7 +42,7 @@ namespace QueueServer.Tests
             if (admin)
                 request.Headers.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("admin:admin")));
             HttpResponseMessage response = Client.SendAsync(request).Result;
-            return (response.StatusCode, response.Content.ReadAsStringAsync().Result);
+            return (response.StatusCode, response.Content?.ReadAsStringAsync().Result);
         }
 
         public static (HttpStatusCode, string) Get(string action)
