@@ -133,6 +133,15 @@ namespace QueueServer.Tests
         }
 
         [Fact]
+        public void ClosingACounterTellsTheAdminsAndDisplays()
+        {
+            string display = Connect(User(4)), user = Connect(User(2, 1));
+            Send(user, "CloseCounter 1 3 C3");
+            Assert.Equal(new[] { "update CloseCounter" }, Messages(user));
+            Assert.Equal(new[] { "update offline:C3" }, Messages(display));
+        }
+
+        [Fact]
         public void QueueStatementsThatNameAnOfficeReportTheServersError()
         {
             string user = Connect(User(2, 1));
