@@ -88,63 +88,49 @@ namespace TWebApi
 
         private MySqlParameter[] Parameters => pars.Select(TConnection.Par).ToArray();
 
-        private bool Rows(TConnection conn, string sql, bool firstOnly, out TList<string> rows)
+        /// <summary>A row as one text: the first field for a Scalar query, else the fields joined by TConvert.S3N.</summary>
+        private string Line(MySqlDataReader reader) => this[0] == (byte)QueryType.Scalar ? TSqlMy.GetString(reader, 0) : string.Join(TConvert.S3N, TConnection.Row(reader));
+
+        /// <summary>The texts that item makes of each row (of the first only when firstOnly); null on an error.</summary>
+        private TList<string> Rows(TConnection conn, string sql, System.Func<MySqlDataReader, IEnumerable<string>> item, bool firstOnly)
         {
-            rows = null;
             try
             {
-                rows = new TList<string>();
+                TList<string> rows = new TList<string>();
                 using (MySqlDataReader reader = conn.Read(sql, Parameters))
                     while (reader.Read())
                     {
-                        rows.Add(this[0] == (byte)QueryType.Scalar ? TSqlMy.GetString(reader, 0) : string.Join(TConvert.S3N, TConnection.Row(reader)));
+                        rows.AddRange(item(reader));
                         if (firstOnly)
                             break;
                     }
-                return true;
+                return rows;
             }
             catch (System.Exception e)
             {
-                rows = null;
                 conn.LastError = e.Message;
-                return false;
+                return null;
             }
         }
 
         public bool Q(TConnection conn, out TList<string> rows, out string resultMessage)
         {
-            bool ok = Rows(conn, Text, false, out rows);
+            rows = Rows(conn, Text, r => new[] { Line(r) }, false);
             resultMessage = conn.LastError;
-            return ok;
+            return rows != null;
         }
 
         public bool QRow(TConnection conn, out TList<string> rows, out string resultMessage)
         {
-            bool ok = Rows(conn, Text, true, out TList<string> first);
-            rows = first == null ? null : new TList<string>();
-            if (first != null && first.Count > 0)
-                rows.AddRange(this[0] == (byte)QueryType.Scalar ? first : first[0].Split(TConvert.S3N[0]).ToList());
+            rows = Rows(conn, Text, r => this[0] == (byte)QueryType.Scalar ? new[] { TSqlMy.GetString(r, 0) } : (IEnumerable<string>)TConnection.Row(r), true);
             resultMessage = conn.LastError;
-            return ok;
+            return rows != null;
         }
 
         public bool QCol(TConnection conn, out TList<string> rows)
         {
-            rows = null;
-            try
-            {
-                rows = new TList<string>();
-                using (MySqlDataReader reader = conn.Read(Text, Parameters))
-                    while (reader.Read())
-                        rows.Add(TSqlMy.GetString(reader, 0));
-                return true;
-            }
-            catch (System.Exception e)
-            {
-                rows = null;
-                conn.LastError = e.Message;
-                return false;
-            }
+            rows = Rows(conn, Text, r => new[] { TSqlMy.GetString(r, 0) }, false);
+            return rows != null;
         }
 
         public bool QScalar(TConnection conn, out string response)
@@ -169,7 +155,8 @@ namespace TWebApi
             string[] statements = Text.Split(new[] { ';' }, System.StringSplitOptions.RemoveEmptyEntries);
             for (int i = 0; i < statements.Length; i++)
             {
-                if (!Rows(conn, statements[i], false, out TList<string> r))
+                TList<string> r = Rows(conn, statements[i], reader => new[] { Line(reader) }, false);
+                if (r == null)
                 {
                     rows = null;
                     resultMessage = conn.LastError;

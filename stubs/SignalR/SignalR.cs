@@ -52,13 +52,10 @@ namespace Microsoft.AspNet.SignalR.Hubs
         public dynamic Client(string connectionId) => new ClientProxy(() => new[] { connectionId });
     }
 
+    /// <summary>No call of the hubs sends to a group, so joining one has nothing to record.</summary>
     public class GroupManager
     {
-        public Task Add(string connectionId, string groupName)
-        {
-            Hub.GroupMembers.GetOrAdd(groupName, g => new ConcurrentDictionary<string, bool>())[connectionId] = true;
-            return Task.CompletedTask;
-        }
+        public Task Add(string connectionId, string groupName) => Task.CompletedTask;
     }
 
     /// <summary>
@@ -115,7 +112,6 @@ namespace Microsoft.AspNet.SignalR
     public abstract class Hub
     {
         internal static readonly ConcurrentDictionary<string, ConcurrentQueue<HubMessage>> Queues = new ConcurrentDictionary<string, ConcurrentQueue<HubMessage>>();
-        internal static readonly ConcurrentDictionary<string, ConcurrentDictionary<string, bool>> GroupMembers = new ConcurrentDictionary<string, ConcurrentDictionary<string, bool>>();
 
         public HubCallerContext Context { get; set; }
         public HubConnectionContext Clients { get; set; }
@@ -123,12 +119,7 @@ namespace Microsoft.AspNet.SignalR
 
         public virtual Task OnConnected() => Task.CompletedTask;
 
-        public virtual Task OnDisconnected(bool stopCalled)
-        {
-            foreach (var group in GroupMembers.Values)
-                group.TryRemove(Context.ConnectionId, out bool _);
-            return Task.CompletedTask;
-        }
+        public virtual Task OnDisconnected(bool stopCalled) => Task.CompletedTask;
 
         /// <summary>A new connection to the hub: OnConnected runs; the answer is its connection id.</summary>
         public static string Connect(string hubName)
