@@ -12,9 +12,10 @@ using TWebApi;
 namespace TLibs
 {
     /// <summary>
-    /// The one connection class. Every statement runs as it is handed in; a text that is one identifier
-    /// is a stored procedure and runs as CALL name(@p1,@p2,…). A transaction begun on a thread is used by
-    /// every statement of that thread until Commit, Clear or TableUnlock ends it.
+    /// The one connection class. A text whose first word holds an underscore is a stored procedure: it runs
+    /// as CALL name(…) with the numbers of that word, the rest of the text and the parameters handed in;
+    /// {Name} is the parameter Name; any other text runs as it is handed in. A transaction begun on a thread
+    /// is used by every statement of that thread until Commit, Clear or TableUnlock ends it.
     /// </summary>
     public class TConnection
     {
@@ -22,6 +23,10 @@ namespace TLibs
         [ThreadStatic] private static string lastError;
         private static readonly Regex Identifier = new Regex(@"^\w+$");
         private static readonly Regex ParamName = new Regex(@"[@?](\w+)");
+        /// <summary>A first word that holds an underscore names a procedure; the rest of the text is one argument.</summary>
+        private static readonly Regex Procedure = new Regex(@"^\s*(\w*_\w*)(?:\s+(.*))?$", RegexOptions.Singleline);
+        /// <summary>{Name} stands for the parameter Name that is handed in with the statement.</summary>
+        private static readonly Regex Marker = new Regex(@"\{(\w+)\}");
         private readonly string connectionString;
 
         public TConnection() { }
@@ -43,14 +48,26 @@ namespace TLibs
                 connection.Open();
             }
             MySqlCommand cmd = new MySqlCommand(sql, connection, owned ? null : transaction);
+            Match procedure = Procedure.Match(sql);
+            if (procedure.Success)
+            {
+                string[] parts = procedure.Groups[1].Value.Split('_');
+                foreach (string number in parts.Where(part => part.Length != 0 && part.All(char.IsDigit)))
+                    cmd.Parameters.AddWithValue("@_arg" + cmd.Parameters.Count, long.Parse(number));
+                if (procedure.Groups[2].Value.Trim().Length != 0)
+                    cmd.Parameters.AddWithValue("@_arg" + cmd.Parameters.Count, procedure.Groups[2].Value.Trim());
+                sql = string.Join("_", parts.Where(part => part.Length != 0 && !part.All(char.IsDigit)));
+            }
             List<string> names = ParamName.Matches(sql).Cast<Match>().Select(m => m.Groups[1].Value).Distinct().ToList();
             for (int i = 0; values != null && i < values.Length; i++)
             {
                 MySqlParameter p = values[i] as MySqlParameter;
                 cmd.Parameters.Add(p != null ? (MySqlParameter)p.Clone() : new MySqlParameter("@" + (i < names.Count ? names[i] : "p" + i), values[i]));
             }
+            List<string> handed = cmd.Parameters.Cast<MySqlParameter>().Select(p => p.ParameterName.TrimStart('@', '?')).ToList();
+            cmd.CommandText = Marker.Replace(sql, m => handed.Contains(m.Groups[1].Value) ? "@" + m.Groups[1].Value : m.Value);
             if (Identifier.IsMatch(sql))
-                cmd.CommandText = "CALL " + sql + "(" + string.Join(",", cmd.Parameters.Cast<MySqlParameter>().Select(p => "@" + p.ParameterName.TrimStart('@', '?'))) + ")";
+                cmd.CommandText = "CALL " + sql + "(" + string.Join(",", handed.Select(name => "@" + name)) + ")";
             return cmd;
         }
 
@@ -93,7 +110,7 @@ namespace TLibs
             {
                 int rows = cmd.ExecuteNonQuery();
                 lastId = cmd.LastInsertedId;
-                if (lastId <= 0 && Identifier.IsMatch(sql))
+                if (lastId <= 0 && cmd.CommandText.StartsWith("CALL "))
                     lastId = Convert.ToInt64(new MySqlCommand("SELECT LAST_INSERT_ID()", cmd.Connection, cmd.Transaction).ExecuteScalar());
                 return rows;
             }

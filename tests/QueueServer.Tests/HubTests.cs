@@ -42,7 +42,12 @@ namespace QueueServer.Tests
             List<string> messages = Messages(id);
             Assert.StartsWith("reply config:queueserver:", messages[0]);
             Assert.StartsWith("reply time:", messages[1]);
-            Assert.Equal(3, messages.Count(m => m.StartsWith("notify error:") && m.Contains("select_setting ")));
+            Assert.Equal(new[] { "title", "footer", "notice" }, messages.Skip(2).Select(m => m.Split(':', ';')[1]));
+            string footer = Unique("f");
+            Send(id, "SaveSetting footer " + footer);
+            Send(id, "SaveSetting bad-name x");
+            Assert.Empty(Messages(id));
+            Assert.Contains("update setting:footer;" + footer, Messages(Hub.Connect(HubName)));
             Send(id, "Login admin admin L1");
             Assert.NotNull(Conn.GetStr("SELECT id FROM check_device WHERE id=@id", new MySql.Data.MySqlClient.MySqlParameter("@id", id)));
             Hub.Disconnect(HubName, id);
@@ -138,17 +143,34 @@ namespace QueueServer.Tests
             string display = Connect(User(4)), user = Connect(User(2, 1));
             Send(user, "CloseCounter 1 3 C3");
             Assert.Equal(new[] { "update CloseCounter" }, Messages(user));
-            Assert.Equal(new[] { "update offline:C3" }, Messages(display));
+            Assert.Equal("update offline:C3", Messages(display).Last());
         }
 
         [Fact]
-        public void QueueStatementsThatNameAnOfficeReportTheServersError()
+        public void TicketsAreIssuedCalledCancelledAndListed()
         {
-            string user = Connect(User(2, 1));
-            Send(user, "TakeNumber 1 Ann C 0");
-            Assert.Equal(new[] { "notify error:PROCEDURE queueserver.insert_ticket_1_entry does not exist" }, Messages(user));
-            Send(user, "CallNext 1 3 C3");
-            Assert.Equal(new[] { "notify error:PROCEDURE queueserver.select_call_1_state does not exist" }, Messages(user));
+            string admin = Connect("admin admin L1"), display = Connect(User(4)), code = Unique("Q");
+            Send(admin, $"SaveOffice 0 Desk {code} 100 1");
+            string office = Conn.GetStr("SELECT Id FROM offices WHERE Code=@c", new MySql.Data.MySqlClient.MySqlParameter("@c", code));
+            Messages(display);
+            string clerk = Connect(User(2, byte.Parse(office)));
+            Assert.Equal($"update online:{code}L1", Messages(display).Single());
+            Send(clerk, $"TakeNumber {office} Desk Q 0");
+            Send(clerk, $"TakeNumber {office} Desk Q 0");
+            Assert.Equal(new[] { "update waiting:Q1;0", "update waiting:Q2;0" }, Messages(clerk));
+            Send(clerk, $"CallNext {office} 2 L1");
+            Assert.Equal($"update called:{office}:Q1:L1:2:1", Messages(display).Last());
+            Send(clerk, $"TakeNumber {office} Ann Q 0 7 1");
+            Send(admin, "nC_R_Clear 7 1");
+            Assert.Equal($"update ticket:{office}:Q3::2:0", Messages(admin).Last());
+            Send(admin, $"CancelTicket 7 {office}");
+            Send(admin, "ListOffices");
+            Assert.Contains($";{office},Desk,Q,100,1", Messages(admin).Last());
+            Send(admin, $"SendOfficeQueue {code}");
+            Assert.Matches(@"^update queue;Q1,L1,\d\d:\d\d;Q2,,$", Messages(admin).Last());
+            Send(clerk, $"CallNext {office} 2 L1");
+            Send(clerk, $"CallNext {office} 2 L1");
+            Assert.Equal($"notify info:no_waiting:{office}", Messages(clerk).Last());
         }
     }
 }

@@ -55,6 +55,7 @@ namespace QueueServer.Tests
             Assert.Equal($"\"[\\\"{code}2\\\",\\\"{code} two\\\"]\"", Post("TableSearchNext", $"{{\"TableName\":\"products\",\"Code\":\"{first}\",\"Operator\":\">\",\"Cond\":\"Code LIKE '{code}%'\",\"Sql\":\"{sql}\"}}").Item2);
             Assert.Equal($"[[\"{code}1\",\"{code} one\"],[\"{code}2\",\"{code} two\"]]", Post("TableSearchLike", $"{{\"TableName\":\"products\",\"Field\":\"Name\",\"Value\":\"{code}\",\"Sql\":\"{sql}\"}}").Item2);
             Assert.Equal($"[[\"{code} two\"]]", Post("TableGet", $"{{\"TableName\":\"products\",\"Field\":\"Name\",\"Cond\":\"Id={second}\"}}").Item2);
+            Assert.Equal($"[[\"{second}\",\"{code} two\"]]", Post("TableGet", $"{{\"TableName\":\"products\",\"Field\":\"Name\",\"IsWhere\":2,\"Cond\":\"Id={second}\"}}").Item2);
             string id = Post("InsertOrUpdate", $"{{\"TableName\":\"depts\",\"Name\":\"{code}\",\"AutoCode\":true}}").Item2;
             Assert.Equal(id, Post("InsertOrUpdate", $"{{\"TableName\":\"depts\",\"Name\":\"{code}\",\"AutoCode\":true}}").Item2);
             Assert.Matches("^[0-9]{13}$", Conn.GetStr("SELECT CodeBar FROM depts WHERE Id=" + id.Trim('"')));
@@ -141,6 +142,17 @@ namespace QueueServer.Tests
             JArray rows = JArray.Parse(JToken.Parse(Post("getsignatories", "{\"UserId\":77,\"UserType\":1,\"ActForm\":3}").Item2).ToString());
             Assert.Equal("[\"Bo\",\"Cashier\",\"\",80]", new JArray(rows[1]["Name"], rows[1]["Position"], rows[1]["Heading"], rows[1]["Width"]).ToString(Newtonsoft.Json.Formatting.None));
             Assert.Equal("\"[]\"", Post("getsignatories", "{\"UserId\":78,\"UserType\":1,\"ActForm\":3}").Item2);
+        }
+
+        [Fact]
+        public void MarksFillTheirNamedParameters()
+        {
+            uint parent = Product(Unique("M"), "parent"), child = Product(Unique("M"), "child", parent);
+            Assert.Equal(HttpStatusCode.OK, Post("markvalue", $"{{\"TableName\":\"products\",\"Field\":\"Mark\",\"Value\":3,\"UserField\":\"MarkUser\",\"User\":5,\"IdArr\":[{child}]}}", true).Item1);
+            Assert.Equal("3 5", Conn.GetStr($"SELECT CONCAT(Mark,' ',MarkUser) FROM products WHERE Id={child}"));
+            Assert.Equal("\"\\\"1\\\"\"", Post("marktime", $"{{\"TableName\":\"products\",\"Field\":\"LastChangeDate\",\"UserField\":\"MarkUser\",\"User\":6,\"Items\":[{{\"Id\":{child},\"Checked\":1}}]}}", true).Item2);
+            Assert.Equal(System.DateTime.Today.ToString("yyyyMMdd") + " 6", Conn.GetStr($"SELECT CONCAT(DATE_FORMAT(LastChangeDate,'%Y%m%d'),' ',MarkUser) FROM products WHERE Id={child}"));
+            Assert.Equal("\"1\"", Post("countsubaccts", $"{{\"TableName\":\"products\",\"Parent\":{parent}}}").Item2);
         }
 
         [Fact]

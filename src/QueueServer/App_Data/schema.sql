@@ -1,5 +1,7 @@
--- QueueServer's database: its user, the tables that the code names and one procedure for each fixed
+-- QueueServer's database: its user, the tables that the code names and one procedure for each
 -- procedure name that it calls, with the parameters it passes and the columns it reads, in that order.
+-- A name that the hub builds with an office id (create_queue_1_tables) gets that number as its first
+-- argument; the rest of a statement's text after its name comes next, as one text.
 CREATE DATABASE IF NOT EXISTS queueserver CHARACTER SET utf8mb4;
 CREATE USER IF NOT EXISTS 'queue'@'127.0.0.1' IDENTIFIED BY 'queue-pass';
 CREATE USER IF NOT EXISTS 'queue'@'localhost' IDENTIFIED BY 'queue-pass';
@@ -36,6 +38,12 @@ CREATE TABLE IF NOT EXISTS check_device (
   ed INT NOT NULL DEFAULT 0
 );
 
+CREATE TABLE IF NOT EXISTS settings (
+  Name VARCHAR(64) PRIMARY KEY,
+  Value TEXT
+);
+
+-- Today's ticket of a person who took one with a card.
 CREATE TABLE IF NOT EXISTS person_tickets (
   Person INT UNSIGNED PRIMARY KEY,
   Office SMALLINT UNSIGNED NOT NULL DEFAULT 0,
@@ -173,4 +181,63 @@ CREATE OR REPLACE PROCEDURE clear_person_ticket(p_person INT UNSIGNED, p_date IN
 CREATE OR REPLACE PROCEDURE SEL_SIGNATORIES(p_user_id INT UNSIGNED, p_user_type TINYINT UNSIGNED, p_act_form VARCHAR(10))
   SELECT Seq, Name, Position, Suffix, Type FROM tbl_signatory
    WHERE UserId = p_user_id AND UserType = p_user_type AND ActForm = p_act_form ORDER BY Seq //
+CREATE OR REPLACE PROCEDURE select_setting(p_text TEXT)
+  SELECT Value FROM settings WHERE Name = SUBSTRING_INDEX(p_text, ' ', 1) //
+CREATE OR REPLACE PROCEDURE update_setting(p_text TEXT, p_value TEXT)
+  REPLACE INTO settings (Name, Value) VALUES (SUBSTRING_INDEX(p_text, ' ', 1), p_value) //
+
+-- The queue: each office's tickets are in their own table queue_<office>, so that its ids run on their own.
+CREATE OR REPLACE PROCEDURE create_queue_tables(p_office SMALLINT UNSIGNED)
+  EXECUTE IMMEDIATE CONCAT('CREATE TABLE IF NOT EXISTS queue_', p_office, ' (
+    id INT UNSIGNED AUTO_INCREMENT PRIMARY KEY, person INT UNSIGNED NOT NULL DEFAULT 0,
+    cardtype TINYINT UNSIGNED NOT NULL DEFAULT 0, date INT NOT NULL, ticket VARCHAR(16) NOT NULL DEFAULT '''',
+    lane VARCHAR(32) NOT NULL DEFAULT '''', counter SMALLINT UNSIGNED NOT NULL DEFAULT 0,
+    called INT NULL, flag INT NOT NULL DEFAULT 0, state TINYINT UNSIGNED NOT NULL DEFAULT 0, KEY (date))') //
+CREATE OR REPLACE PROCEDURE create_queue_waiting(p_office SMALLINT UNSIGNED)
+  CALL create_queue_tables(p_office) //
+CREATE OR REPLACE PROCEDURE insert_ticket_entry(p_office SMALLINT UNSIGNED, p_person INT UNSIGNED, p_type TINYINT UNSIGNED, p_date INT)
+  EXECUTE IMMEDIATE CONCAT('INSERT INTO queue_', p_office, ' (person, cardtype, date) VALUES (?, ?, ?)')
+    USING p_person, p_type, p_date //
+CREATE OR REPLACE PROCEDURE select_issued_first(p_office SMALLINT UNSIGNED, p_date INT)
+  EXECUTE IMMEDIATE CONCAT('SELECT id FROM queue_', p_office, ' WHERE date = ? ORDER BY id LIMIT 1') USING p_date //
+CREATE OR REPLACE PROCEDURE select_issued_last(p_office SMALLINT UNSIGNED, p_date INT)
+  EXECUTE IMMEDIATE CONCAT('SELECT id FROM queue_', p_office, ' WHERE date = ? ORDER BY id DESC LIMIT 1') USING p_date //
+CREATE OR REPLACE PROCEDURE update_queue_ticket(p_office SMALLINT UNSIGNED, p_ticket VARCHAR(16), p_no INT UNSIGNED)
+  EXECUTE IMMEDIATE CONCAT('UPDATE queue_', p_office, ' SET ticket = ? WHERE id = ?') USING p_ticket, p_no //
+-- Today's first waiting ticket: its id, its ticket, the id of the waiting ticket after it (or 0), its state.
+CREATE OR REPLACE PROCEDURE select_call_state(p_office SMALLINT UNSIGNED, p_date INT)
+  EXECUTE IMMEDIATE CONCAT('SELECT q.id, q.ticket, IFNULL((SELECT MIN(n.id) FROM queue_', p_office,
+    ' n WHERE n.date = q.date AND n.id > q.id AND n.called IS NULL AND n.state = 0), 0), q.state FROM queue_', p_office,
+    ' q WHERE q.date = ? AND q.called IS NULL AND q.state = 0 ORDER BY q.id LIMIT 1') USING p_date //
+CREATE OR REPLACE PROCEDURE update_queue_call(p_office SMALLINT UNSIGNED, p_lane VARCHAR(32), p_flag INT, p_counter SMALLINT UNSIGNED, p_no INT UNSIGNED)
+  EXECUTE IMMEDIATE CONCAT('UPDATE queue_', p_office, ' SET lane = ?, flag = ?, counter = ?, called = TIME_TO_SEC(CURTIME()) WHERE id = ?')
+    USING p_lane, p_flag, p_counter, p_no //
+CREATE OR REPLACE PROCEDURE select_called_first(p_office SMALLINT UNSIGNED, p_date INT)
+  EXECUTE IMMEDIATE CONCAT('SELECT id, called FROM queue_', p_office, ' WHERE date = ? AND called IS NOT NULL ORDER BY id LIMIT 1') USING p_date //
+CREATE OR REPLACE PROCEDURE select_called_last(p_office SMALLINT UNSIGNED, p_date INT)
+  EXECUTE IMMEDIATE CONCAT('SELECT id, called FROM queue_', p_office, ' WHERE date = ? AND called IS NOT NULL ORDER BY id DESC LIMIT 1') USING p_date //
+CREATE OR REPLACE PROCEDURE select_owner_ticket(p_office SMALLINT UNSIGNED, p_no INT UNSIGNED)
+  EXECUTE IMMEDIATE CONCAT('SELECT person, cardtype FROM queue_', p_office, ' WHERE id = ?') USING p_no //
+-- The person's ticket of the day (person_tickets) in the office's queue: its id, the lane that called it, the ticket.
+CREATE OR REPLACE PROCEDURE select_ticket_join_where(p_office SMALLINT UNSIGNED, p_ticket_office SMALLINT UNSIGNED, p_person INT UNSIGNED, p_type TINYINT UNSIGNED, p_date INT)
+  EXECUTE IMMEDIATE CONCAT('SELECT q.id, q.lane, q.ticket FROM person_tickets p JOIN queue_', p_office,
+    ' q ON q.person = p.Person AND q.date = p.Date WHERE p.Office = ? AND p.Person = ? AND q.cardtype = ? AND p.Date = ?
+     AND q.state = 0 ORDER BY q.id DESC LIMIT 1') USING p_ticket_office, p_person, p_type, p_date //
+CREATE OR REPLACE PROCEDURE update_queue_cancel(p_office SMALLINT UNSIGNED, p_person INT UNSIGNED, p_date INT)
+  EXECUTE IMMEDIATE CONCAT('UPDATE queue_', p_office, ' SET state = 1 WHERE person = ? AND date = ? AND called IS NULL')
+    USING p_person, p_date //
+CREATE OR REPLACE PROCEDURE select_waiting_count(p_office SMALLINT UNSIGNED, p_date INT)
+  EXECUTE IMMEDIATE CONCAT('SELECT COUNT(*) FROM queue_', p_office, ' WHERE date = ? AND called IS NULL AND state = 0') USING p_date //
+-- Today's tickets of the office: the ticket, the lane that called it and when (HH:MM), or blanks.
+CREATE OR REPLACE PROCEDURE select_queue_list(p_office SMALLINT UNSIGNED, p_date INT)
+  EXECUTE IMMEDIATE CONCAT('SELECT ticket, lane, IFNULL(TIME_FORMAT(SEC_TO_TIME(called), ''%H:%i''), '''') FROM queue_', p_office,
+    ' WHERE date = ? AND state = 0 ORDER BY id') USING p_date //
+CREATE OR REPLACE PROCEDURE select_ticket(p_person INT UNSIGNED)
+  SELECT Office FROM person_tickets WHERE Person = p_person //
+CREATE OR REPLACE PROCEDURE insert_ticket(p_person INT UNSIGNED, p_office SMALLINT UNSIGNED)
+  INSERT INTO person_tickets (Person, Office, Date) VALUES (p_person, p_office, DATE_FORMAT(CURDATE(), '%Y%m%d')) //
+CREATE OR REPLACE PROCEDURE update_ticket(p_person INT UNSIGNED, p_office SMALLINT UNSIGNED)
+  UPDATE person_tickets SET Office = p_office, Date = DATE_FORMAT(CURDATE(), '%Y%m%d') WHERE Person = p_person //
+CREATE OR REPLACE PROCEDURE select_office(p_person INT UNSIGNED)
+  SELECT Office FROM person_tickets WHERE Person = p_person AND Date = DATE_FORMAT(CURDATE(), '%Y%m%d') //
 DELIMITER ;
