@@ -1,6 +1,6 @@
 #!/bin/bash
 # Starts MariaDB with conf/mariadb.cnf when it is not running (restarts it when that file changed)
-# and loads the schema (it only adds what is missing).
+# and loads the schema and the school records' stand-in stubs/sias.sql (they only add what is missing).
 set -e
 cd "$(dirname "$0")/.."
 CNF=/etc/mysql/mariadb.conf.d/99-queueserver.cnf
@@ -11,3 +11,4 @@ fi
 mysqladmin ping >/dev/null 2>&1 || service mariadb start >/dev/null
 for i in $(seq 30); do mysqladmin ping >/dev/null 2>&1 && break; sleep 1; done
 mysql < src/QueueServer/App_Data/schema.sql
+mysql < stubs/sias.sql

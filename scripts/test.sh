@@ -4,7 +4,9 @@
 set -e
 cd "$(dirname "$0")/.."
 scripts/db.sh
-pkill -f ems_server.py || true
+# Only the EMS stand-in that these scripts started (its pid is kept under /tmp) is ended.
+[ -f /tmp/queueserver-ems.pid ] && kill "$(cat /tmp/queueserver-ems.pid)" 2>/dev/null && sleep 1 || true
 nohup python3 stubs/ems/ems_server.py 8091 > /tmp/queueserver-ems.log 2>&1 &
-trap 'pkill -f ems_server.py || true' EXIT
+echo $! > /tmp/queueserver-ems.pid
+trap 'kill "$(cat /tmp/queueserver-ems.pid)" 2>/dev/null || true' EXIT
 MONO_IOMAP=all dotnet test tests/QueueServer.Tests

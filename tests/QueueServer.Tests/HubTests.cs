@@ -149,9 +149,7 @@ namespace QueueServer.Tests
         [Fact]
         public void TicketsAreIssuedCalledCancelledAndListed()
         {
-            string admin = Connect("admin admin L1"), display = Connect(User(4)), code = Unique("Q");
-            Send(admin, $"SaveOffice 0 Desk {code} 100 1");
-            string office = Conn.GetStr("SELECT Id FROM offices WHERE Code=@c", new MySql.Data.MySqlClient.MySqlParameter("@c", code));
+            string admin = Connect("admin admin L1"), display = Connect(User(4)), code = Unique("Q"), office = NewOffice(admin, code);
             Messages(display);
             string clerk = Connect(User(2, byte.Parse(office)));
             Assert.Equal($"update online:{code}L1", Messages(display).Single());
@@ -171,6 +169,58 @@ namespace QueueServer.Tests
             Send(clerk, $"CallNext {office} 2 L1");
             Send(clerk, $"CallNext {office} 2 L1");
             Assert.Equal($"notify info:no_waiting:{office}", Messages(clerk).Last());
+        }
+
+        static string NewOffice(string admin, string code)
+        {
+            Send(admin, $"SaveOffice 0 Desk {code} 100 1");
+            return Conn.GetStr("SELECT Id FROM offices WHERE Code=@c", new MySql.Data.MySqlClient.MySqlParameter("@c", code));
+        }
+
+        [Fact]
+        public void ScanningACardAnswersThePersonBalancePhotosAndTicket()
+        {
+            string guard = Connect();
+            Send(guard, "ScanCard 1234567890 1");
+            List<string> messages = Messages(guard);
+            Assert.StartsWith("reply card:{\"Id\":1,\"Code\":\"S0001\",\"Name\":\"Ann Lee\",\"SerialNo\":1001,", messages[0]);
+            Assert.Matches(@"^reply balance:1500\.00:200\.00:\d+:1000\.00$", messages[1]);
+            Assert.Equal("photos [\"iVBORw0KGgo=\"]", messages[2]);
+            Assert.StartsWith("update ticket:", messages[3]);
+            Send(guard, "ScanCard 555 1");
+            Assert.Equal(new[] { "notify info:card_not_found:555:" }, Messages(guard));
+            Send(guard, "ScanCardInfo 9876543210 1");
+            Assert.StartsWith("reply card_info:{\"Id\":2,\"Code\":\"S0002\",\"Name\":\"Ben Cruz\"", Messages(guard).Single());
+            Send(guard, "RequestBalance 2 1");
+            Assert.Equal(new[] { "reply balance:0:0:-1:0" }, Messages(guard));
+        }
+
+        [Fact]
+        public void PersonRecordsComeFromTheSchoolRecords()
+        {
+            string id = Connect();
+            Send(id, "SendLedger 1");
+            Send(id, "SendGrades 1");
+            Send(id, "SendSchedule 1");
+            Send(id, "SendOptions");
+            List<string> messages = Messages(id);
+            Assert.Contains("\"docno\":11,\"doctype\":2,\"amount\":-500.00,\"partname\":\"First part\"", messages[0]);
+            Assert.Contains("\"code\":\"MATH1\",\"name\":\"Algebra\",\"grade\":92", messages[1]);
+            Assert.Contains("{\"ClassId\":7,\"ClassCd\":\"\",\"SubjCode\":\"\",\"SubjName\":\"\",\"SchNm\":\"WED 08:00\"", messages[2]);
+            Assert.Equal("options {\"school\":\"North High\",\"year\":\"2026\"}", messages[3]);
+        }
+
+        [Fact]
+        public void TheNextCallSendsTheWaitNoticeToTheMobileOfAPersonsTicket()
+        {
+            Program.EmsServerUrl = "http://127.0.0.1:8091";
+            string admin = Connect("admin admin L1"), office = NewOffice(admin, Unique("R"));
+            Send(admin, $"TakeNumber {office} Desk R 0");
+            Send(admin, $"TakeNumber {office} Desk R 0");
+            Send(admin, $"TakeNumber {office} Ann R 0 1 1");
+            Send(admin, $"CallNext {office} 1 L1");
+            Send(admin, $"CallNext {office} 1 L1");
+            Assert.Matches(@"^/api/admin/adminsms \{""Item1"":""09171234567"",""Item2"":""wait_notice 1 \d\d:\d\d""\}$", ProgramTests.EmsLog("wait_notice"));
         }
     }
 }

@@ -10,7 +10,7 @@ namespace QueueServer.Tests
     public class ProgramTests
     {
         /// <summary>What the EMS stand-in that the test command started has printed.</summary>
-        static string EmsLog(string wanted)
+        internal static string EmsLog(string wanted)
         {
             for (int i = 0; i < 50; i++)
             {

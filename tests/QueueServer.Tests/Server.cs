@@ -22,7 +22,7 @@ namespace QueueServer.Tests
         public const string Db = "Server=127.0.0.1;Port=3306;Database=queueserver;Uid=queue;Pwd=queue-pass;SslMode=Disabled;Allow User Variables=true;CharSet=utf8mb4";
         private static readonly Lazy<HttpClient> client = new Lazy<HttpClient>(() =>
         {
-            Program.SiasDb = Db;
+            Program.SiasDb = Program.PosDb = Db;
             TApp.Version = "3.3.7.20";
             HttpConfiguration config = new HttpConfiguration();
             WebApiConfig.Register(config);

@@ -240,4 +240,40 @@ CREATE OR REPLACE PROCEDURE update_ticket(p_person INT UNSIGNED, p_office SMALLI
   UPDATE person_tickets SET Office = p_office, Date = DATE_FORMAT(CURDATE(), '%Y%m%d') WHERE Person = p_person //
 CREATE OR REPLACE PROCEDURE select_office(p_person INT UNSIGNED)
   SELECT Office FROM person_tickets WHERE Person = p_person AND Date = DATE_FORMAT(CURDATE(), '%Y%m%d') //
+
+-- The card commands: they read the school records (stubs/sias.sql stands in for them). The first
+-- argument is the rest of the hub's text (the connection and the card tables), which they leave unread.
+CREATE OR REPLACE PROCEDURE select_card(p_text TEXT, p_rand BIGINT UNSIGNED)
+  SELECT p.Id, p.Code, p.Name, c.SerialNo, IFNULL(f.No, 0), IFNULL(f.FileName, '') FROM sias_cards c
+    JOIN sias_persons p ON p.Id = c.Person LEFT JOIN sias_photos f ON f.Person = p.Id WHERE c.RandNo = p_rand ORDER BY f.No LIMIT 1 //
+CREATE OR REPLACE PROCEDURE select_card_info(p_text TEXT, p_rand BIGINT UNSIGNED)
+  SELECT p.Id, p.Code, p.Name FROM sias_cards c JOIN sias_persons p ON p.Id = c.Person WHERE c.RandNo = p_rand //
+CREATE OR REPLACE PROCEDURE select_photos(p_text TEXT, p_person INT UNSIGNED)
+  SELECT Photo FROM sias_photos WHERE Person = p_person ORDER BY No //
+CREATE OR REPLACE PROCEDURE select_contact_instance(p_text TEXT, p_person INT UNSIGNED)
+  SELECT IFNULL((SELECT Mobile FROM sias_contacts WHERE Person = p_person AND Instance = 1), '') //
+CREATE OR REPLACE PROCEDURE select_contact_default(p_text TEXT, p_person INT UNSIGNED)
+  SELECT IFNULL((SELECT Mobile FROM sias_contacts WHERE Person = p_person AND Instance = 0), '') //
+CREATE OR REPLACE PROCEDURE select_balance(p_text TEXT, p_person INT UNSIGNED)
+  SELECT Balance FROM sias_balances WHERE Person = p_person //
+CREATE OR REPLACE PROCEDURE select_credit(p_text TEXT, p_person INT UNSIGNED)
+  SELECT Credit FROM pos_credits WHERE Person = p_person //
+CREATE OR REPLACE PROCEDURE select_account(p_text TEXT, p_person INT UNSIGNED)
+  SELECT Account FROM sias_accounts WHERE Person = p_person //
+-- The amount and the days since of each unpaid invoice of the account after the date, oldest first.
+CREATE OR REPLACE PROCEDURE select_invoices(p_text TEXT, p_account INT UNSIGNED, p_date INT)
+  SELECT Amount, DATEDIFF(CURDATE(), STR_TO_DATE(Date, '%Y%m%d')) FROM sias_invoices
+   WHERE Account = p_account AND Paid = 0 AND Date > p_date ORDER BY Date //
+CREATE OR REPLACE PROCEDURE select_ledger(p_text TEXT, p_person INT UNSIGNED)
+  SELECT DocNo, DocType, PerCd, Date, Amount FROM sias_ledger WHERE Person = p_person ORDER BY Date, DocNo //
+CREATE OR REPLACE PROCEDURE select_ledger_part(p_text TEXT, p_doc INT)
+  SELECT Name FROM sias_ledger_parts WHERE DocNo = p_doc //
+CREATE OR REPLACE PROCEDURE select_grades(p_text TEXT, p_person INT UNSIGNED)
+  SELECT PerCd, Code, Name, ExcAvg, Grade, Units, Remark, PreRem FROM sias_grades WHERE Person = p_person ORDER BY PerCd, Code //
+CREATE OR REPLACE PROCEDURE select_term(p_text TEXT, p_person INT UNSIGNED)
+  SELECT Term FROM sias_terms WHERE Person = p_person ORDER BY Term DESC LIMIT 1 //
+CREATE OR REPLACE PROCEDURE select_schedule(p_text TEXT, p_person INT UNSIGNED, p_term SMALLINT UNSIGNED)
+  SELECT ClassId, ClassCd, SubjCode, SubjName, SchNm, CallNm FROM sias_schedules WHERE Person = p_person AND Term = p_term ORDER BY ClassId, SchNm //
+CREATE OR REPLACE PROCEDURE select_options(p_text TEXT)
+  SELECT Name, Value FROM sias_options ORDER BY Name //
 DELIMITER ;

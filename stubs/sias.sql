@@ -1,0 +1,45 @@
+-- Stand-in for the records of the school system that POS_DB_CONN names, and for the credit of the POS
+-- system that POS_DB_CONN2 names: neither can be had here. Only the tables that the hub's card
+-- commands read (through the procedures in src/QueueServer/App_Data/schema.sql), with a few rows to
+-- try. scripts/db.sh loads it after the schema.
+USE queueserver;
+
+CREATE TABLE IF NOT EXISTS sias_persons (Id INT UNSIGNED PRIMARY KEY, Code VARCHAR(16) NOT NULL, Name VARCHAR(100) NOT NULL);
+CREATE TABLE IF NOT EXISTS sias_cards (RandNo BIGINT UNSIGNED PRIMARY KEY, Person INT UNSIGNED NOT NULL, SerialNo INT UNSIGNED NOT NULL);
+CREATE TABLE IF NOT EXISTS sias_photos (Person INT UNSIGNED NOT NULL, No INT UNSIGNED NOT NULL, FileName VARCHAR(100) NOT NULL, Photo BLOB, PRIMARY KEY (Person, No));
+-- Instance 1: the contact for an instance-class card; 0: the person's own.
+CREATE TABLE IF NOT EXISTS sias_contacts (Person INT UNSIGNED NOT NULL, Instance TINYINT UNSIGNED NOT NULL, Mobile VARCHAR(32) NOT NULL, PRIMARY KEY (Person, Instance));
+CREATE TABLE IF NOT EXISTS sias_balances (Person INT UNSIGNED PRIMARY KEY, Balance DECIMAL(12,2) NOT NULL);
+CREATE TABLE IF NOT EXISTS sias_accounts (Person INT UNSIGNED PRIMARY KEY, Account INT UNSIGNED NOT NULL);
+CREATE TABLE IF NOT EXISTS sias_invoices (Id INT UNSIGNED PRIMARY KEY, Account INT UNSIGNED NOT NULL, Date INT NOT NULL, Amount DECIMAL(12,2) NOT NULL, Paid TINYINT UNSIGNED NOT NULL DEFAULT 0);
+CREATE TABLE IF NOT EXISTS sias_ledger (Person INT UNSIGNED NOT NULL, DocNo INT NOT NULL, DocType TINYINT UNSIGNED NOT NULL, PerCd VARCHAR(16) NOT NULL, Date INT NOT NULL, Amount DECIMAL(12,2) NOT NULL, PRIMARY KEY (Person, DocNo));
+CREATE TABLE IF NOT EXISTS sias_ledger_parts (DocNo INT PRIMARY KEY, Name VARCHAR(100) NOT NULL);
+CREATE TABLE IF NOT EXISTS sias_grades (Person INT UNSIGNED NOT NULL, PerCd VARCHAR(16) NOT NULL, Code VARCHAR(16) NOT NULL, Name VARCHAR(100) NOT NULL,
+  ExcAvg TINYINT UNSIGNED NOT NULL, Grade SMALLINT UNSIGNED NOT NULL, Units SMALLINT UNSIGNED NOT NULL, Remark TINYINT UNSIGNED NOT NULL, PreRem TINYINT UNSIGNED NOT NULL,
+  PRIMARY KEY (Person, PerCd, Code));
+CREATE TABLE IF NOT EXISTS sias_terms (Person INT UNSIGNED NOT NULL, Term SMALLINT UNSIGNED NOT NULL, PRIMARY KEY (Person, Term));
+CREATE TABLE IF NOT EXISTS sias_schedules (Person INT UNSIGNED NOT NULL, Term SMALLINT UNSIGNED NOT NULL, ClassId INT UNSIGNED NOT NULL, ClassCd VARCHAR(16) NOT NULL,
+  SubjCode VARCHAR(16) NOT NULL, SubjName VARCHAR(100) NOT NULL, SchNm VARCHAR(32) NOT NULL, CallNm VARCHAR(32) NOT NULL, PRIMARY KEY (Person, Term, ClassId, SchNm));
+CREATE TABLE IF NOT EXISTS sias_options (Name VARCHAR(64) PRIMARY KEY, Value VARCHAR(255) NOT NULL);
+CREATE TABLE IF NOT EXISTS pos_credits (Person INT UNSIGNED PRIMARY KEY, Credit DECIMAL(12,2) NOT NULL);
+
+INSERT IGNORE INTO sias_persons VALUES (1, 'S0001', 'Ann Lee'), (2, 'S0002', 'Ben Cruz');
+INSERT IGNORE INTO sias_cards VALUES (1234567890, 1, 1001), (9876543210, 2, 1002);
+INSERT IGNORE INTO sias_photos VALUES (1, 1, 'ann.png', X'89504E470D0A1A0A');
+INSERT IGNORE INTO sias_contacts VALUES (1, 0, '09171234567'), (2, 0, '+63 2 8123 4567');
+INSERT IGNORE INTO sias_balances VALUES (1, 1500.00);
+INSERT IGNORE INTO sias_accounts VALUES (1, 501);
+INSERT IGNORE INTO sias_invoices VALUES
+  (1, 501, DATE_FORMAT(CURDATE() - INTERVAL 40 DAY, '%Y%m%d'), 1000.00, 0),
+  (2, 501, DATE_FORMAT(CURDATE() - INTERVAL 10 DAY, '%Y%m%d'), 500.00, 0),
+  (3, 501, DATE_FORMAT(CURDATE() - INTERVAL 70 DAY, '%Y%m%d'), 800.00, 1);
+INSERT IGNORE INTO sias_ledger VALUES (1, 10, 1, '2026-1', 20260110, 1000.00), (1, 11, 2, '2026-1', 20260201, -500.00);
+INSERT IGNORE INTO sias_ledger_parts VALUES (11, 'First part');
+INSERT IGNORE INTO sias_grades VALUES (1, '2026-1', 'MATH1', 'Algebra', 0, 92, 3, 1, 0), (1, '2026-1', 'ENG1', 'English', 1, 88, 3, 1, 0);
+INSERT IGNORE INTO sias_terms VALUES (1, 261);
+INSERT IGNORE INTO sias_schedules VALUES
+  (1, 261, 7, '7-A', 'MATH1', 'Algebra', 'MON 08:00', 'Room 12'),
+  (1, 261, 7, '7-A', 'MATH1', 'Algebra', 'WED 08:00', 'Room 12'),
+  (1, 261, 8, '7-A', 'ENG1', 'English', 'TUE 10:00', 'Room 3');
+INSERT IGNORE INTO sias_options VALUES ('school', 'North High'), ('year', '2026');
+INSERT IGNORE INTO pos_credits VALUES (1, 200.00);
