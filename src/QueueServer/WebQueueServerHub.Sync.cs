@@ -164,13 +164,16 @@ namespace QueueServer
                 if (clients.TryGetValue(Context.ConnectionId, out rec) && rec.Office != null)
                 {
                     rec.Office.QueueId = state.QueueId;
+                    bool saved = database.Commit("update_counter",
+                        new MySqlParameter("@id", MySqlDbType.VarChar) { Value = Context.ConnectionId },
+                        new MySqlParameter("@queueid", MySqlDbType.UInt32) { Value = state.QueueId });
                 }
                 UncalledRec issued = GetLastIssued(officeId);
                 int waiting = issued.Date == 0 ? 0 : (int)(issued.QueueId - state.QueueId);
                 string output = string.Format("called:{0}:{1}:{2}:{3}:{4}", officeId, state.CallTo, state.Lane, state.Counter, waiting);
                 Broadcast(output, Role.Display);
                 SendToOffice(output, officeId);
-                if (state.NextId > state.QueueId)
+                if (state.NextId > state.QueueId && called.QueueId > first.QueueId)
                 {
                     SendWaitNotice(officeId, first.Called, called.Called, first.QueueId, called.QueueId, state.NextId, (byte)(state.NextId - state.QueueId));
                 }

@@ -328,12 +328,12 @@ namespace TLibs
             {
                 string duplicate = Duplicate(tableName, pars, uniqIndex, uniqCond, id);
                 if (duplicate != null)
-                    return Fail(duplicate);
+                    return Fail(resultMessage = duplicate);
                 BuildPars(pars, 0, pars.Length, 0, out MySqlParameter[] par, out StringBuilder sb);
                 int rows = NonQuery("UPDATE " + Quote(tableName) + " SET " + sb + " WHERE " + Quote(field ?? "Id") + "=@Id" + (cond ?? string.Empty),
                     par.Concat(new[] { Par("@Id", MySqlDbType.UInt32, id) }).ToArray(), out long _);
                 if (rows == 0)
-                    return Fail("Record not found: Id " + id);
+                    return Fail(resultMessage = "Record not found: Id " + id);
                 if (execAfter != 0)
                     Program.ExecAfter[execAfter](this, pars, execPar, SqlTranType.Update, id);
                 if (userId != 0)
@@ -341,7 +341,7 @@ namespace TLibs
                 resultMessage = rows.ToString();
                 return true;
             }
-            catch (Exception e) { return Fail(e.Message); }
+            catch (Exception e) { return Fail(resultMessage = e.Message); }
         }
 
         /// <summary>Adds an empty row to the transaction table; its Id is the new transaction's.</summary>

@@ -50,6 +50,14 @@ namespace QueueServer.Tests
         }
 
         [Fact]
+        public void AnUploadNamedByANumberIsKeptUnderItsOwnName()
+        {
+            Assert.Equal(HttpStatusCode.OK, Upload("uploadfile", 905, 1, "57.png"));
+            Assert.Equal("\"57\"", JToken.Parse(Post("uploadresult", "905").Item2).ToString());
+            Assert.Equal(Png, File.ReadAllBytes(Conn.UploadPath + "57.png"));
+        }
+
+        [Fact]
         public void AnUploadNamedZeroIsRefusedWithItsErrorKept()
         {
             Assert.Equal(HttpStatusCode.BadRequest, Upload("uploadfile", 903, 1, "0.png"));

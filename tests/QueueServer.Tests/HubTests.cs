@@ -171,6 +171,20 @@ namespace QueueServer.Tests
             Assert.Equal($"notify info:no_waiting:{office}", Messages(clerk).Last());
         }
 
+        [Fact]
+        public void TheBoardListsACallingCounterUntilItCloses()
+        {
+            string admin = Connect("admin admin L1"), code = Unique("B"), office = NewOffice(admin, code);
+            string clerk = Connect(User(2, byte.Parse(office)));
+            Send(clerk, $"TakeNumber {office} Desk B 0");
+            Send(clerk, $"CallNext {office} 3 L1");
+            Send(admin, "SendBoard");
+            Assert.EndsWith($";1;{code}L1;Desk;{office};2", Messages(admin).Last());
+            Send(clerk, $"CloseCounter {office} 3 L1");
+            Send(admin, "SendBoard");
+            Assert.DoesNotContain(code + "L1;", Messages(admin).Last());
+        }
+
         static string NewOffice(string admin, string code)
         {
             Send(admin, $"SaveOffice 0 Desk {code} 100 1");
@@ -221,6 +235,20 @@ namespace QueueServer.Tests
             Send(admin, $"CallNext {office} 1 L1");
             Send(admin, $"CallNext {office} 1 L1");
             Assert.Matches(@"^/api/admin/adminsms \{""Item1"":""09171234567"",""Item2"":""wait_notice 1 \d\d:\d\d""\}$", ProgramTests.EmsLog("wait_notice"));
+        }
+
+        [Fact]
+        public void TheFirstCallOfTheDaySendsNoNoticeAndNoError()
+        {
+            Program.EmsServerUrl = "http://127.0.0.1:8091";
+            string admin = Connect("admin admin L1"), office = NewOffice(admin, Unique("F"));
+            Send(admin, $"TakeNumber {office} Desk F 0");
+            Send(admin, $"TakeNumber {office} Ann F 0 1 1");
+            int notices = System.IO.File.ReadAllLines("/tmp/queueserver-ems.log").Length;
+            Messages(admin);
+            Send(admin, $"CallNext {office} 1 L1");
+            Assert.DoesNotContain(Messages(admin), message => message.StartsWith("notify error"));
+            Assert.Equal(notices, System.IO.File.ReadAllLines("/tmp/queueserver-ems.log").Length);
         }
     }
 }

@@ -97,12 +97,14 @@ namespace QueueServer.Tests
             Assert.Equal("-5", Conn.GetStr("SELECT Mark FROM products WHERE Id=" + id));
         }
 
-        [Fact]
-        public void DeleteRefusesAReferencedRecord()
+        [Theory]
+        [InlineData("products.tran_lines")]
+        [InlineData("tran_lines")]
+        public void DeleteRefusesAReferencedRecord(string tranTables)
         {
             uint used = Product(Unique("D"), "Used"), free = Product(Unique("D"), "Free");
             Conn.ExecSql("INSERT INTO tran_lines (TranId, ProductId) VALUES (1, @p)", used);
-            string delete = "{\"TableName\":\"products\",\"TranTables\":\"products.tran_lines\",\"TranCond\":\"ProductId\",\"Id\":%,\"UserId\":1}";
+            string delete = "{\"TableName\":\"products\",\"TranTables\":\"" + tranTables + "\",\"TranCond\":\"ProductId\",\"Id\":%,\"UserId\":1}";
             Assert.Contains("tran_lines", Post("deleterecord", delete.Replace("%", used.ToString()), true).Item2);
             Assert.Equal("\"1\"", Post("deleterecord", delete.Replace("%", free.ToString()), true).Item2);
             Assert.Null(Conn.GetStr("SELECT Id FROM products WHERE Id=" + free));
@@ -123,6 +125,14 @@ namespace QueueServer.Tests
             JObject made = JObject.Parse(Post("tranexist", "{\"TableName\":\"trans\",\"Pars\":[{\"Name\":\"Code\",\"Type\":0,\"Value\":\"T1\"}]}").Item2);
             Assert.Equal("T1", Conn.GetStr("SELECT Code FROM trans WHERE Id=" + made["Key"]));
             Assert.Contains("nosuch", Post("tranexist", "{\"TableName\":\"nosuch\"}").Item2);
+        }
+
+        [Fact]
+        public void TranExistAnswersWhyItCouldNotWriteTheTransaction()
+        {
+            string code = Unique("T"), tran = "{\"TableName\":\"trans\",\"UniqIndex\":8,\"Pars\":[{\"Name\":\"Code\",\"Type\":0,\"Value\":\"" + code + "\"},{\"Name\":\"Name\",\"Type\":0,\"Value\":\"" + code + "\"}]}";
+            Assert.Equal("1", JObject.Parse(Post("tranexist", tran).Item2)["Value"].ToString());
+            Assert.Equal("Duplicate.Code." + code, JObject.Parse(Post("tranexist", tran).Item2)["Value"].ToString());
         }
 
         [Fact]

@@ -148,6 +148,8 @@ CREATE OR REPLACE PROCEDURE save_client(p_id VARCHAR(64), p_roleid TINYINT UNSIG
   REPLACE INTO check_device (id, roleid, officeid, officename, lane, queueid, ed) VALUES (p_id, p_roleid, p_officeid, p_officename, p_lane, p_queueid, p_time) //
 CREATE OR REPLACE PROCEDURE close_counter(p_id VARCHAR(64))
   UPDATE check_device SET queueid = 0 WHERE id = p_id //
+CREATE OR REPLACE PROCEDURE update_counter(p_id VARCHAR(64), p_queueid INT UNSIGNED)
+  UPDATE check_device SET queueid = p_queueid WHERE id = p_id //
 CREATE OR REPLACE PROCEDURE select_login(p_code VARCHAR(32), p_password VARCHAR(100))
   SELECT u.Id, u.Role, u.Office, IFNULL(o.Name, ''), IFNULL(o.Code, '') FROM users u LEFT JOIN offices o ON o.Id = u.Office
    WHERE u.Code = p_code AND u.Password = md5(p_password) //

@@ -256,12 +256,24 @@ namespace QueueServer.Controllers
 
 		#region -- Upload --
 
+		/// <summary>Saves each uploaded file under the client's own file name, which ExecAfterUpload reads.</summary>
+		private class ClientNameProvider : MultipartFormDataStreamProvider
+		{
+			public ClientNameProvider(string rootPath) : base(rootPath) { }
+
+			public override string GetLocalFileName(HttpContentHeaders headers)
+			{
+				string name = headers.ContentDisposition?.FileName?.Trim('"');
+				return String.IsNullOrEmpty(name) ? base.GetLocalFileName(headers) : Path.GetFileName(name);
+			}
+		}
+
 		public async Task<IHttpActionResult> Upload()
 		{
 			#region Param
 
 			int exAftrInfo = 0;
-			MultipartFormDataStreamProvider provider = new MultipartFormDataStreamProvider(Database.UploadPath);
+			MultipartFormDataStreamProvider provider = new ClientNameProvider(Database.UploadPath);
 
 			#endregion
 

@@ -70,9 +70,9 @@ namespace QueueServer.Controllers
                         string tt = tables[i];
                         string[] ts = tt.Split('.');
                         string table = ts.Length == 1 ? req.TableName : ts[0];
-                        if (a.ExecuteReadString($"SELECT Id FROM `{ts[1]}` AS a LEFT JOIN `{table}` As b ON a.{req.TranCond} = b.Id WHERE b.Id = @Id", par) != null)
+                        if (a.ExecuteReadString($"SELECT Id FROM `{ts[ts.Length - 1]}` AS a LEFT JOIN `{table}` As b ON a.{req.TranCond} = b.Id WHERE b.Id = @Id", par) != null)
                         {
-                            return Ok<string>(JSON.Serialize("有单据已引用本表记录，不能删除！(" + ts[1] + ")", TWebUtil.JO));
+                            return Ok<string>(JSON.Serialize("有单据已引用本表记录，不能删除！(" + ts[ts.Length - 1] + ")", TWebUtil.JO));
                         }
                     }
                 }
