@@ -263,8 +263,7 @@ namespace QueueServer.Controllers
 
 			public override string GetLocalFileName(HttpContentHeaders headers)
 			{
-				string name = headers.ContentDisposition?.FileName?.Trim('"');
-				return String.IsNullOrEmpty(name) ? base.GetLocalFileName(headers) : Path.GetFileName(name);
+				return Path.GetFileName(headers.ContentDisposition.FileName.Trim('"'));
 			}
 		}
 
