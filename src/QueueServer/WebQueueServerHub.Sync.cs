@@ -437,11 +437,11 @@ namespace QueueServer
             pno.Value = personId;
             if (cardType == (int)Card.InstanceClass)
             {
-                target = database.GetStr(string.Format("select_contact_instance {0}", Program.SiasDb), pno).ToString().TrimEnd();
+                target = (database.GetStr(string.Format("select_contact_instance {0}", Program.SiasDb), pno) ?? string.Empty).TrimEnd();
             }
             else
             {
-                target = database.GetStr(string.Format("select_contact_default {0}", Program.SiasDb), pno).ToString().TrimEnd();
+                target = (database.GetStr(string.Format("select_contact_default {0}", Program.SiasDb), pno) ?? string.Empty).TrimEnd();
             }
             if (target.Length != 0)
             {
@@ -669,7 +669,7 @@ namespace QueueServer
                         if (docType == partType)
                         {
                             docParam.Value = docNo;
-                            partName = database.GetStr(string.Format("select_ledger_part {0}", Program.SiasDb), docParam).ToString().TrimEnd();
+                            partName = (database.GetStr(string.Format("select_ledger_part {0}", Program.SiasDb), docParam) ?? string.Empty).TrimEnd();
                         }
                         recs.Add(new StudLedger
                         {

@@ -21,6 +21,7 @@ namespace QueueServer
         private static ConcurrentDictionary<byte, CalledRec> lastCalled = new ConcurrentDictionary<byte, CalledRec>();
         private static int cur_msgid = 0;
         private static TConnection database = new TConnection();
+        private static readonly string[] adminCommands = { nameof(SaveUser), nameof(DeleteUser), nameof(ResetPassword), nameof(SaveSetting), nameof(SaveOffice), nameof(DeleteOffice), nameof(SetOfficeState) };
 
         public WebQueueServerHub()
         {
@@ -92,6 +93,12 @@ namespace QueueServer
 
         private void ExecCmdArray(string[] r)
         {
+            ClientRec caller;
+            if (Array.IndexOf(adminCommands, r[0]) >= 0 && !(clients.TryGetValue(Context.ConnectionId, out caller) && caller.RoleId == Role.Admin))
+            {
+                SendInfo("not_allowed:" + r[0]);
+                return;
+            }
             switch (r[0])
             {
                 case nameof(ScanCard): ScanCard(r); break;
@@ -291,7 +298,7 @@ namespace QueueServer
 
         private void SendNotice(string[] data)
         {
-            string text = data[1];
+            string text = string.Join(" ", data, 1, data.Length - 1);
             try
             {
                 Broadcast("notice:" + text, Role.User, Role.Display);
@@ -304,7 +311,7 @@ namespace QueueServer
 
         private void SendAlert(string[] data)
         {
-            string text = data[1];
+            string text = string.Join(" ", data, 1, data.Length - 1);
             Broadcast("alert:" + text, Role.Guard, Role.Display);
         }
 
@@ -312,10 +319,10 @@ namespace QueueServer
         {
             uint id = Str.AsUInt(data[1]);
             string code = data[2];
-            string name = data[3];
-            byte role = Str.AsByte(data[4]);
-            ushort officeId = Convert.ToUInt16(data[5]);
-            string password = data[6].Trim();
+            string name = string.Join(" ", data, 3, data.Length - 6);
+            byte role = Str.AsByte(data[data.Length - 3]);
+            ushort officeId = Convert.ToUInt16(data[data.Length - 2]);
+            string password = data[data.Length - 1].Trim();
             long lastId = 0;
             int rows = 0;
             MySqlParameter[] pars = new MySqlParameter[]
@@ -383,10 +390,10 @@ namespace QueueServer
         private void SetOfficeState(string[] data)
         {
             ushort id = Convert.ToUInt16(data[1]);
-            string name = data[2];
-            string code = data[3];
-            string lane = data[4];
-            byte state = Str.AsByte(data[5]);
+            string name = string.Join(" ", data, 2, data.Length - 5);
+            string code = data[data.Length - 3];
+            string lane = data[data.Length - 2];
+            byte state = Str.AsByte(data[data.Length - 1]);
             try
             {
                 database.Commit("update_office_state",
@@ -417,10 +424,10 @@ namespace QueueServer
         private void SaveOffice(string[] data)
         {
             ushort id = Convert.ToUInt16(data[1]);
-            string name = data[2];
-            string code = data[3];
-            uint maxNo = Convert.ToUInt32(data[4]);
-            byte state = Str.AsByte(data[5]);
+            string name = string.Join(" ", data, 2, data.Length - 5);
+            string code = data[data.Length - 3];
+            uint maxNo = Convert.ToUInt32(data[data.Length - 2]);
+            byte state = Str.AsByte(data[data.Length - 1]);
             long lastId = 0;
             int rows = 0;
             MySqlParameter[] pars = new MySqlParameter[]

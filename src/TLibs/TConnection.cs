@@ -386,7 +386,14 @@ namespace TLibs
         /// <summary>Where an image of a table is kept: UploadPath/folder/database/table/id.ext</summary>
         public string PathToSingle(string saveFolder, string database, string imageTable, uint imageId, string fileName)
         {
-            return Path.Combine(UploadPath, saveFolder ?? string.Empty, database ?? string.Empty, imageTable ?? string.Empty, imageId + Path.GetExtension(fileName ?? string.Empty));
+            return InUploadPath(Path.Combine(saveFolder ?? string.Empty, database ?? string.Empty, imageTable ?? string.Empty, imageId + Path.GetExtension(fileName ?? string.Empty)));
+        }
+
+        /// <summary>The full path of path (a backslash also parts folders) under UploadPath; a path that leads out of it is refused.</summary>
+        public string InUploadPath(string path)
+        {
+            string full = Path.GetFullPath(UploadPath + path.Replace('\\', '/'));
+            return full.StartsWith(UploadPath) ? full : throw new UnauthorizedAccessException("Access to the path '" + path + "' is denied.");
         }
         #endregion
     }

@@ -45,10 +45,14 @@ namespace QueueServer.Tests
             Assert.Equal(new[] { "title", "footer", "notice" }, messages.Skip(2).Select(m => m.Split(':', ';')[1]));
             string footer = Unique("f");
             Send(id, "SaveSetting footer " + footer);
+            Assert.Equal(new[] { "notify info:not_allowed:SaveSetting" }, Messages(id));
+            Assert.DoesNotContain("update setting:footer;" + footer, Messages(Hub.Connect(HubName)));
+            Send(id, "Login admin admin L1");
+            Messages(id);
+            Send(id, "SaveSetting footer " + footer);
             Send(id, "SaveSetting bad-name x");
             Assert.Empty(Messages(id));
             Assert.Contains("update setting:footer;" + footer, Messages(Hub.Connect(HubName)));
-            Send(id, "Login admin admin L1");
             Assert.NotNull(Conn.GetStr("SELECT id FROM check_device WHERE id=@id", new MySql.Data.MySqlClient.MySqlParameter("@id", id)));
             Hub.Disconnect(HubName, id);
             Assert.Null(Conn.GetStr("SELECT id FROM check_device WHERE id=@id", new MySql.Data.MySqlClient.MySqlParameter("@id", id)));
@@ -82,9 +86,9 @@ namespace QueueServer.Tests
         {
             string admin = Connect("admin admin L1"), guard = Connect(User(3)), display = Connect(User(4));
             string code = Unique("n");
-            Send(admin, $"SaveUser 0 {code} Nina 2 0 secret");
+            Send(admin, $"SaveUser 0 {code} Nina Cruz 2 0 secret");
             string id = Conn.GetStr("SELECT Id FROM users WHERE Code=@c AND Password=md5('secret')", new MySql.Data.MySqlClient.MySqlParameter("@c", code));
-            string saved = $"update user:{id}:{code}:Nina:2:0";
+            string saved = $"update user:{id}:{code}:Nina Cruz:2:0";
             Assert.Equal(new[] { saved }, Messages(admin));
             Assert.Equal(new[] { saved }, Messages(guard));
             Assert.Empty(Messages(display));
@@ -101,10 +105,10 @@ namespace QueueServer.Tests
         {
             string admin = Connect("admin admin L1"), display = Connect(User(4));
             Conn.ExecSql("REPLACE INTO offices (Id, Name, Code, MaxNo, State) VALUES (200, 'Desk', 'W', 10, 1)");
-            Send(admin, "SaveOffice 200 Returns W 50 1");
-            Assert.Equal(new[] { "update office:200:Returns:W:50:1" }, Messages(display));
-            Send(admin, "SetOfficeState 200 Returns W W1 0");
-            Assert.Equal(new[] { "update office_state:200:Returns:W:W1:0" }, Messages(display));
+            Send(admin, "SaveOffice 200 Returns Desk W 50 1");
+            Assert.Equal(new[] { "update office:200:Returns Desk:W:50:1" }, Messages(display));
+            Send(admin, "SetOfficeState 200 Returns Desk W W1 0");
+            Assert.Equal(new[] { "update office_state:200:Returns Desk:W:W1:0" }, Messages(display));
             Assert.Equal("0", Conn.GetStr("SELECT State FROM offices WHERE Id=200"));
             Send(admin, "SendBoard");
             Assert.Contains("|200", Messages(admin).Last());
@@ -118,12 +122,12 @@ namespace QueueServer.Tests
         public void NoticesAlertsAndTimeReachTheirRoles()
         {
             string admin = Connect("admin admin L1"), guard = Connect(User(3)), display = Connect(User(4));
-            Send(admin, "SendNotice hello");
-            Assert.Equal(new[] { "update notice:hello" }, Messages(display));
+            Send(admin, "SendNotice hello all");
+            Assert.Equal(new[] { "update notice:hello all" }, Messages(display));
             Assert.Empty(Messages(guard));
-            Send(admin, "SendAlert fire");
-            Assert.Equal(new[] { "update alert:fire" }, Messages(guard));
-            Assert.Equal(new[] { "update alert:fire" }, Messages(display));
+            Send(admin, "SendAlert fire exit");
+            Assert.Equal(new[] { "update alert:fire exit" }, Messages(guard));
+            Assert.Equal(new[] { "update alert:fire exit" }, Messages(display));
             Send(admin, "ServerTime");
             Assert.StartsWith("reply time:", Messages(admin).Single());
         }
@@ -232,9 +236,13 @@ namespace QueueServer.Tests
             Send(admin, $"TakeNumber {office} Desk R 0");
             Send(admin, $"TakeNumber {office} Desk R 0");
             Send(admin, $"TakeNumber {office} Ann R 0 1 1");
+            Send(admin, $"TakeNumber {office} Nobody R 0 3 1");
             Send(admin, $"CallNext {office} 1 L1");
             Send(admin, $"CallNext {office} 1 L1");
             Assert.Matches(@"^/api/admin/adminsms \{""Item1"":""09171234567"",""Item2"":""wait_notice 1 \d\d:\d\d""\}$", ProgramTests.EmsLog("wait_notice"));
+            Messages(admin);
+            Send(admin, $"CallNext {office} 1 L1");
+            Assert.DoesNotContain(Messages(admin), message => message.StartsWith("notify error"));
         }
 
         [Fact]

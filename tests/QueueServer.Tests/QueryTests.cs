@@ -19,20 +19,22 @@ namespace QueueServer.Tests
         {
             string code = Unique("Q");
             uint id = Product(code, "Query me");
-            Assert.Equal($"[\"[\\\"{id}\\\\tQuery me\\\"]\"]", Post("query", "{\"Sql\":\"" + Sql(0, $"SELECT Id,Name FROM products WHERE Code='{code}'") + "\"}").Item2);
-            Assert.Equal($"[\"{code}\"]", Post("query", "{\"Sql\":\"" + Sql(1, $"SELECT Code FROM products WHERE Code='{code}'") + "\"}").Item2);
-            Assert.Equal((HttpStatusCode.OK, $"\"{id}\""), Post("queryscalar", "{\"Sql\":\"" + Sql(1, $"SELECT Id FROM products WHERE Code='{code}'") + "\"}"));
-            Assert.Equal($"[\"[\\\"{id}\\\",\\\"Query me\\\"]\"]", Post("queryrow", "{\"Sql\":\"" + Sql(0, $"SELECT Id,Name FROM products WHERE Code='{code}'") + "\"}").Item2);
-            Assert.Equal("[\"[\\\"Query me\\\"]\"]", Post("querycol", "{\"Sql\":\"" + Sql(0, $"SELECT Name FROM products WHERE Code='{code}'") + "\"}").Item2);
-            Assert.Equal($"{{\"0\":[\"{code}\"],\"1\":[\"1\"]}}", Post("queries", "{\"Sql\":\"" + Sql(1, $"SELECT Code FROM products WHERE Code='{code}';SELECT COUNT(*) FROM products WHERE Code='{code}'") + "\"}").Item2);
-            Assert.Equal(((HttpStatusCode)206, "[\"Unknown column 'nope' in 'SELECT'\"]"), Post("query", "{\"Sql\":\"" + Sql(0, "SELECT nope FROM products") + "\"}"));
+            Assert.Equal($"[\"[\\\"{id}\\\\tQuery me\\\"]\"]", Post("query", "{\"Sql\":\"" + Sql(0, $"SELECT Id,Name FROM products WHERE Code='{code}'") + "\"}", true).Item2);
+            Assert.Equal($"[\"{code}\"]", Post("query", "{\"Sql\":\"" + Sql(1, $"SELECT Code FROM products WHERE Code='{code}'") + "\"}", true).Item2);
+            Assert.Equal((HttpStatusCode.OK, $"\"{id}\""), Post("queryscalar", "{\"Sql\":\"" + Sql(1, $"SELECT Id FROM products WHERE Code='{code}'") + "\"}", true));
+            Assert.Equal($"[\"[\\\"{id}\\\",\\\"Query me\\\"]\"]", Post("queryrow", "{\"Sql\":\"" + Sql(0, $"SELECT Id,Name FROM products WHERE Code='{code}'") + "\"}", true).Item2);
+            Assert.Equal("[\"[\\\"Query me\\\"]\"]", Post("querycol", "{\"Sql\":\"" + Sql(0, $"SELECT Name FROM products WHERE Code='{code}'") + "\"}", true).Item2);
+            string queries = "{\"Sql\":\"" + Sql(1, $"SELECT Code FROM products WHERE Code='{code}';SELECT COUNT(*) FROM products WHERE Code='{code}'") + "\"}";
+            Assert.Equal($"{{\"0\":[\"{code}\"],\"1\":[\"1\"]}}", Post("queries", queries, true).Item2);
+            Assert.Equal(HttpStatusCode.Unauthorized, Post("queries", queries).Item1);
+            Assert.Equal(((HttpStatusCode)206, "[\"Unknown column 'nope' in 'SELECT'\"]"), Post("query", "{\"Sql\":\"" + Sql(0, "SELECT nope FROM products") + "\"}", true));
         }
 
         [Fact]
         public void QueryParametersArriveTyped()
         {
             uint id = Product(Unique("P"), "Typed");
-            Assert.Equal("\"Typed\"", Post("queryscalar", "{\"Sql\":\"" + Sql(1, "SELECT Name FROM products WHERE Id=@id") + $"\",\"Pars\":[{{\"Name\":\"id\",\"Type\":1,\"Value\":\"{id}\"}}]}}").Item2);
+            Assert.Equal("\"Typed\"", Post("queryscalar", "{\"Sql\":\"" + Sql(1, "SELECT Name FROM products WHERE Id=@id") + $"\",\"Pars\":[{{\"Name\":\"id\",\"Type\":1,\"Value\":\"{id}\"}}]}}", true).Item2);
         }
 
         [Fact]
@@ -41,17 +43,17 @@ namespace QueueServer.Tests
             string code = Unique("T");
             Product(code, "Twin");
             string request = "{\"Sql\":\"" + Base64($"SELECT Code,Name FROM products WHERE Code='{code}'") + "\"}";
-            Assert.Equal($"\"[[[\\\"{code}\\\",\\\"Twin\\\"]]]\"", Post("RequestQueryTables", request).Item2);
-            Assert.Equal($"\"[\\\"{code}\\\",\\\"Twin\\\"]\"", Post("RequestQueryTop", request).Item2);
-            Assert.Equal($"\"[\\\"{code}\\\"]\"", Post("RequestQueryTop1", request).Item2);
-            Assert.Equal($"\"\\\"{code}\\\"\"", Post("RequestQueryScalar", request).Item2);
+            Assert.Equal($"\"[[[\\\"{code}\\\",\\\"Twin\\\"]]]\"", Post("RequestQueryTables", request, true).Item2);
+            Assert.Equal($"\"[\\\"{code}\\\",\\\"Twin\\\"]\"", Post("RequestQueryTop", request, true).Item2);
+            Assert.Equal($"\"[\\\"{code}\\\"]\"", Post("RequestQueryTop1", request, true).Item2);
+            Assert.Equal($"\"\\\"{code}\\\"\"", Post("RequestQueryScalar", request, true).Item2);
         }
 
         [Fact]
         public void QueryProgressReportsHowFarItRead()
         {
             string request = "{\"Sql\":\"" + Base64("SELECT seq FROM seq_1_to_300000") + "\",\"ProgressId\":41}";
-            Task<(HttpStatusCode, string)> query = Task.Run(() => Post("queryprogress", request));
+            Task<(HttpStatusCode, string)> query = Task.Run(() => Post("queryprogress", request, true));
             string seen = "0";
             while (!query.IsCompleted && seen == "0")
                 seen = Post("PostGetData", "41").Item2.Trim('"');
@@ -67,10 +69,10 @@ namespace QueueServer.Tests
             uint id = Product(code, "Look");
             Assert.Equal(id.ToString(), Post("idfromfld", $"{{\"TableName\":\"products\",\"Field\":\"Code\",\"Value\":\"{code}\"}}").Item2);
             Assert.Equal("0", Post("IdFromField", "{\"TableName\":\"products\",\"Field\":\"Code\",\"Value\":\"none\"}").Item2);
-            Assert.Equal("\"Look\"", Post("fldfromid", "{\"Sql\":\"" + Sql(1, "SELECT Name FROM products WHERE Id=" + id) + "\"}").Item2);
+            Assert.Equal("\"Look\"", Post("fldfromid", "{\"Sql\":\"" + Sql(1, "SELECT Name FROM products WHERE Id=" + id) + "\"}", true).Item2);
             Assert.Equal("\"Look\"", Post("GetField", $"{{\"TableName\":\"products\",\"Field\":\"Name\",\"Id\":{id}}}").Item2);
             Assert.Equal($"[\"{code}\",\"Look\"]", Post("GetFields", $"{{\"TableName\":\"products\",\"Fields\":\"Code,Name\",\"Id\":{id}}}").Item2);
-            Assert.Equal($"[\"[\\\"{code}\\\\tLook\\\"]\"]", Post("fldsfromid", "{\"Sql\":\"" + Sql(0, "SELECT Code,Name FROM products WHERE Id=" + id) + "\"}").Item2);
+            Assert.Equal($"[\"[\\\"{code}\\\\tLook\\\"]\"]", Post("fldsfromid", "{\"Sql\":\"" + Sql(0, "SELECT Code,Name FROM products WHERE Id=" + id) + "\"}", true).Item2);
             Assert.Equal("1", Post("checkexist", $"{{\"Table\":\"products\",\"Cond\":\"Code='{code}'\"}}").Item2);
             Assert.Equal("0", Post("checkexist", "{\"Table\":\"products\",\"Cond\":\"Code='none'\"}").Item2);
         }

@@ -52,10 +52,15 @@ namespace QueueServer.Tests
             string code = Unique("W");
             uint first = Product(code + "1", code + " one"), second = Product(code + "2", code + " two");
             string sql = Base64("select Code,Name from products");
-            Assert.Equal($"\"[\\\"{code}2\\\",\\\"{code} two\\\"]\"", Post("TableSearchNext", $"{{\"TableName\":\"products\",\"Code\":\"{first}\",\"Operator\":\">\",\"Cond\":\"Code LIKE '{code}%'\",\"Sql\":\"{sql}\"}}").Item2);
-            Assert.Equal($"[[\"{code}1\",\"{code} one\"],[\"{code}2\",\"{code} two\"]]", Post("TableSearchLike", $"{{\"TableName\":\"products\",\"Field\":\"Name\",\"Value\":\"{code}\",\"Sql\":\"{sql}\"}}").Item2);
-            Assert.Equal($"[[\"{code} two\"]]", Post("TableGet", $"{{\"TableName\":\"products\",\"Field\":\"Name\",\"Cond\":\"Id={second}\"}}").Item2);
-            Assert.Equal($"[[\"{second}\",\"{code} two\"]]", Post("TableGet", $"{{\"TableName\":\"products\",\"Field\":\"Name\",\"IsWhere\":2,\"Cond\":\"Id={second}\"}}").Item2);
+            Assert.Equal($"\"[\\\"{code}2\\\",\\\"{code} two\\\"]\"", Post("TableSearchNext", $"{{\"TableName\":\"products\",\"Code\":\"{first}\",\"Operator\":\">\",\"Cond\":\"Code LIKE '{code}%'\",\"Sql\":\"{sql}\"}}", true).Item2);
+            Assert.Equal($"[[\"{code}1\",\"{code} one\"],[\"{code}2\",\"{code} two\"]]", Post("TableSearchLike", $"{{\"TableName\":\"products\",\"Field\":\"Name\",\"Value\":\"{code}\",\"Sql\":\"{sql}\"}}", true).Item2);
+            Assert.Equal("[]", Post("TableSearchLike", $"{{\"TableName\":\"products\",\"Field\":\"Name\",\"Value\":\"{code}x\",\"Sql\":\"{sql}\"}}", true).Item2);
+            string search = $"{{\"TableName\":\"products\",\"Field\":\"Code\",\"Value\":\"{code}2\",\"Operator\":\"=\",\"Sql\":\"{Base64("FROM")}\",\"OtherFields\":\"Name\"}}";
+            Assert.Equal($"\"[\\\"{code} two\\\",\\\"{second}\\\"]\"", Post("TableSearch", search, true).Item2);
+            Assert.Equal((HttpStatusCode.BadRequest, "{\"Message\":\"Unknown operator: !\"}"), Post("TableSearch", search.Replace("\"=\"", "\"!\""), true));
+            Assert.Equal($"[[\"{code} two\"]]", Post("TableGet", $"{{\"TableName\":\"products\",\"Field\":\"Name\",\"Cond\":\"Id={second}\"}}", true).Item2);
+            Assert.Equal("[]", Post("TableGet", "{\"TableName\":\"products\",\"Field\":\"Name\",\"Cond\":\"Id=0\"}", true).Item2);
+            Assert.Equal($"[[\"{second}\",\"{code} two\"]]", Post("TableGet", $"{{\"TableName\":\"products\",\"Field\":\"Name\",\"IsWhere\":2,\"Cond\":\"Id={second}\"}}", true).Item2);
             string id = Post("InsertOrUpdate", $"{{\"TableName\":\"depts\",\"Name\":\"{code}\",\"AutoCode\":true}}").Item2;
             Assert.Equal(id, Post("InsertOrUpdate", $"{{\"TableName\":\"depts\",\"Name\":\"{code}\",\"AutoCode\":true}}").Item2);
             Assert.Matches("^[0-9]{13}$", Conn.GetStr("SELECT CodeBar FROM depts WHERE Id=" + id.Trim('"')));
@@ -93,8 +98,10 @@ namespace QueueServer.Tests
             Assert.Equal("2.50", Conn.GetStr("SELECT Price FROM products WHERE Id=" + id));
             Assert.Equal("\"1\"", Post("RecordUpdate", $"{{\"TableName\":\"products\",\"Id\":{id},\"ExecPar\":255,\"Pars\":[{{\"Name\":\"Name\",\"Type\":0,\"Value\":\"Twin\"}}]}}", true).Item2);
             Assert.Equal("Twin", Conn.GetStr("SELECT Name FROM products WHERE Id=" + id));
-            Assert.Equal(HttpStatusCode.OK, Post("RecordUpdateField", $"{{\"TableName\":\"products\",\"Field\":\"Mark\",\"columnField\":5,\"ListId\":\"{id}\"}}").Item1);
+            Assert.Equal(HttpStatusCode.OK, Post("RecordUpdateField", $"{{\"TableName\":\"products\",\"Field\":\"Mark\",\"columnField\":5,\"ListId\":\"{id}\"}}", true).Item1);
             Assert.Equal("-5", Conn.GetStr("SELECT Mark FROM products WHERE Id=" + id));
+            Assert.Equal(HttpStatusCode.OK, Post("updatefields", $"{{\"TableName\":\"products\",\"Id\":{id},\"Pars\":[{{\"Name\":\"Name\",\"Type\":0,\"Value\":\"Both\"}},{{\"Name\":\"Price\",\"Type\":3,\"Value\":\"3.75\"}}]}}", true).Item1);
+            Assert.Equal("Both 3.75", Conn.GetStr("SELECT CONCAT(Name,' ',Price) FROM products WHERE Id=" + id));
         }
 
         [Theory]
@@ -122,17 +129,18 @@ namespace QueueServer.Tests
             string first = Post("newtranno", tranNo, true).Item2;
             Conn.ExecSql("INSERT INTO trans (TranNo, StationId) VALUES (@n, 3)", first.Trim('"'));
             Assert.Equal((int.Parse(first.Trim('"')) + 1).ToString(), Post("newtranno", tranNo, true).Item2.Trim('"'));
-            JObject made = JObject.Parse(Post("tranexist", "{\"TableName\":\"trans\",\"Pars\":[{\"Name\":\"Code\",\"Type\":0,\"Value\":\"T1\"}]}").Item2);
+            JObject made = JObject.Parse(Post("tranexist", "{\"TableName\":\"trans\",\"Pars\":[{\"Name\":\"Code\",\"Type\":0,\"Value\":\"T1\"}]}", true).Item2);
             Assert.Equal("T1", Conn.GetStr("SELECT Code FROM trans WHERE Id=" + made["Key"]));
-            Assert.Contains("nosuch", Post("tranexist", "{\"TableName\":\"nosuch\"}").Item2);
+            Assert.Contains("nosuch", Post("tranexist", "{\"TableName\":\"nosuch\"}", true).Item2);
         }
 
         [Fact]
         public void TranExistAnswersWhyItCouldNotWriteTheTransaction()
         {
             string code = Unique("T"), tran = "{\"TableName\":\"trans\",\"UniqIndex\":8,\"Pars\":[{\"Name\":\"Code\",\"Type\":0,\"Value\":\"" + code + "\"},{\"Name\":\"Name\",\"Type\":0,\"Value\":\"" + code + "\"}]}";
-            Assert.Equal("1", JObject.Parse(Post("tranexist", tran).Item2)["Value"].ToString());
-            Assert.Equal("Duplicate.Code." + code, JObject.Parse(Post("tranexist", tran).Item2)["Value"].ToString());
+            Assert.Equal(HttpStatusCode.Unauthorized, Post("tranexist", tran).Item1);
+            Assert.Equal("1", JObject.Parse(Post("tranexist", tran, true).Item2)["Value"].ToString());
+            Assert.Equal("Duplicate.Code." + code, JObject.Parse(Post("tranexist", tran, true).Item2)["Value"].ToString());
         }
 
         [Fact]

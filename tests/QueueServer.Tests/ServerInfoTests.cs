@@ -13,6 +13,7 @@ namespace QueueServer.Tests
             Assert.Equal((HttpStatusCode.OK, DateTime.Now.ToString("yyyyMMdd")), Server.Get("date"));
             Assert.Equal((HttpStatusCode.OK, "[\"company\"]"), Server.Get("company"));
             Assert.Equal((HttpStatusCode.OK, "\"\""), Server.Get("enableimportdata"));
+            Assert.EndsWith(",\"queueserver\",\"queueserver\"]", Server.Post("QueryVerify", "{}").Item2);
         }
     }
 }

@@ -253,9 +253,9 @@ CREATE OR REPLACE PROCEDURE select_card_info(p_text TEXT, p_rand BIGINT UNSIGNED
 CREATE OR REPLACE PROCEDURE select_photos(p_text TEXT, p_person INT UNSIGNED)
   SELECT Photo FROM sias_photos WHERE Person = p_person ORDER BY No //
 CREATE OR REPLACE PROCEDURE select_contact_instance(p_text TEXT, p_person INT UNSIGNED)
-  SELECT IFNULL((SELECT Mobile FROM sias_contacts WHERE Person = p_person AND Instance = 1), '') //
+  SELECT Mobile FROM sias_contacts WHERE Person = p_person AND Instance = 1 //
 CREATE OR REPLACE PROCEDURE select_contact_default(p_text TEXT, p_person INT UNSIGNED)
-  SELECT IFNULL((SELECT Mobile FROM sias_contacts WHERE Person = p_person AND Instance = 0), '') //
+  SELECT Mobile FROM sias_contacts WHERE Person = p_person AND Instance = 0 //
 CREATE OR REPLACE PROCEDURE select_balance(p_text TEXT, p_person INT UNSIGNED)
   SELECT Balance FROM sias_balances WHERE Person = p_person //
 CREATE OR REPLACE PROCEDURE select_credit(p_text TEXT, p_person INT UNSIGNED)

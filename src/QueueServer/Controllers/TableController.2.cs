@@ -176,7 +176,7 @@ namespace QueueServer.Controllers {
 			try {
 				await Task.CompletedTask;
 
-				using (MySqlDataReader dr = TSqlMy.SqlDataReader(Db, "SELECT VERSION()")) {
+				using (MySqlDataReader dr = TSqlMy.SqlDataReader(Db, "SELECT VERSION(),DATABASE()")) {
 					if (dr.IsFirst()) {
 						string[] r = new string[3];
 						r[0] = TLibs.TFunc.Str(dr.GetString(0).TrimEnd());
@@ -198,8 +198,8 @@ namespace QueueServer.Controllers {
 
 				string sql = Program.UserSql[request.Select]();
 				if (request.Select == (byte)CardType.Employee)
-					sql += request.TableName;
-				sql = "SELECT Id,Password,PinCode,`" + TApp.Database + "`.autho.Role,`" + TApp.Database + "`.autho.Password FROM " + sql + " LEFT JOIN `" + TApp.Database + "`.autho ON " + sql + "." + request.PpField + "=`" + TApp.Database + "`.autho.Id WHERE `" + request.Cond + "`=?cond";
+					sql += TConnection.Quote(request.TableName);
+				sql = "SELECT Id,Password,PinCode,`" + TApp.Database + "`.autho.Role,`" + TApp.Database + "`.autho.Password FROM " + sql + " LEFT JOIN `" + TApp.Database + "`.autho ON " + sql + "." + TConnection.Quote(request.PpField) + "=`" + TApp.Database + "`.autho.Id WHERE " + TConnection.Quote(request.Cond) + "=?cond";
 
 				using (MySqlDataReader dr = TSqlMy.SqlDataReader(Db, sql, new MySqlParameter[] { new MySqlParameter("cond", request.Cc), new MySqlParameter("salt", request.Pp) })) {
 					if (dr.IsFirst()) {
@@ -221,8 +221,8 @@ namespace QueueServer.Controllers {
 							uint SessionNo = TFunc.UInt(result[0]);
 							string SessionId = result[1];
 							string url = TSqlMy.SqlLookup(Db, "`" + TApp.Database + "`.isto", "Destination", "TableName", request.TableName, "Id", uid);
-							result[len - 2] = TFunc.Str(url);
-							result[len - 1] = TFunc.Str(TApp.Database);
+							result[len] = TFunc.Str(url);
+							result[len + 2] = TFunc.Str(TApp.Database);
 							string realemail = request.AppSettings;
 							string[] arr = realemail.Split(new char[] { '\n' });
 							string realityemail = string.Empty;
@@ -249,10 +249,10 @@ namespace QueueServer.Controllers {
 				int pp = TFunc.Len(sql);
 				switch (pp) {
 					case 0:
-						sql = "SELECT Id," + request.OtherFields + ",CONCAT(" + request.TableName + ",Id AS DataCode," + request.Cond;
+						sql = "SELECT Id," + request.OtherFields + ",CONCAT(" + TConnection.Quote(request.TableName) + ",Id AS DataCode," + request.Cond;
 						break;
 					case 1:
-						sql = "" + request.TableName + ",Id AS DataCode," + request.Cond;
+						sql = "" + TConnection.Quote(request.TableName) + ",Id AS DataCode," + request.Cond;
 						break;
 					default:
 						string wh = (TFunc.CharAt(sql, 0) != '\\') ? string.Empty : TFunc.CharAt(sql, 1).ToString() + "";
@@ -292,10 +292,10 @@ namespace QueueServer.Controllers {
 				int pp = TFunc.Len(sql);
 				switch (pp) {
 					case 0:
-						sql = "SELECT Id," + request.OtherFields + ",CONCAT(" + request.TableName + "" + request.Cond;
+						sql = "SELECT Id," + request.OtherFields + ",CONCAT(" + TConnection.Quote(request.TableName) + "" + request.Cond;
 						break;
 					case 1:
-						sql = "" + request.TableName + "" + request.Cond;
+						sql = "" + TConnection.Quote(request.TableName) + "" + request.Cond;
 						break;
 					default:
 						string wh = (TFunc.CharAt(sql, 0) != '\\') ? string.Empty : TFunc.CharAt(sql, 1).ToString() + "";

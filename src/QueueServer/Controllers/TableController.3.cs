@@ -15,6 +15,7 @@ namespace QueueServer.Controllers
 	public partial class TableController : ApiController
 	{
 		// Создание записи. Требует авторизации.
+		[BasicAuthenticationFilter]
 		public async Task<IHttpActionResult> RecordCreate()
 		{
 			try {
@@ -29,7 +30,7 @@ namespace QueueServer.Controllers
 						string val = x.Pars[key].Value;
 						if (!TWebUtil.ParamEmpty[type] (val)) {  // Если искомый реквизит не пустой.
 							if (conn.ExecSqlScalar (
-								$"select max(Id) from {x.TableName} where `{x.Pars[key].Name}`=@v and {x.UniqCond}", // Ищем запись с таким же значением в реквизите.
+								$"select max(Id) from {TConnection.Quote(x.TableName)} where {TConnection.Quote(x.Pars[key].Name)}=@v and {x.UniqCond}", // Ищем запись с таким же значением в реквизите.
 								TParam.Create ("@v", TWebUtil.SqlDataTypes[type], TWebUtil.ParamValue[type] (val))
 							) != null) // Есть такая строка с таким же значением в реквизите.
 								return Ok ($"Duplicate.{x.Pars[key].Name}.{val}");
@@ -40,7 +41,7 @@ namespace QueueServer.Controllers
 				// Параметры для вставки в таблицу.
 				int ep = x.ExecPar == 255 ? x.Pars.Length : (int)x.ExecPar; // Если 255, то берется все параметры, иначе то количество, что прилетело.
 				TParam.SetArray (x.Pars, ep, 1, 0, out MySqlParameter[] pars, out StringBuilder row1, out StringBuilder row2);
-				var sb = new StringBuilder ("insert into ").Append (x.TableName);
+				var sb = new StringBuilder ("insert into ").Append (TConnection.Quote(x.TableName));
 				sb.Append (" (ActiveFlag,");
 				sb.Append (row1);
 				sb.Append (",LastChangeDate,LastChangeTime,ChangeUserId) values(1,");
@@ -57,6 +58,7 @@ namespace QueueServer.Controllers
 		}
 
 		// Редактирование записи. Требует авторизации.
+		[BasicAuthenticationFilter]
 		public async Task<IHttpActionResult> RecordUpdate()
 		{
 			try {
@@ -71,7 +73,7 @@ namespace QueueServer.Controllers
 						string val = x.Pars[key].Value;
 						if (!TWebUtil.ParamEmpty[type] (val)) { // Если искомый реквизит не пустой.
 							if (conn.ExecSqlScalar (
-								$"select max(Id) from {x.TableName} where `{x.Pars[key].Name}`=@v and {x.UniqCond}", // Ищем запись с таким же значением в реквизите.
+								$"select max(Id) from {TConnection.Quote(x.TableName)} where {TConnection.Quote(x.Pars[key].Name)}=@v and {x.UniqCond}", // Ищем запись с таким же значением в реквизите.
 								TParam.Create ("@v", TWebUtil.SqlDataTypes[type], TWebUtil.ParamValue[type] (val)),
 								TParam.Create ("@id", MySqlDbType.Int64, x.Id)
 							) != null) // Есть такая строка с таким же значением в реквизите.
@@ -83,10 +85,10 @@ namespace QueueServer.Controllers
 				int ep = x.ExecPar == 255 ? x.Pars.Length : (int)x.ExecPar; // Если 255, то берется все параметры, иначе то количество, что прилетело.
 				TParam.SetArray (x.Pars, ep, 1, 0, out MySqlParameter[] pars, out StringBuilder sb);
 				sb.Insert (0, " set LastChangeDate=curdate(),LastChangeTime=now(),ChangeUserId=@upar,");
-				sb.Insert (0, x.TableName);
+				sb.Insert (0, TConnection.Quote(x.TableName));
 				sb.Insert (0, "update ");
 				sb.Append (" where ");
-				sb.Append (x.Field == null ? "Id" : x.Field);
+				sb.Append (x.Field == null ? "Id" : TConnection.Quote(x.Field));
 				sb.Append ('=');
 				sb.Append (x.Id);
 				if (x.Cond != null)
@@ -102,12 +104,13 @@ namespace QueueServer.Controllers
 		}
 
 		// Смена пароля. Требует авторизации.
+		[BasicAuthenticationFilter]
 		public async Task<IHttpActionResult> RecordChangePassword()
 		{
 			try {
 				var x = await TWebUtil.RequestJson<RequestChangePassword>(Request);
 				if (conn.ExecSql (
-					$"update {x.TableName} set {x.PpField}=md5(@npp) where Id=@uid and {x.PpField}=md5(@opp)",
+					$"update {TConnection.Quote(x.TableName)} set {TConnection.Quote(x.PpField)}=md5(@npp) where Id=@uid and {TConnection.Quote(x.PpField)}=md5(@opp)",
 					TParam.Create ("@uid", MySqlDbType.Int64, x.UserId), TParam.Create ("@opp", x.OldPp), TParam.Create ("@npp", x.NewPp)
 					) > 0)
 					return Ok ();
@@ -117,14 +120,15 @@ namespace QueueServer.Controllers
 		}
 
 		// Поиск записей с LIKE в выбранном реквизите. Может содержать код для генерации отчета. Требует авторизации.
+		[BasicAuthenticationFilter]
 		public async Task<IHttpActionResult> TableSearchLike()
 		{
 			try {
 				var x = await TWebUtil.RequestJson<RequestSearchLike>(Request);
 				string sql = x.Sql.ToUpper ();
 				switch (sql.IndexOf ("FROM")) {
-					case 0: sql = "select " + x.OtherFields + ",Id from " + x.TableName; break; // Правка сырого запроса: добавлено поле Id.
-					case 1: sql = "select Id from " + x.TableName; break; // Правка сырого запроса: добавлено поле Id.
+					case 0: sql = "select " + x.OtherFields + ",Id from " + TConnection.Quote(x.TableName); break; // Правка сырого запроса: добавлено поле Id.
+					case 1: sql = "select Id from " + TConnection.Quote(x.TableName); break; // Правка сырого запроса: добавлено поле Id.
 				}
 				var ss = x.Value.Split (',');
 				string cond;
@@ -146,23 +150,26 @@ namespace QueueServer.Controllers
 					par[x.Pars.Length] = TParam.Create ("@v", cond);
 				}
 				var li = new List<string[]> ();
-				using (var r = conn.ExecSqlReader (sql + (x.IsWhere == 0 ? $" where `{x.Field}` like @v{x.Cond}" : $"{x.Cond} and `{x.Field}` like @v") + $" order by `{x.Field}` limit 10", par)) {
-					read (r, li);
+				using (var r = conn.ExecSqlReader (sql + (x.IsWhere == 0 ? $" where {TConnection.Quote(x.Field)} like @v{x.Cond}" : $"{x.Cond} and {TConnection.Quote(x.Field)} like @v") + $" order by {TConnection.Quote(x.Field)} limit 10", par)) {
+					if (r != null)
+						read (r, li);
 				}
 				return TWebUtil.OkJson (li);
 			} catch (Exception ex) { return Exception (ex); }
 		}
 
 		// Поиск записей с LIKE в выбранном реквизите. Не может содержать additionalFields. Требует авторизации.
+		[BasicAuthenticationFilter]
 		public async Task<IHttpActionResult> TableSearchNext()
 		{
 			try {
 				var x = await TWebUtil.RequestJson<RequestSearchNext>(Request);
 				string sql = x.Sql.ToUpper ();
+				if (Array.IndexOf (Comparisons, x.Operator) < 0) return BadRequest ("Unknown operator: " + x.Operator);
 				string desc = x.Operator == ">" ? "" : " desc";
 				switch (sql.IndexOf ("FROM")) {
-					case 0: sql = "select " + x.OtherFields + ",Id from " + x.TableName + " where Id" + x.Operator + "@Id and " + x.Cond + " order by Id" + desc + " limit 10"; break; // Правка сырого запроса: добавлено поле Id.
-					case 1: sql = "select Id from " + x.TableName + " where Id" + x.Operator + "@Id and " + x.Cond + " order by Id" + desc + " limit 10"; break; // Правка сырого запроса: добавлено поле Id.
+					case 0: sql = "select " + x.OtherFields + ",Id from " + TConnection.Quote(x.TableName) + " where Id" + x.Operator + "@Id and " + x.Cond + " order by Id" + desc + " limit 10"; break; // Правка сырого запроса: добавлено поле Id.
+					case 1: sql = "select Id from " + TConnection.Quote(x.TableName) + " where Id" + x.Operator + "@Id and " + x.Cond + " order by Id" + desc + " limit 10"; break; // Правка сырого запроса: добавлено поле Id.
 					default:
 						string alias = sql[8] == '.' ? sql[7] + "." : string.Empty;
 						sql = sql + " where " + alias + "Id" + x.Operator + "@Id and " + x.Cond + " order by " + alias + "Id" + desc + " limit 10";
@@ -190,28 +197,28 @@ namespace QueueServer.Controllers
 		}
 
 		// Отдает найденные записи. Требует авторизации.
+		[BasicAuthenticationFilter]
 		public async Task<IHttpActionResult> TableSearch()
 		{
 			try {
 				var x = await TWebUtil.RequestJson<RequestSearch>(Request);
 				string sql = x.Sql.ToUpper ();
 				switch (sql.IndexOf ("FROM")) {
-					case 0: sql = "select " + x.OtherFields + ",`" + x.TableName + "`.`Id` from " + x.TableName; break; // Правка сырого запроса: добавлено поле Id.
-					case 1: sql = "select `" + x.TableName + "`.`Id` from " + x.TableName; break; // Правка сырого запроса: добавлено поле Id.
+					case 0: sql = "select " + x.OtherFields + "," + TConnection.Quote(x.TableName) + ".`Id` from " + TConnection.Quote(x.TableName); break; // Правка сырого запроса: добавлено поле Id.
+					case 1: sql = "select " + TConnection.Quote(x.TableName) + ".`Id` from " + TConnection.Quote(x.TableName); break; // Правка сырого запроса: добавлено поле Id.
 				}
 				if (x.Operator == "<" || x.Operator == ">") x.Operator += '=';
-				char c = x.Value.IndexOf ('\'') == -1 ? 'а' : '\'';
+				if (Array.IndexOf (Comparisons, x.Operator) < 0) return BadRequest ("Unknown operator: " + x.Operator);
 				MySqlParameter[] par;
-				string cond = (x.Cond == null) ? $"{c}{x.Value}{c}{x.Operator}{x.Field}" : $"{x.Cond}{x.Operator}{c}{x.Value}{c}";
-				if (x.Pars == null) par = new[] { TParam.Create("@v", cond) };
+				if (x.Pars == null) par = new[] { TParam.Create("@v", x.Value) };
 				else
 				{
 					par = new MySqlParameter[x.Pars.Length + 1];
 					Array.Copy (x.Pars, par, x.Pars.Length);
-					par[x.Pars.Length] = TParam.Create("@v", cond);
+					par[x.Pars.Length] = TParam.Create("@v", x.Value);
 				}
 				using (var r = conn.ExecSqlReader (
-					sql + $"{(x.IsWhere == 0 ? $" where {c}" + x.Value + $"{c}" + x.Operator + x.Field + '?' : $"{x.Cond}{x.Operator}{c}{x.Value}{c}?{x.Field}")} limit 1000")) {
+					sql + $"{(x.IsWhere == 0 ? $" where @v{x.Operator}{TConnection.Quote(x.Field)}" : $"{x.Cond}{x.Operator}@v")} limit 1000", par)) {
 					if (r != null) {
 						int le = r.FieldCount;
 						var ls = new string[le];
@@ -224,28 +231,35 @@ namespace QueueServer.Controllers
 			} catch (Exception ex) { return Exception (ex); }
 		}
 
-		// Отдает значения запрошенного столбца. Можно задать дополнительные условия.
+		// Отдает значения запрошенного столбца. Можно задать дополнительные условия. Требует авторизации.
+		[BasicAuthenticationFilter]
 		public async Task<IHttpActionResult> TableGet()
 		{
 			try {
 				var x = await TWebUtil.RequestJson<RequestGet>(Request);
 				var li = new List<string[]> ();
-				using (var r = conn.ExecSqlReader($"select {(x.IsWhere == 0 ? x.Field : x.IsWhere == 1 ? x.Field + ',' + x.Cond : "Id," + x.Field)} from {x.TableName}{(x.Cond == null ? "" : $" where {x.Cond}")}")) {
-					read (r, li);
+				using (var r = conn.ExecSqlReader($"select {(x.IsWhere == 0 ? TConnection.Quote(x.Field) : x.IsWhere == 1 ? TConnection.Quote(x.Field) + ',' + x.Cond : "Id," + TConnection.Quote(x.Field))} from {TConnection.Quote(x.TableName)}{(x.Cond == null ? "" : $" where {x.Cond}")}")) {
+					if (r != null)
+						read (r, li);
 					return TWebUtil.OkJson (li);
 				}
 			} catch (Exception ex) { return Exception (ex); }
 		}
 
 		// Обновление записи, дату поменять не надо, там триггер. Требует авторизации.
+		[BasicAuthenticationFilter]
 		public async Task<IHttpActionResult> RecordUpdateField()
 		{
 			try {
 				var x = await TWebUtil.RequestJson<RequestUpdateField>(Request);
-				return conn.ExecSql ($"update {x.TableName} set {x.Field}=if({x.Field}>0,{0 - x.columnField},{x.columnField}*-1) where Id in ({x.ListId})") > 0 ? Ok ()
+				return conn.ExecSql ($"update {TConnection.Quote(x.TableName)} set {TConnection.Quote(x.Field)}=if({TConnection.Quote(x.Field)}>0,{0 - x.columnField},{x.columnField}*-1) where find_in_set(Id, @ids)",
+					TParam.Create ("@ids", x.ListId.Replace (" ", ""))) > 0 ? Ok ()
 					: NotModified ();
 			} catch (Exception ex) { return Exception (ex); }
 		}
+
+		// Операторы сравнения, которые можно передать в поиск.
+		static readonly string[] Comparisons = { "=", "<>", "!=", "<", "<=", ">", ">=" };
 
 		static void read(MySqlDataReader r, List<string[]> li)
 		{

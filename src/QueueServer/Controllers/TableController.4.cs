@@ -34,6 +34,7 @@ public partial class TableController : ApiController
     }
   }
 
+  [BasicAuthenticationFilter]
   [HttpPost, Route("queryprogress")]
   public async Task<IHttpActionResult> QueryProgress()
   {
@@ -74,6 +75,7 @@ public partial class TableController : ApiController
     }
   }
 
+  [BasicAuthenticationFilter]
   public async Task<IHttpActionResult> RequestQueryTables()
   {
     try
@@ -117,6 +119,7 @@ public partial class TableController : ApiController
     }
   }
 
+  [BasicAuthenticationFilter]
   public async Task<IHttpActionResult> RequestQueryTop()
   {
     try
@@ -149,6 +152,7 @@ public partial class TableController : ApiController
     }
   }
 
+  [BasicAuthenticationFilter]
   public async Task<IHttpActionResult> RequestQueryTop1()
   {
     try
@@ -174,6 +178,7 @@ public partial class TableController : ApiController
     }
   }
 
+  [BasicAuthenticationFilter]
   public async Task<IHttpActionResult> RequestQueryScalar()
   {
     try

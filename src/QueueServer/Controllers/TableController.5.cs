@@ -350,7 +350,7 @@ namespace QueueServer.Controllers
 
 				string path = req.SaveFolder + "\\" + req.FileName;
 
-				byte[] image = File.ReadAllBytes(Database.UploadPath + path);
+				byte[] image = File.ReadAllBytes(Database.InUploadPath(path));
 
 				HttpResponseMessage result = new HttpResponseMessage(HttpStatusCode.OK)
 				{

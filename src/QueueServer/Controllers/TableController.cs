@@ -366,6 +366,7 @@ namespace QueueServer.Controllers
                     if (!conn.TableNewRecord(requestParams.TableName, requestParams.Pars, requestParams.UniqIndex, requestParams.UniqCond, false, null, requestParams.ExecAfter, requestParams.ExecPar, requestParams.UserId, requestParams.UserType, requestParams.ActForm, requestParams.ActInfo, null, out uint Id, out string resultMessage))
                         conn.Clear(out resultMessage);
                     conn.Commit();
+                    conn.TableUnlock();
                     return Ok<KeyValuePair<uint, string>>(new KeyValuePair<uint, string>(Id, resultMessage));
                 }
                 else
@@ -392,6 +393,7 @@ namespace QueueServer.Controllers
                     if (!conn.TableUpdateRecord(requestParams.TableName, requestParams.Field, requestParams.Id, requestParams.Cond, requestParams.Pars, requestParams.UniqIndex, requestParams.UniqCond, false, null, requestParams.ExecAfter, requestParams.ExecPar, requestParams.UserId, requestParams.UserType, requestParams.ActForm, requestParams.ActInfo, null, out string resultMessage))
                         conn.Clear(out resultMessage);
                     conn.Commit();
+                    conn.TableUnlock();
                     return Ok<string>(resultMessage);
                 }
                 else
@@ -405,6 +407,7 @@ namespace QueueServer.Controllers
         }
 
         //POST: api/Table/tranexist
+        [BasicAuthenticationFilter]
         [HttpPost]
         [Route("tranexist")]
         public async Task<IHttpActionResult> TranExist()
@@ -419,6 +422,7 @@ namespace QueueServer.Controllers
                         conn.TablePushNewTrans(Id, requestParams.TableName, requestParams.Pars, requestParams.UniqIndex, requestParams.UniqCond, false, null, requestParams.ExecPar, requestParams.UserId, requestParams.UserType, null, out resultMessage);
                     }
                     conn.Commit();
+                    conn.TableUnlock();
                     return Ok<KeyValuePair<uint, string>>(new KeyValuePair<uint, string>(Id, resultMessage));
                 }
                 else
@@ -432,6 +436,7 @@ namespace QueueServer.Controllers
         }
 
         //POST: api/Table/query
+        [BasicAuthenticationFilter]
         [HttpPost, Route("query")]
         public async Task<IHttpActionResult> Query()
         {
@@ -465,6 +470,7 @@ namespace QueueServer.Controllers
         }
 
         //POST: api/Table/queries
+        [BasicAuthenticationFilter]
         [HttpPost, Route("queries")]
         public async Task<IHttpActionResult> Queries()
         {
@@ -496,6 +502,7 @@ namespace QueueServer.Controllers
         }
 
         //POST: api/Table/queryrow
+        [BasicAuthenticationFilter]
         [HttpPost, Route("queryrow")]
         public async Task<IHttpActionResult> QueryRow()
         {
@@ -529,6 +536,7 @@ namespace QueueServer.Controllers
         }
 
         //POST: api/Table/querycol
+        [BasicAuthenticationFilter]
         [HttpPost, Route("querycol")]
         public async Task<IHttpActionResult> QueryCol()
         {
@@ -562,6 +570,7 @@ namespace QueueServer.Controllers
         }
 
         //POST: api/Table/queryscalar
+        [BasicAuthenticationFilter]
         [HttpPost, Route("queryscalar")]
         public async Task<IHttpActionResult> QueryScalar()
         {
@@ -595,6 +604,7 @@ namespace QueueServer.Controllers
         }
 
         //POST: api/Table/fldfromid
+        [BasicAuthenticationFilter]
         [HttpPost, Route("fldfromid")]
         public async Task<IHttpActionResult> FieldFromId()
         {
@@ -628,6 +638,7 @@ namespace QueueServer.Controllers
         }
 
         //POST: api/Table/fldsfromid
+        [BasicAuthenticationFilter]
         [HttpPost, Route("fldsfromid")]
         public async Task<IHttpActionResult> FieldsFromId()
         {
