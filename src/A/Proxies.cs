@@ -1,21 +1,12 @@
 using System;
 using System.Collections.Specialized;
 using System.IO;
-using System.Net.Http;
 using MySql.Data.MySqlClient;
-using QueueServer;
 using TLibs;
-using TWebApi;
 
 namespace A
 {
-    // The obfuscator's proxies, each written as the one call it stands for.
-    internal static class PO { public static string[] B(int n) => new string[n]; }
-    internal static class GO { public static Func<string>[] B(int n) => new Func<string>[n]; }
-    internal static class FO { public static Action<TConnection, UInt32>[] B(int n) => new Action<TConnection, UInt32>[n]; }
-    internal static class IO { public static Action<TConnection, RequestParam[], Int16, SqlTranType, uint>[] B(int n) => new Action<TConnection, RequestParam[], Int16, SqlTranType, uint>[n]; }
-    internal static class HO { public static Func<TConnection, String, NameValueCollection, String>[] B(int n) => new Func<TConnection, String, NameValueCollection, String>[n]; }
-    internal static class EP { public static HttpClientHandler B() => new HttpClientHandler(); }
+    // The type handles that ML, XL and ZL resolve against.
     internal static class QJ { public static RuntimeTypeHandle B() => typeof(QJ).TypeHandle; }
     internal static class CJ { public static RuntimeTypeHandle B() => typeof(object).TypeHandle; }
 
@@ -30,9 +21,9 @@ namespace A
     /// file moves to the place that TConnection.PathToSingle builds for it (form fields SaveFolder,
     /// Database, ImageTable, FileName).
     /// </summary>
-    internal static class GG
+    internal static class ImageUpload
     {
-        public static ImageRec B(TConnection connection, string localFileName, NameValueCollection header)
+        public static ImageRec Register(TConnection connection, string localFileName, NameValueCollection header)
         {
             string table = header["ImageTable"];
             string fileName = THttp.TryGetHeaderValue(header, "FileName");
@@ -46,9 +37,4 @@ namespace A
             return rec;
         }
     }
-}
-
-namespace QueueServer
-{
-    internal static class Do { public static TConnection RP() => new TConnection(); }
 }

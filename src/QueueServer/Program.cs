@@ -19,17 +19,17 @@ namespace QueueServer {
         /// </summary>
         public static Byte Fingerprint = (byte)IL.B(172);
         public static string EmsServerUrl = string.Empty;
-        public static readonly string[] CardIdTables = PO.B(IL.B(176));
-        public static readonly string[] CardSubTables = PO.B(IL.B(224));
-        public static readonly string[] CardImageTables = PO.B(IL.B(272));
-        public static string[] CardTypes = PO.B(IL.B(320));
+        public static readonly string[] CardIdTables = new string[IL.B(176)];
+        public static readonly string[] CardSubTables = new string[IL.B(224)];
+        public static readonly string[] CardImageTables = new string[IL.B(272)];
+        public static string[] CardTypes = new string[IL.B(320)];
 
-        public static readonly Func<string>[] UserSql = GO.B(IL.B(368));
-        public static readonly Action<TConnection, UInt32>[] BeforeDelete = FO.B(IL.B(384));
-        public static readonly Action<TConnection, RequestParam[], Int16, SqlTranType, uint>[] ExecAfter = IO.B(IL.B(388));
-        public static Func<TConnection, String, NameValueCollection, String>[] ExecAfterUpload = HO.B(IL.B(392));
+        public static readonly Func<string>[] UserSql = new Func<string>[IL.B(368)];
+        public static readonly Action<TConnection, UInt32>[] BeforeDelete = new Action<TConnection, UInt32>[IL.B(384)];
+        public static readonly Action<TConnection, RequestParam[], Int16, SqlTranType, uint>[] ExecAfter = new Action<TConnection, RequestParam[], Int16, SqlTranType, uint>[IL.B(388)];
+        public static Func<TConnection, String, NameValueCollection, String>[] ExecAfterUpload = new Func<TConnection, String, NameValueCollection, String>[IL.B(392)];
 
-        private static HttpClientHandler emsClientHandler = EP.B();
+        private static HttpClientHandler emsClientHandler = new HttpClientHandler();
         public static readonly TLock TraLock = new TLock();
 
         static Program() {
@@ -144,7 +144,7 @@ namespace QueueServer {
             return FL.B(872);
         }
         private static String UploadImageId(TConnection connection, String functionName, NameValueCollection header) {
-            return GG.B(connection, functionName, header).ImageId.ToString();
+            return ImageUpload.Register(connection, functionName, header).ImageId.ToString();
         }
         private static String UploadFileName(TConnection connection, String functionName, NameValueCollection header) {
             // The header is used only in the error text.

@@ -13,7 +13,7 @@ namespace QueueServer.Controllers
     [RoutePrefix("api/Table")]
     public partial class TableController : ApiController
     {
-        static readonly TLibs.TConnection conn = Do.RP();
+        static readonly TLibs.TConnection conn = new TLibs.TConnection();
         static ConcurrentDictionary<int,string> SqlDefVersion = new ConcurrentDictionary<int,string>();
 
         #region RequestType
