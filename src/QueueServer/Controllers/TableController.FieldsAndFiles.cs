@@ -32,7 +32,7 @@ namespace QueueServer.Controllers
 
 				#endregion
 
-				object value = TableController.Db.ExecScalar(
+				object value = conn.ExecScalar(
 					"SELECT " +
 					req.Field +
 					" FROM " +
@@ -67,7 +67,7 @@ namespace QueueServer.Controllers
 
 				string[] result = new string[0];
 
-				using (MySqlDataReader dr = TableController.Db.ExecReader(
+				using (MySqlDataReader dr = conn.ExecReader(
 					"SELECT " +
 						req.Fields +
 					" FROM " +
@@ -107,7 +107,7 @@ namespace QueueServer.Controllers
 
 				#endregion
 
-				return TWebUtil.OkJson(TableController.Db.ExecScalar(
+				return TWebUtil.OkJson(conn.ExecScalar(
 					"SELECT Id FROM " +
 						req.Table +
 					" WHERE " +
@@ -136,7 +136,7 @@ namespace QueueServer.Controllers
 
 				#endregion
 
-				Object id = TableController.Db.ExecScalar(
+				Object id = conn.ExecScalar(
 					"SELECT Id FROM " +
 						param.TableName +
 					" WHERE Name=?Name",
@@ -145,13 +145,13 @@ namespace QueueServer.Controllers
 				if (id != null)
 					return Ok(Jil.JSON.Serialize(Convert.ToUInt32(id)));
 
-				string codeBar = param.AutoCode ? CreateCodeEan13(TableController.Db, param.TableName, getFirstTableName(param.Name), "") : "";
+				string codeBar = param.AutoCode ? CreateCodeEan13(conn, param.TableName, getFirstTableName(param.Name), "") : "";
 
 				long lastId;
 				int row;
 
 				if (param.AutoCode)
-					TableController.Db.ExecNonQuery("INSERT INTO " +
+					conn.ExecNonQuery("INSERT INTO " +
 															param.TableName +
 														" (Name, CodeBar) " +
 													" VALUES" +
@@ -161,7 +161,7 @@ namespace QueueServer.Controllers
 													TConnection.Par("?CodeBar", MySqlDbType.VarChar, codeBar),
 													nameParam);
 				else
-					TableController.Db.ExecNonQuery("INSERT INTO " +
+					conn.ExecNonQuery("INSERT INTO " +
 															param.TableName +
 														" (Name)" +
 													" VALUES" +
@@ -224,7 +224,7 @@ namespace QueueServer.Controllers
 						if (nextQueryPos == -1)
 							break;
 
-						TableController.Db.ExecNonQuery(sql.Substring(0, nextQueryPos), collParams);
+						conn.ExecNonQuery(sql.Substring(0, nextQueryPos), collParams);
 
 						sql = sql.Substring(nextQueryPos + 1);
 					}
@@ -234,15 +234,15 @@ namespace QueueServer.Controllers
 
 				long lastId;
 				int row;
-				TableController.Db.ExecNonQuery(sql, out lastId, out row, collParams);
+				conn.ExecNonQuery(sql, out lastId, out row, collParams);
 
 				//Exec After function
 				if (0 != param.ExecAfter)
-					Program.ExecAfter[param.ExecAfter](TableController.Db, param.Pars, param.ExecPar, SqlTranType.NonQuery, (uint)lastId);
+					Program.ExecAfter[param.ExecAfter](conn, param.Pars, param.ExecPar, SqlTranType.NonQuery, (uint)lastId);
 
 				//check action exempted session
 				if (0 != param.UserId)
-					TableController.Db.CommitAction(param.UserId, param.UserType, param.ActForm, (byte)SqlTranType.NonQuery, (0 == lastId ? "" : "Id:" + lastId) + param.ActInfo);
+					conn.CommitAction(param.UserId, param.UserType, param.ActForm, (byte)SqlTranType.NonQuery, (0 == lastId ? "" : "Id:" + lastId) + param.ActInfo);
 
 				return Ok(Jil.JSON.Serialize(new long[] { lastId, row }));
 			}
@@ -272,7 +272,7 @@ namespace QueueServer.Controllers
 			#region Param
 
 			int exAftrInfo = 0;
-			MultipartFormDataStreamProvider provider = new ClientNameProvider(Database.UploadPath);
+			MultipartFormDataStreamProvider provider = new ClientNameProvider(conn.UploadPath);
 
 			#endregion
 
@@ -292,7 +292,7 @@ namespace QueueServer.Controllers
 
 					int exAftrUpld = Convert.ToInt32(header["ExAftrUpld"]);
 
-					TableController.ErrorDb.CommitError(exAftrInfo, Program.ExecAfterUpload[exAftrUpld](TableController.Db, file.LocalFileName, header).ToString());
+					conn.CommitError(exAftrInfo, Program.ExecAfterUpload[exAftrUpld](conn, file.LocalFileName, header).ToString());
 
 					break;
 				}
@@ -304,7 +304,7 @@ namespace QueueServer.Controllers
 			catch (Exception e)
 			{
 				if (0 != exAftrInfo)
-					TableController.ErrorDb.CommitError(exAftrInfo, e.Message + ((e.InnerException == null) ? String.Empty : ("\n" + e.InnerException.Message)) + (TLibs.TApp.IsDebug ? "\n    " + e.StackTrace.Replace("\n", "\n    ") : String.Empty));
+					conn.CommitError(exAftrInfo, e.Message + ((e.InnerException == null) ? String.Empty : ("\n" + e.InnerException.Message)) + (TLibs.TApp.IsDebug ? "\n    " + e.StackTrace.Replace("\n", "\n    ") : String.Empty));
 
 				return Content(HttpStatusCode.BadRequest, String.Empty);
 			}
@@ -324,7 +324,7 @@ namespace QueueServer.Controllers
 
 				string errorStr = String.Empty;
 
-				if (!TableController.ErrorDb.SelectError(ExAftrInfo, out errorStr))
+				if (!conn.SelectError(ExAftrInfo, out errorStr))
 					errorStr = String.Empty;
 
 				#endregion
@@ -350,7 +350,7 @@ namespace QueueServer.Controllers
 
 				string path = req.SaveFolder + "\\" + req.FileName;
 
-				byte[] image = File.ReadAllBytes(Database.InUploadPath(path));
+				byte[] image = File.ReadAllBytes(conn.InUploadPath(path));
 
 				HttpResponseMessage result = new HttpResponseMessage(HttpStatusCode.OK)
 				{

@@ -18,8 +18,8 @@ namespace QueueServer.Controllers
             try
             {
                 var req = await Request.RequestJson<RequestRetrieveFile>();
-                var fileName = _Connection.PathToSingle(req.SaveFolder, req.Database, req.ImageTable, req.ImageId, req.FileName);
-                return Ok(JSON.Serialize(fileName.IsFile(), _JilOptions));
+                var fileName = conn.PathToSingle(req.SaveFolder, req.Database, req.ImageTable, req.ImageId, req.FileName);
+                return Ok(JSON.Serialize(fileName.IsFile(), TWebUtil.JO));
             }
             catch (Exception ex)
             {
@@ -32,7 +32,7 @@ namespace QueueServer.Controllers
             try
             {
                 var req = await Request.RequestJson<RequestRetrieveFile>();
-                var fileName = _Connection.PathToSingle(req.SaveFolder, req.Database, req.ImageTable, req.ImageId, req.FileName);
+                var fileName = conn.PathToSingle(req.SaveFolder, req.Database, req.ImageTable, req.ImageId, req.FileName);
                 if (!File.Exists(fileName))
                     return Ok<object>(null);
 
@@ -76,7 +76,7 @@ namespace QueueServer.Controllers
                 foreach (var id in req.IdArr)
                 {
                     paramArr[0].Value = id;
-                    _Connection.Execute(sql, paramArr);
+                    conn.Execute(sql, paramArr);
                 }
                 return Ok<object>(null);
             }
@@ -103,9 +103,9 @@ namespace QueueServer.Controllers
                 {
                     paramArr[0].Value = item.Id;
                     paramArr[1].Value = item.Checked == 1 ? now : 0;
-                    _Connection.Execute(sql, paramArr);
+                    conn.Execute(sql, paramArr);
                 }
-                return Ok(JSON.Serialize(req.Items.Length + "", _JilOptions));
+                return Ok(JSON.Serialize(req.Items.Length + "", TWebUtil.JO));
             }
             catch (Exception ex)
             {
@@ -119,12 +119,12 @@ namespace QueueServer.Controllers
             {
                 var req = await Request.RequestJson<RequestCountSubAccts>();
                 if (req.Parent == 0)
-                    return Ok(JSON.Serialize(0, _JilOptions));
+                    return Ok(JSON.Serialize(0, TWebUtil.JO));
 
-                var count = _Connection.GetVar(
+                var count = conn.GetVar(
                     "SELECT COUNT(Id) FROM " + SafeIdentifier(req.TableName) + " WHERE Parent<>Id AND Parent={Parent}",
                     "Parent".ToMySqlParameter(MySqlDbType.UInt32, req.Parent));
-                return Ok(JSON.Serialize(Convert.ToInt32(count), _JilOptions));
+                return Ok(JSON.Serialize(Convert.ToInt32(count), TWebUtil.JO));
             }
             catch (Exception ex)
             {
@@ -145,7 +145,7 @@ namespace QueueServer.Controllers
                 var paramSuffix = "Suffix".ToMySqlParameter(MySqlDbType.VarChar, string.Empty);
                 var paramType = "Type".ToMySqlParameter(MySqlDbType.Int16, 0);
 
-                _Connection.Execute("DELETE FROM tbl_signatory WHERE " +
+                conn.Execute("DELETE FROM tbl_signatory WHERE " +
                     "UserId=@UserId AND UserType=@UserType AND ActForm=@ActForm",
                     paramUserId, paramUserType, paramActForm);
                 var data = req.Data;
@@ -156,7 +156,7 @@ namespace QueueServer.Controllers
                     paramPosition.Value = data[index][1];
                     paramSuffix.Value = data[index][2];
                     paramType.Value = WConv.ToInt16(data[index][3]);
-                    _Connection.Execute("INSERT INTO tbl_signatory " +
+                    conn.Execute("INSERT INTO tbl_signatory " +
                         "SET UserId=@UserId,UserType=@UserType,ActForm=@ActForm," +
                         "Seq=@Seq,Name=@Name,Position=@Position,Suffix=@Suffix,Type=@Type",
                         paramUserId, paramUserType, paramActForm,

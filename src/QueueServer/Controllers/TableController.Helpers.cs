@@ -8,15 +8,9 @@ using TWebApi;
 
 namespace QueueServer.Controllers
 {
-    // Members that the other TableController files call and that none of them holds.
+    // Helpers of the table actions.
     public partial class TableController
     {
-        static TConnection Db => conn;
-        static TConnection ErrorDb => conn;
-        static TConnection _Connection => conn;
-        static TConnection a => conn;
-        static TConnection Database => conn;
-        static readonly Jil.Options _JilOptions = Jil.Options.ISO8601IncludeInherited;
 
         /// <summary>206: the request was read but the answer is a reason, not the data.</summary>
         protected IHttpActionResult PartialContent<T>(T content) => Content((HttpStatusCode)206, content);

@@ -49,7 +49,7 @@ namespace QueueServer.Controllers
 				sb.Append (",curdate(),now(),@uid); select last_insert_id();");
 				conn.ExecSqlScalar (sb.ToString (), out long newId, out int _, pars);
 				if (x.ExecAfter != 0) // Если есть запрос на выполнение функции в случае удачной вставки записи (по категориям отчетов).
-					Program.ExecAfter[x.ExecAfter] (TableController.conn, x.Pars, x.ExecPar, SqlTranType.Update, (uint)newId);
+					Program.ExecAfter[x.ExecAfter] (conn, x.Pars, x.ExecPar, SqlTranType.Update, (uint)newId);
 
 				conn.ExecSql ("insert into action_history (UserId,UserType,FormId,ActionId,ActionInfo) values(@uid,@ut,@fid,@aid,concat('Создана запись Id=',cast(@id as char),'. ',@inf))", x.UserId, x.UserType, x.ActForm, (byte)ActType.Create, newId, x.ActInfo);
 
@@ -95,7 +95,7 @@ namespace QueueServer.Controllers
 					sb.Append (x.Cond);
 				conn.ExecSqlScalar (sb.ToString (), out long _, out int count, pars);
 				if (x.ExecAfter != 0) // Если есть запрос на выполнение функции в случае удачной вставки записи (по категориям отчетов).
-					Program.ExecAfter[x.ExecAfter] (TableController.conn, x.Pars, x.ExecPar, SqlTranType.Update, x.Id);
+					Program.ExecAfter[x.ExecAfter] (conn, x.Pars, x.ExecPar, SqlTranType.Update, x.Id);
 
 				conn.ExecSql ("insert into action_history (UserId,UserType,FormId,ActionId,ActionInfo) values(@uid,@ut,@fid,@aid,concat('Изменен реквизит Id=',cast(@id as char),'. ',@inf))", x.UserId, x.UserType, x.ActForm, (byte)ActType.Update, x.Id, x.ActInfo);
 

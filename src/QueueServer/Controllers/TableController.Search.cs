@@ -176,7 +176,7 @@ namespace QueueServer.Controllers {
 			try {
 				await Task.CompletedTask;
 
-				using (MySqlDataReader dr = TSqlMy.SqlDataReader(Db, "SELECT VERSION(),DATABASE()")) {
+				using (MySqlDataReader dr = TSqlMy.SqlDataReader(conn, "SELECT VERSION(),DATABASE()")) {
 					if (dr.IsFirst()) {
 						string[] r = new string[3];
 						r[0] = TLibs.TFunc.Str(dr.GetString(0).TrimEnd());
@@ -201,7 +201,7 @@ namespace QueueServer.Controllers {
 					sql += TConnection.Quote(request.TableName);
 				sql = "SELECT Id,Password,PinCode,`" + TApp.Database + "`.autho.Role,`" + TApp.Database + "`.autho.Password FROM " + sql + " LEFT JOIN `" + TApp.Database + "`.autho ON " + sql + "." + TConnection.Quote(request.PpField) + "=`" + TApp.Database + "`.autho.Id WHERE " + TConnection.Quote(request.Cond) + "=?cond";
 
-				using (MySqlDataReader dr = TSqlMy.SqlDataReader(Db, sql, new MySqlParameter[] { new MySqlParameter("cond", request.Cc), new MySqlParameter("salt", request.Pp) })) {
+				using (MySqlDataReader dr = TSqlMy.SqlDataReader(conn, sql, new MySqlParameter[] { new MySqlParameter("cond", request.Cc), new MySqlParameter("salt", request.Pp) })) {
 					if (dr.IsFirst()) {
 						UInt32 uid = dr.GetUInt32(0);
 						if (request.Revalidate)
@@ -220,7 +220,7 @@ namespace QueueServer.Controllers {
 						} else {
 							uint SessionNo = TFunc.UInt(result[0]);
 							string SessionId = result[1];
-							string url = TSqlMy.SqlLookup(Db, "`" + TApp.Database + "`.isto", "Destination", "TableName", request.TableName, "Id", uid);
+							string url = TSqlMy.SqlLookup(conn, "`" + TApp.Database + "`.isto", "Destination", "TableName", request.TableName, "Id", uid);
 							result[len] = TFunc.Str(url);
 							result[len + 2] = TFunc.Str(TApp.Database);
 							string realemail = request.AppSettings;
@@ -267,7 +267,7 @@ namespace QueueServer.Controllers {
 					request.Pars[request.Pars.Length - 1] = TSqlMy.MySqlPar("id", request.Id);
 				}
 
-				using (MySqlDataReader dr = TSqlMy.SqlDataReader(Db, sql, request.Pars)) {
+				using (MySqlDataReader dr = TSqlMy.SqlDataReader(conn, sql, request.Pars)) {
 					if (dr.IsFirst()) {
 						int len = dr.FieldCount;
 						string[] result = new string[len];
@@ -310,7 +310,7 @@ namespace QueueServer.Controllers {
 					request.Pars[request.Pars.Length - 1] = TSqlMy.MySqlPar("cond", request.Code);
 				}
 
-				using (MySqlDataReader dr = TSqlMy.SqlDataReader(Db, sql, request.Pars)) {
+				using (MySqlDataReader dr = TSqlMy.SqlDataReader(conn, sql, request.Pars)) {
 					if (dr.IsFirst()) {
 						int len = dr.FieldCount;
 						string[] result = new string[len];

@@ -40,7 +40,7 @@ namespace QueueServer.Controllers {
                 MySqlParameter p_CoId = new MySqlParameter("@p_user_id", MySqlDbType.UInt32) { Value = user_id };
                 MySqlParameter p_UserType = new MySqlParameter("@p_user_type", MySqlDbType.Byte) { Value = user_type };
                 MySqlParameter p_ActForm = new MySqlParameter("@p_act_form", MySqlDbType.VarChar) { Value = act_form };
-                using (var r = a.TableRead("SEL_SIGNATORIES", p_CoId, p_UserType, p_ActForm)) {
+                using (var r = conn.TableRead("SEL_SIGNATORIES", p_CoId, p_UserType, p_ActForm)) {
                     while (r.Read() == true) {
                         result.Add(new NoNamePosition {
                             No = r.GetByte(0),
@@ -61,7 +61,7 @@ namespace QueueServer.Controllers {
                 var req = await TWebUtil.RequestJson<RequestNewCode>(Request);
                 string prefix = req.Prefix;
                 MySqlParameter p_Prefix = new MySqlParameter("@p_Prefix", MySqlDbType.VarChar) { Value = prefix + "%" };
-                object _max = a.GetScalarValue("SELECT MAX(`code`) FROM " +
+                object _max = conn.GetScalarValue("SELECT MAX(`code`) FROM " +
                                      QuoteName(req.TableName) + " WHERE (" + QuoteName(req.Cond) + " LIKE ?p_Prefix) AND (CHAR_LENGTH(`code`) = " +
                                      (prefix.Length + req.Digits) + ")", p_Prefix);
                 uint max = _max == null ? 0 : Convert.ToUInt32(_max.ToString().Substring(prefix.Length));
@@ -70,7 +70,7 @@ namespace QueueServer.Controllers {
                 do {
                     r = prefix + (++max).ToString().PadLeft(req.Digits, '0');
                     p_NewCode.Value = r;
-                } while (a.GetScalarValue("SELECT 1 FROM " + QuoteName(req.TableName) + " WHERE ?p_NewCode = " + QuoteName(req.Cond),
+                } while (conn.GetScalarValue("SELECT 1 FROM " + QuoteName(req.TableName) + " WHERE ?p_NewCode = " + QuoteName(req.Cond),
                     p_NewCode) != null);
                 return Ok(JSON.Serialize<System.String>(r, JSON.Options));
             } catch (Exception ex) { return Fail(ex); }

@@ -23,7 +23,7 @@ namespace QueueServer.Controllers
             {
                 RequestUpdateField req = await TWebUtil.RequestJson<RequestUpdateField>(Request);
                 int type = req.Par.Type;
-                a.ExecuteString($"UPDATE {TConnection.Quote(req.TableName)} SET {TConnection.Quote(req.Par.Name)} = @Par WHERE Id = {req.Id}", TConnection.Par("@Par", TWebUtil.SqlDataTypes[type], TWebUtil.ParamValue[type](req.Par.Value)));
+                conn.ExecuteString($"UPDATE {TConnection.Quote(req.TableName)} SET {TConnection.Quote(req.Par.Name)} = @Par WHERE Id = {req.Id}", TConnection.Par("@Par", TWebUtil.SqlDataTypes[type], TWebUtil.ParamValue[type](req.Par.Value)));
                 return Ok<object>(null);
             }
             catch (Exception x)
@@ -43,7 +43,7 @@ namespace QueueServer.Controllers
 
                 TConnection.BuildPars(req.Pars, 0, req.Pars.Length, 0, out MySqlParameter[] par, out StringBuilder sb);
                 sb.Insert(0, "UPDATE " + TConnection.Quote(req.TableName) + " SET ").Append(" WHERE Id = " + req.Id);
-                a.ExecuteString(sb.ToString(), par);
+                conn.ExecuteString(sb.ToString(), par);
 
                 return Ok<object>(null);
             }
@@ -70,7 +70,7 @@ namespace QueueServer.Controllers
                         string tt = tables[i];
                         string[] ts = tt.Split('.');
                         string table = ts.Length == 1 ? req.TableName : ts[0];
-                        if (a.ExecuteReadString($"SELECT Id FROM {TConnection.Quote(ts[ts.Length - 1])} AS a LEFT JOIN {TConnection.Quote(table)} As b ON a.{TConnection.Quote(req.TranCond)} = b.Id WHERE b.Id = @Id", par) != null)
+                        if (conn.ExecuteReadString($"SELECT Id FROM {TConnection.Quote(ts[ts.Length - 1])} AS a LEFT JOIN {TConnection.Quote(table)} As b ON a.{TConnection.Quote(req.TranCond)} = b.Id WHERE b.Id = @Id", par) != null)
                         {
                             return Ok<string>(JSON.Serialize("有单据已引用本表记录，不能删除！(" + ts[ts.Length - 1] + ")", TWebUtil.JO));
                         }
@@ -78,14 +78,14 @@ namespace QueueServer.Controllers
                 }
                 if (req.BeforeDelete != 0)
                 {
-                    Program.BeforeDelete[req.BeforeDelete](a, req.Id);
+                    Program.BeforeDelete[req.BeforeDelete](conn, req.Id);
                 }
-                a.ExecuteReturnCountString($"DELETE FROM {TConnection.Quote(req.TableName)} WHERE Id = {req.Id}{req.Cond}", out long _, out int count);
+                conn.ExecuteReturnCountString($"DELETE FROM {TConnection.Quote(req.TableName)} WHERE Id = {req.Id}{req.Cond}", out long _, out int count);
                 if (req.ExecAfter != 0)
                 {
-                    Program.ExecAfter[req.ExecAfter](a, req.ExecPars, 0, SqlTranType.Delete, req.Id);
+                    Program.ExecAfter[req.ExecAfter](conn, req.ExecPars, 0, SqlTranType.Delete, req.Id);
                 }
-                UserLogController.InsertUserLog(a, req.UserId, req.UserType, req.ActForm, UserLogController.ACT_DELETE, "Id = " + req.Id + req.ActInfo);
+                UserLogController.InsertUserLog(conn, req.UserId, req.UserType, req.ActForm, UserLogController.ACT_DELETE, "Id = " + req.Id + req.ActInfo);
 
                 return Ok<string>(JSON.Serialize(count, TWebUtil.JO));
             }
@@ -110,12 +110,12 @@ namespace QueueServer.Controllers
                 uint r = Program.TraLock.UpgradeableReadLock("NewTranId." + req.TranType.ToString().PadLeft(4, '0') + req.StationId.ToString().PadLeft(4, '0'), l =>
                 {
                     string stationWhere = req.StationField.Length == 0 ? string.Empty : $"AND {TConnection.Quote(req.StationField)} = @StationId";
-                    if (a.ExecuteReadString($"SELECT Id FROM {TConnection.Quote(req.TranTable)} WHERE {TConnection.Quote(req.TranField)} = @TranNo {stationWhere}", tranNo, station) != null) return 0u;
+                    if (conn.ExecuteReadString($"SELECT Id FROM {TConnection.Quote(req.TranTable)} WHERE {TConnection.Quote(req.TranField)} = @TranNo {stationWhere}", tranNo, station) != null) return 0u;
                     using (l.WriteLock())
                     {
                         string stationField = req.StationField.Length == 0 ? string.Empty : "," + TConnection.Quote(req.StationField);
                         string stationValue = req.StationField.Length == 0 ? string.Empty : ",@StationId";
-                        a.ExecuteReturnCountString(string.Format("INSERT INTO " + TConnection.Quote(req.TranTable) + "(TranNo{0}, User)VALUES(@TranNo{1},@User)", stationField, stationValue), out long id, out int _, tranNo, station, user);
+                        conn.ExecuteReturnCountString(string.Format("INSERT INTO " + TConnection.Quote(req.TranTable) + "(TranNo{0}, User)VALUES(@TranNo{1},@User)", stationField, stationValue), out long id, out int _, tranNo, station, user);
                         return (uint)id;
                     }
                 });
@@ -147,11 +147,11 @@ namespace QueueServer.Controllers
                     uint rNo;
                     string stationWhere = req.StationField.Length == 0 ? string.Empty : $"AND {TConnection.Quote(req.StationField)} = @StationId";
                     object o;
-                    if ((o = a.ExecuteReadString($"SELECT TranNo FROM sys_trannos WHERE TranType = @TranType {stationWhere} LIMIT 1", type, station, user)) != null)
+                    if ((o = conn.ExecuteReadString($"SELECT TranNo FROM sys_trannos WHERE TranType = @TranType {stationWhere} LIMIT 1", type, station, user)) != null)
                     {
                         rNo = Convert.ToUInt32(o);
                         nTranNo.Value = rNo;
-                        if (a.ExecuteReadString($"SELECT Id FROM {TConnection.Quote(req.TranTable)} WHERE TranNo = @TranNo {stationWhere}", nTranNo, station) == null)
+                        if (conn.ExecuteReadString($"SELECT Id FROM {TConnection.Quote(req.TranTable)} WHERE TranNo = @TranNo {stationWhere}", nTranNo, station) == null)
                         {
                             return rNo;
                         }
@@ -159,11 +159,11 @@ namespace QueueServer.Controllers
 
                     using (l.WriteLock())
                     {
-                        rNo = Convert.ToUInt32(a.ExecuteReadString($"SELECT MAX(TranNo) FROM sys_trannos WHERE TranType = @TranType {stationWhere}", type, station)) + 1;
+                        rNo = Convert.ToUInt32(conn.ExecuteReadString($"SELECT MAX(TranNo) FROM sys_trannos WHERE TranType = @TranType {stationWhere}", type, station)) + 1;
                         string stationField = req.StationField.Length == 0 ? string.Empty : "," + TConnection.Quote(req.StationField);
                         string stationValue = req.StationField.Length == 0 ? string.Empty : ",@StationId";
                         nTranNo.Value = rNo;
-                        a.ExecuteString($"INSERT INTO sys_trannos(TranType{stationField}, TranNo)VALUES(@TranType{stationValue},@TranNo)ON DUPLICATE KEY UPDATE TranNo = @TranNo", type, station, user, nTranNo);
+                        conn.ExecuteString($"INSERT INTO sys_trannos(TranType{stationField}, TranNo)VALUES(@TranType{stationValue},@TranNo)ON DUPLICATE KEY UPDATE TranNo = @TranNo", type, station, user, nTranNo);
                         return rNo;
                     }
                 });
