@@ -103,9 +103,6 @@ namespace TWebApi
 
         /// <summary>The exception's message as a 500 answer.</summary>
         public static IHttpActionResult Result(this Exception e) => Text(HttpStatusCode.InternalServerError, Jil.JSON.Serialize(e.Message()), "application/json");
-        public static IHttpActionResult CreateError(this Exception e) => e.Result();
-        public static IHttpActionResult IError(this Exception e) => e.Result();
-        public static IHttpActionResult ReturnErrorException(this ApiController controller, Exception e) => e.Result();
 
         /// <summary>The date as yyyyMMdd, the server's date index.</summary>
         public static int ToLocalIndex(this DateTime date) => date.ToInt();

@@ -23,7 +23,7 @@ namespace QueueServer.Controllers
             }
             catch (Exception ex)
             {
-                return ex.CreateError();
+                return ex.Result();
             }
         }
         [HttpPost]
@@ -42,7 +42,7 @@ namespace QueueServer.Controllers
             }
             catch (Exception ex)
             {
-                return ex.CreateError();
+                return ex.Result();
             }
         }
         public async Task<IHttpActionResult> PostGetData()
@@ -57,7 +57,7 @@ namespace QueueServer.Controllers
             }
             catch (Exception ex)
             {
-                return ex.CreateError();
+                return ex.Result();
             }
         }
         public async Task<IHttpActionResult> PostMarkValue()
@@ -82,7 +82,7 @@ namespace QueueServer.Controllers
             }
             catch (Exception ex)
             {
-                return ex.CreateError();
+                return ex.Result();
             }
         }
         public async Task<IHttpActionResult> PostMarkTime()
@@ -109,7 +109,7 @@ namespace QueueServer.Controllers
             }
             catch (Exception ex)
             {
-                return ex.CreateError();
+                return ex.Result();
             }
         }
 
@@ -128,7 +128,7 @@ namespace QueueServer.Controllers
             }
             catch (Exception ex)
             {
-                return ex.CreateError();
+                return ex.Result();
             }
         }
         public async Task<IHttpActionResult> PostSaveSignatories()
@@ -167,7 +167,7 @@ namespace QueueServer.Controllers
             }
             catch (Exception ex)
             {
-                return ex.CreateError();
+                return ex.Result();
             }
         }
 

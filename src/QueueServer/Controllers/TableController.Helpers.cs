@@ -15,10 +15,6 @@ namespace QueueServer.Controllers
         /// <summary>206: the request was read but the answer is a reason, not the data.</summary>
         protected IHttpActionResult PartialContent<T>(T content) => Content((HttpStatusCode)206, content);
 
-        protected IHttpActionResult Exception(Exception e) => e.Result();
-        protected IHttpActionResult ErrMes(Exception e) => e.Result();
-        protected IHttpActionResult ErrHandle(Exception e) => e.Result();
-        protected IHttpActionResult Fail(Exception e) => e.Result();
         protected IHttpActionResult NotModified() => StatusCode(HttpStatusCode.NotModified);
         protected IHttpActionResult IEntity(string message = "") => Content((HttpStatusCode)422, message);
 

@@ -30,7 +30,7 @@ public partial class TableController : ApiController
     }
     catch (Exception ex)
     {
-      return ErrHandle(ex);
+      return ex.Result();
     }
   }
 
@@ -71,7 +71,7 @@ public partial class TableController : ApiController
     }
     catch (Exception ex)
     {
-      return ErrHandle(ex);
+      return ex.Result();
     }
   }
 
@@ -115,7 +115,7 @@ public partial class TableController : ApiController
     }
     catch (Exception ex)
     {
-      return ErrHandle(ex);
+      return ex.Result();
     }
   }
 
@@ -148,7 +148,7 @@ public partial class TableController : ApiController
     }
     catch (Exception ex)
     {
-      return ErrHandle(ex);
+      return ex.Result();
     }
   }
 
@@ -174,7 +174,7 @@ public partial class TableController : ApiController
     }
     catch (Exception ex)
     {
-      return ErrHandle(ex);
+      return ex.Result();
     }
   }
 
@@ -191,7 +191,7 @@ public partial class TableController : ApiController
     }
     catch (Exception ex)
     {
-      return ErrHandle(ex);
+      return ex.Result();
     }
   }
 
@@ -206,7 +206,7 @@ public partial class TableController : ApiController
     }
     catch (Exception ex)
     {
-      return ErrHandle(ex);
+      return ex.Result();
     }
   }
 }

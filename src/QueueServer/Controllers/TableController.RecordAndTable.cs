@@ -54,7 +54,7 @@ namespace QueueServer.Controllers
 				conn.ExecSql ("insert into action_history (UserId,UserType,FormId,ActionId,ActionInfo) values(@uid,@ut,@fid,@aid,concat('Создана запись Id=',cast(@id as char),'. ',@inf))", x.UserId, x.UserType, x.ActForm, (byte)ActType.Create, newId, x.ActInfo);
 
 				return Ok (JSON.Serialize(newId));
-			} catch (Exception ex) { return Exception (ex); }
+			} catch (Exception ex) { return ex.Result(); }
 		}
 
 		// Редактирование записи. Требует авторизации.
@@ -100,7 +100,7 @@ namespace QueueServer.Controllers
 				conn.ExecSql ("insert into action_history (UserId,UserType,FormId,ActionId,ActionInfo) values(@uid,@ut,@fid,@aid,concat('Изменен реквизит Id=',cast(@id as char),'. ',@inf))", x.UserId, x.UserType, x.ActForm, (byte)ActType.Update, x.Id, x.ActInfo);
 
 				return Ok (JSON.Serialize(count));
-			} catch (Exception ex) { return Exception (ex); }
+			} catch (Exception ex) { return ex.Result(); }
 		}
 
 		// Смена пароля. Требует авторизации.
@@ -116,7 +116,7 @@ namespace QueueServer.Controllers
 					return Ok ();
 				else
 					return NotFound ();
-			} catch (Exception ex) { return Exception (ex); }
+			} catch (Exception ex) { return ex.Result(); }
 		}
 
 		// Поиск записей с LIKE в выбранном реквизите. Может содержать код для генерации отчета. Требует авторизации.
@@ -155,7 +155,7 @@ namespace QueueServer.Controllers
 						read (r, li);
 				}
 				return TWebUtil.OkJson (li);
-			} catch (Exception ex) { return Exception (ex); }
+			} catch (Exception ex) { return ex.Result(); }
 		}
 
 		// Поиск записей с LIKE в выбранном реквизите. Не может содержать additionalFields. Требует авторизации.
@@ -193,7 +193,7 @@ namespace QueueServer.Controllers
 					}
 				}
 				return NotFound ();
-			} catch (Exception ex) { return Exception (ex); }
+			} catch (Exception ex) { return ex.Result(); }
 		}
 
 		// Отдает найденные записи. Требует авторизации.
@@ -228,7 +228,7 @@ namespace QueueServer.Controllers
 					}
 				}
 				return NotFound ();
-			} catch (Exception ex) { return Exception (ex); }
+			} catch (Exception ex) { return ex.Result(); }
 		}
 
 		// Отдает значения запрошенного столбца. Можно задать дополнительные условия. Требует авторизации.
@@ -243,7 +243,7 @@ namespace QueueServer.Controllers
 						read (r, li);
 					return TWebUtil.OkJson (li);
 				}
-			} catch (Exception ex) { return Exception (ex); }
+			} catch (Exception ex) { return ex.Result(); }
 		}
 
 		// Обновление записи, дату поменять не надо, там триггер. Требует авторизации.
@@ -255,7 +255,7 @@ namespace QueueServer.Controllers
 				return conn.ExecSql ($"update {TConnection.Quote(x.TableName)} set {TConnection.Quote(x.Field)}=if({TConnection.Quote(x.Field)}>0,{0 - x.columnField},{x.columnField}*-1) where find_in_set(Id, @ids)",
 					TParam.Create ("@ids", x.ListId.Replace (" ", ""))) > 0 ? Ok ()
 					: NotModified ();
-			} catch (Exception ex) { return Exception (ex); }
+			} catch (Exception ex) { return ex.Result(); }
 		}
 
 		// Операторы сравнения, которые можно передать в поиск.

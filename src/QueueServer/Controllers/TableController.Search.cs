@@ -187,7 +187,7 @@ namespace QueueServer.Controllers {
 				}
 				return Ok<object>(null);
 			} catch (Exception e) {
-				return ErrMes(e);
+				return e.Result();
 			}
 		}
 
@@ -236,7 +236,7 @@ namespace QueueServer.Controllers {
 					return Ok<object>(null);
 				}
 			} catch (Exception e) {
-				return ErrMes(e);
+				return e.Result();
 			}
 		}
 
@@ -279,7 +279,7 @@ namespace QueueServer.Controllers {
 					return Ok<object>(null);
 				}
 			} catch (Exception e) {
-				return ErrMes(e);
+				return e.Result();
 			}
 		}
 
@@ -322,7 +322,7 @@ namespace QueueServer.Controllers {
 					return Ok<object>(null);
 				}
 			} catch (Exception e) {
-				return ErrMes(e);
+				return e.Result();
 			}
 		}
 

@@ -52,7 +52,7 @@ namespace QueueServer.Controllers {
                     }
                 }
                 return Ok(JSON.Serialize<List<NoNamePosition>>(result, JSON.Options));
-            } catch (Exception ex) { return Fail(ex); }
+            } catch (Exception ex) { return ex.Result(); }
         }
 
         [HttpPost, Route("newcode")]
@@ -73,7 +73,7 @@ namespace QueueServer.Controllers {
                 } while (conn.GetScalarValue("SELECT 1 FROM " + QuoteName(req.TableName) + " WHERE ?p_NewCode = " + QuoteName(req.Cond),
                     p_NewCode) != null);
                 return Ok(JSON.Serialize<System.String>(r, JSON.Options));
-            } catch (Exception ex) { return Fail(ex); }
+            } catch (Exception ex) { return ex.Result(); }
         }
     }
 }

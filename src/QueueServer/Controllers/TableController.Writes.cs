@@ -28,7 +28,7 @@ namespace QueueServer.Controllers
             }
             catch (Exception x)
             {
-                return x.IError();
+                return x.Result();
             }
         }
 
@@ -49,7 +49,7 @@ namespace QueueServer.Controllers
             }
             catch (Exception x)
             {
-                return x.IError();
+                return x.Result();
             }
         }
 
@@ -91,7 +91,7 @@ namespace QueueServer.Controllers
             }
             catch (Exception x)
             {
-                return x.IError();
+                return x.Result();
             }
         }
 
@@ -125,7 +125,7 @@ namespace QueueServer.Controllers
             }
             catch (Exception x)
             {
-                return x.IError();
+                return x.Result();
             }
         }
 
@@ -171,7 +171,7 @@ namespace QueueServer.Controllers
             }
             catch (Exception x)
             {
-                return x.IError();
+                return x.Result();
             }
         }
     }

@@ -757,7 +757,7 @@ namespace QueueServer.Controllers
             }
             catch (Exception e)
             {
-                return this.ReturnErrorException(e);
+                return e.Result();
             }
         }
 
@@ -771,7 +771,7 @@ namespace QueueServer.Controllers
             }
             catch (Exception e)
             {
-                return this.ReturnErrorException(e);
+                return e.Result();
             }
         }
 
@@ -786,7 +786,7 @@ namespace QueueServer.Controllers
             }
             catch (Exception e)
             {
-                return this.ReturnErrorException(e);
+                return e.Result();
             }
         }
 
