@@ -16,17 +16,17 @@ public partial class TableController : ApiController
     try
     {
       RequestTranExist requestTranExist = await TWebUtil.RequestJson<RequestTranExist>(Request);
-      MySqlParameter mySqlParameter = TConnection.Par("Id", MySqlDbType.UInt32, requestTranExist.Id);
-      foreach (string text in requestTranExist.TranTables.Split(','))
+      MySqlParameter id = TConnection.Par("Id", MySqlDbType.UInt32, requestTranExist.Id);
+      foreach (string tranTable in requestTranExist.TranTables.Split(','))
       {
-        string[] array = text.Split(':');
-        string field = array.Length == 2 ? requestTranExist.Field : array[2];
-        if (conn.QueryScalar("select 1 from `" + array[0].Replace("`", "``") + "` where `" + field.Replace("`", "``") + "` " + requestTranExist.Cond + " `Id` = \x003f", new MySqlParameter[] { mySqlParameter }) != null)
+        string[] parts = tranTable.Split(':');
+        string field = parts.Length == 2 ? requestTranExist.Field : parts[2];
+        if (conn.QueryScalar("select 1 from `" + parts[0].Replace("`", "``") + "` where `" + field.Replace("`", "``") + "` " + requestTranExist.Cond + " `Id` = ?", new MySqlParameter[] { id }) != null)
         {
-          return this.Ok<string>(JSON.Serialize<string>(array[1], Options.ISO8601IncludeInherited));
+          return Ok<string>(JSON.Serialize<string>(parts[1], Options.ISO8601IncludeInherited));
         }
       }
-      return this.Ok<object>((object)null);
+      return Ok<object>(null);
     }
     catch (Exception ex)
     {
@@ -41,24 +41,24 @@ public partial class TableController : ApiController
     try
     {
       RequestQueryProgress requestQueryProgress = await TWebUtil.RequestJson<RequestQueryProgress>(Request);
-      string strSql = requestQueryProgress.Sql.Replace('"', '`');
+      string sql = requestQueryProgress.Sql.Replace('"', '`');
       MySqlParameter[] pars = ToParameters(requestQueryProgress.Pars, 0);
       ok_QueryProgress(requestQueryProgress.ProgressId, 0U, 0U);
-      MySqlDataReader mySqlDataReader = conn.Query(strSql, pars);
+      MySqlDataReader mySqlDataReader = conn.Query(sql, pars);
       try
       {
         int fieldCount = mySqlDataReader.FieldCount;
         List<string[]> list = new List<string[]>();
-        for (uint num1 = 0U; mySqlDataReader.Read(); num1 += 1U)
+        for (uint index = 0U; mySqlDataReader.Read(); index += 1U)
         {
-          uint num2 = num1 + 1U;
-          if (num2 % 128U == 0U)
-            notify_QueryProgress(requestQueryProgress.ProgressId, num2);
-          string[] strArray = new string[fieldCount];
+          uint count = index + 1U;
+          if (count % 128U == 0U)
+            notify_QueryProgress(requestQueryProgress.ProgressId, count);
+          string[] row = new string[fieldCount];
           int i;
           for (i = 0; i < fieldCount; i += 1)
-            strArray[i] = Convert.ToString(mySqlDataReader[i]);
-          list.Add(strArray);
+            row[i] = Convert.ToString(mySqlDataReader[i]);
+          list.Add(row);
         }
         ok_QueryProgress(requestQueryProgress.ProgressId);
         return TWebUtil.OkJson<List<string[]>>(list);
@@ -81,11 +81,10 @@ public partial class TableController : ApiController
     try
     {
       RequestQuery requestQuery = await TWebUtil.RequestJson<RequestQuery>(Request);
-      string str = requestQuery.Sql.Replace('"', '`');
-      string[] strArray1 = str.Split(';');
+      string[] statements = requestQuery.Sql.Replace('"', '`').Split(';');
       MySqlParameter[] pars = ToParameters(requestQuery.Pars, 0);
-      List<List<string[]>> lists = new List<List<string[]>>();
-      foreach (string sql in strArray1)
+      List<List<string[]>> tables = new List<List<string[]>>();
+      foreach (string sql in statements)
       {
         MySqlDataReader mySqlDataReader = conn.Query(sql, pars);
         try
@@ -94,14 +93,14 @@ public partial class TableController : ApiController
           List<string[]> list = new List<string[]>();
           while (mySqlDataReader.Read())
           {
-            string[] strArray2 = new string[fieldCount];
+            string[] row = new string[fieldCount];
             for (int i = 0; i < fieldCount; i += 1)
             {
-              strArray2[i] = Convert.ToString(mySqlDataReader[i]);
+              row[i] = Convert.ToString(mySqlDataReader[i]);
             }
-            list.Add(strArray2);
+            list.Add(row);
           }
-          lists.Add(list);
+          tables.Add(list);
         }
         finally
         {
@@ -111,7 +110,7 @@ public partial class TableController : ApiController
           }
         }
       }
-      return this.Ok<string>(JSON.Serialize<List<List<string[]>>>(lists, Options.ISO8601IncludeInherited));
+      return Ok<string>(JSON.Serialize<List<List<string[]>>>(tables, Options.ISO8601IncludeInherited));
     }
     catch (Exception ex)
     {
@@ -129,16 +128,16 @@ public partial class TableController : ApiController
       try
       {
         int fieldCount = mySqlDataReader.FieldCount;
-        string[] strArray;
+        string[] row;
         if (mySqlDataReader.Read())
         {
-          strArray = new string[fieldCount];
+          row = new string[fieldCount];
           for (int i = 0; i < fieldCount; i += 1)
-            strArray[i] = Convert.ToString(mySqlDataReader[i]);
+            row[i] = Convert.ToString(mySqlDataReader[i]);
         }
         else
-          strArray = (new string[0]);
-        return this.Ok<string>(JSON.Serialize<string[]>(strArray, Options.ISO8601IncludeInherited));
+          row = new string[0];
+        return Ok<string>(JSON.Serialize<string[]>(row, Options.ISO8601IncludeInherited));
       }
       finally
       {
@@ -164,7 +163,7 @@ public partial class TableController : ApiController
         List<string> list = new List<string>();
         while (mySqlDataReader.Read())
           list.Add(Convert.ToString(mySqlDataReader[0]));
-        return this.Ok<string>(JSON.Serialize<List<string>>(list, Options.ISO8601IncludeInherited));
+        return Ok<string>(JSON.Serialize<List<string>>(list, Options.ISO8601IncludeInherited));
       }
       finally
       {
@@ -184,10 +183,10 @@ public partial class TableController : ApiController
     try
     {
       RequestQuery requestQuery = await TWebUtil.RequestJson<RequestQuery>(Request);
-      object param_Value = conn.QueryScalar(requestQuery.Sql.Replace('"', '`'), ToParameters(requestQuery.Pars, 0));
-      if (param_Value == null)
-        return this.Ok<object>((object)null);
-      return this.Ok<string>(JSON.Serialize<string>(Convert.ToString(param_Value), Options.ISO8601IncludeInherited));
+      object value = conn.QueryScalar(requestQuery.Sql.Replace('"', '`'), ToParameters(requestQuery.Pars, 0));
+      if (value == null)
+        return Ok<object>(null);
+      return Ok<string>(JSON.Serialize<string>(Convert.ToString(value), Options.ISO8601IncludeInherited));
     }
     catch (Exception ex)
     {
@@ -201,8 +200,8 @@ public partial class TableController : ApiController
     try
     {
       RequestIdFromField requestIdFromField = await TWebUtil.RequestJson<RequestIdFromField>(Request);
-      object param_ = conn.QueryScalar("select `Id` from `" + requestIdFromField.TableName.Replace("`", "``") + "` where `" + requestIdFromField.Field.Replace("`", "``") + "` = \x003f", new MySqlParameter[] { TConnection.Par("value", MySqlDbType.VarChar, requestIdFromField.Value) });
-      return TWebUtil.OkJson<uint>(param_ == null ? 0U : Convert.ToUInt32(param_));
+      object id = conn.QueryScalar("select `Id` from `" + requestIdFromField.TableName.Replace("`", "``") + "` where `" + requestIdFromField.Field.Replace("`", "``") + "` = ?", new MySqlParameter[] { TConnection.Par("value", MySqlDbType.VarChar, requestIdFromField.Value) });
+      return TWebUtil.OkJson<uint>(id == null ? 0U : Convert.ToUInt32(id));
     }
     catch (Exception ex)
     {
