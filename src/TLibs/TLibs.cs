@@ -48,7 +48,6 @@ namespace TLibs
     public static class TFunc
     {
         public static string Str(object value) => Convert.ToString(value, CultureInfo.InvariantCulture) ?? string.Empty;
-        public static uint UInt(string value) => uint.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out uint v) ? v : (uint)Math.Max(0, Math.Min(uint.MaxValue, double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out double d) ? d : 0));
         public static string Trim(string value) => (value ?? string.Empty).Trim();
         public static int Len(string value) => value?.Length ?? 0;
         public static char CharAt(string value, int index) => index < Len(value) ? value[index] : '\0';

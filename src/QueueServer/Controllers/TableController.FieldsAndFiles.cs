@@ -28,7 +28,7 @@ namespace QueueServer.Controllers
 			{
 				#region Paramètre
 
-				RequestFieldFromId req = (await TWebUtil.RequestJson<RequestFieldFromId>(Request));
+				RequestFieldFromId req = await TWebUtil.RequestJson<RequestFieldFromId>(Request);
 
 				#endregion
 
@@ -59,7 +59,7 @@ namespace QueueServer.Controllers
 			{
 				#region Paramètre
 
-				RequestFieldsFromId req = (await TWebUtil.RequestJson<RequestFieldsFromId>(Request));
+				RequestFieldsFromId req = await TWebUtil.RequestJson<RequestFieldsFromId>(Request);
 
 				MySqlParameter param = TConnection.Par("?Id", MySqlDbType.UInt32, req.Id);
 
@@ -103,7 +103,7 @@ namespace QueueServer.Controllers
 			{
 				#region Paramètre
 
-				RequestIdCheckExist req = (await TWebUtil.RequestJson<RequestIdCheckExist>(Request));
+				RequestIdCheckExist req = await TWebUtil.RequestJson<RequestIdCheckExist>(Request);
 
 				#endregion
 
@@ -130,7 +130,7 @@ namespace QueueServer.Controllers
 			{
 				#region Paramètre
 
-				RequestIdName param = (await TWebUtil.RequestJson<RequestIdName>(Request));
+				RequestIdName param = await TWebUtil.RequestJson<RequestIdName>(Request);
 
 				var nameParam = TConnection.Par("?Name", MySqlDbType.VarChar, param.Name);
 
@@ -191,7 +191,7 @@ namespace QueueServer.Controllers
 			{
 				#region Paramètre
 
-				RequestNonQuery param = (await TWebUtil.RequestJson<RequestNonQuery>(Request));
+				RequestNonQuery param = await TWebUtil.RequestJson<RequestNonQuery>(Request);
 
 				string sql = param.Sql.Replace('\r', ' ');
 
@@ -207,7 +207,7 @@ namespace QueueServer.Controllers
 
 						collParams[i] = TConnection.Par(param.Pars[i].Name,
 							TWebUtil.SqlDataTypes[datatype],
-							((Func<string, object>[])TWebUtil.ParamValue)[datatype](param.Pars[i].Value));
+							TWebUtil.ParamValue[datatype](param.Pars[i].Value));
 					}
 				}
 
@@ -292,7 +292,7 @@ namespace QueueServer.Controllers
 
 					int exAftrUpld = Convert.ToInt32(header["ExAftrUpld"]);
 
-					conn.CommitError(exAftrInfo, Program.ExecAfterUpload[exAftrUpld](conn, file.LocalFileName, header).ToString());
+					conn.CommitError(exAftrInfo, Program.ExecAfterUpload[exAftrUpld](conn, file.LocalFileName, header));
 
 					break;
 				}
@@ -320,11 +320,11 @@ namespace QueueServer.Controllers
 			{
 				#region Param
 
-				int ExAftrInfo = (await TWebUtil.RequestJson<int>(Request));
+				int exAftrInfo = await TWebUtil.RequestJson<int>(Request);
 
 				string errorStr = String.Empty;
 
-				if (!conn.SelectError(ExAftrInfo, out errorStr))
+				if (!conn.SelectError(exAftrInfo, out errorStr))
 					errorStr = String.Empty;
 
 				#endregion
@@ -346,7 +346,7 @@ namespace QueueServer.Controllers
 		{
 			try
 			{
-				RequestRetrieveFile req = (await TWebUtil.RequestJson<RequestRetrieveFile>(Request));
+				RequestRetrieveFile req = await TWebUtil.RequestJson<RequestRetrieveFile>(Request);
 
 				string path = req.SaveFolder + "\\" + req.FileName;
 

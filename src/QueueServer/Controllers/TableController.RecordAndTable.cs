@@ -7,6 +7,7 @@ using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
 using System.Web.Http;
+using QueueServer.Models;
 using TLibs;
 using TWebApi;
 
@@ -39,7 +40,7 @@ namespace QueueServer.Controllers
 				}
 
 				// Параметры для вставки в таблицу.
-				int ep = x.ExecPar == 255 ? x.Pars.Length : (int)x.ExecPar; // Если 255, то берется все параметры, иначе то количество, что прилетело.
+				int ep = x.ExecPar == (byte)ExecParam.ExecAll ? x.Pars.Length : x.ExecPar; // Если 255, то берется все параметры, иначе то количество, что прилетело.
 				TParam.SetArray (x.Pars, ep, 1, 0, out MySqlParameter[] pars, out StringBuilder row1, out StringBuilder row2);
 				var sb = new StringBuilder ("insert into ").Append (TConnection.Quote(x.TableName));
 				sb.Append (" (ActiveFlag,");
@@ -82,7 +83,7 @@ namespace QueueServer.Controllers
 					} while (index != 0);
 				}
 				// Параметры для вставки в таблицу.
-				int ep = x.ExecPar == 255 ? x.Pars.Length : (int)x.ExecPar; // Если 255, то берется все параметры, иначе то количество, что прилетело.
+				int ep = x.ExecPar == (byte)ExecParam.ExecAll ? x.Pars.Length : x.ExecPar; // Если 255, то берется все параметры, иначе то количество, что прилетело.
 				TParam.SetArray (x.Pars, ep, 1, 0, out MySqlParameter[] pars, out StringBuilder sb);
 				sb.Insert (0, " set LastChangeDate=curdate(),LastChangeTime=now(),ChangeUserId=@upar,");
 				sb.Insert (0, TConnection.Quote(x.TableName));

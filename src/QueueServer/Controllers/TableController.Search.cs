@@ -179,8 +179,8 @@ namespace QueueServer.Controllers {
 				using (MySqlDataReader dr = TSqlMy.SqlDataReader(conn, "SELECT VERSION(),DATABASE()")) {
 					if (dr.IsFirst()) {
 						string[] r = new string[3];
-						r[0] = TLibs.TFunc.Str(dr.GetString(0).TrimEnd());
-						r[1] = TLibs.TFunc.Str(dr.GetString(1).TrimEnd());
+						r[0] = TFunc.Str(dr.GetString(0).TrimEnd());
+						r[1] = TFunc.Str(dr.GetString(1).TrimEnd());
 						r[2] = TApp.Database;
 						return Ok<string[]>(r);
 					}
@@ -205,9 +205,9 @@ namespace QueueServer.Controllers {
 					if (dr.IsFirst()) {
 						UInt32 uid = dr.GetUInt32(0);
 						if (request.Revalidate)
-							return Ok<string>(JSON.Serialize<string[]>(new string[] { TLibs.TFunc.Str(uid) }));
+							return Ok<string>(JSON.Serialize<string[]>(new string[] { TFunc.Str(uid) }));
 						int len = dr.FieldCount;
-						string[] result = new String[ len + 3 ];
+						string[] result = new string[len + 3];
 						double n = (double)uid * 500 + 500;
 						result[0] = TFunc.Str(n * n / 3);
 
@@ -215,11 +215,9 @@ namespace QueueServer.Controllers {
 							result[i] = TSqlMy.GetString(dr, i);
 
 						if (request.Revalidate) {
-							string[] v = new string[] { TLibs.TFunc.Str(uid) };
-							return Ok<string>(Jil.JSON.Serialize<string[]>(v)); ;
+							string[] v = new string[] { TFunc.Str(uid) };
+							return Ok<string>(Jil.JSON.Serialize<string[]>(v));
 						} else {
-							uint SessionNo = TFunc.UInt(result[0]);
-							string SessionId = result[1];
 							string url = TSqlMy.SqlLookup(conn, "`" + TApp.Database + "`.isto", "Destination", "TableName", request.TableName, "Id", uid);
 							result[len] = TFunc.Str(url);
 							result[len + 2] = TFunc.Str(TApp.Database);
@@ -230,7 +228,7 @@ namespace QueueServer.Controllers {
 								realityemail = realityemail + arr[i] + "";
 							result[len + 1] = TFunc.Trim(realityemail) == string.Empty ? string.Empty : realityemail;
 
-							return Ok<string>(Jil.JSON.Serialize<string[]>(result)); ;
+							return Ok<string>(Jil.JSON.Serialize<string[]>(result));
 						}
 					}
 					return Ok<object>(null);

@@ -33,15 +33,12 @@ namespace QueueServer.Controllers {
         public async Task<IHttpActionResult> GetSignatories() {
             try {
                 var req = await TWebUtil.RequestJson<RequestGetSignatories>(Request);
-                uint user_id = req.UserId;
-                byte user_type = req.UserType;
-                byte act_form = req.ActForm;
                 List<NoNamePosition> result = new List<NoNamePosition>();
-                MySqlParameter p_CoId = new MySqlParameter("@p_user_id", MySqlDbType.UInt32) { Value = user_id };
-                MySqlParameter p_UserType = new MySqlParameter("@p_user_type", MySqlDbType.Byte) { Value = user_type };
-                MySqlParameter p_ActForm = new MySqlParameter("@p_act_form", MySqlDbType.VarChar) { Value = act_form };
-                using (var r = conn.TableRead("SEL_SIGNATORIES", p_CoId, p_UserType, p_ActForm)) {
-                    while (r.Read() == true) {
+                MySqlParameter p_UserId = new MySqlParameter("@p_user_id", MySqlDbType.UInt32) { Value = req.UserId };
+                MySqlParameter p_UserType = new MySqlParameter("@p_user_type", MySqlDbType.Byte) { Value = req.UserType };
+                MySqlParameter p_ActForm = new MySqlParameter("@p_act_form", MySqlDbType.VarChar) { Value = req.ActForm };
+                using (var r = conn.TableRead("SEL_SIGNATORIES", p_UserId, p_UserType, p_ActForm)) {
+                    while (r.Read()) {
                         result.Add(new NoNamePosition {
                             No = r.GetByte(0),
                             Name = r.GetString(1),
@@ -61,10 +58,10 @@ namespace QueueServer.Controllers {
                 var req = await TWebUtil.RequestJson<RequestNewCode>(Request);
                 string prefix = req.Prefix;
                 MySqlParameter p_Prefix = new MySqlParameter("@p_Prefix", MySqlDbType.VarChar) { Value = prefix + "%" };
-                object _max = conn.GetScalarValue("SELECT MAX(`code`) FROM " +
+                object maxCode = conn.GetScalarValue("SELECT MAX(`code`) FROM " +
                                      QuoteName(req.TableName) + " WHERE (" + QuoteName(req.Cond) + " LIKE ?p_Prefix) AND (CHAR_LENGTH(`code`) = " +
                                      (prefix.Length + req.Digits) + ")", p_Prefix);
-                uint max = _max == null ? 0 : Convert.ToUInt32(_max.ToString().Substring(prefix.Length));
+                uint max = maxCode == null ? 0 : Convert.ToUInt32(maxCode.ToString().Substring(prefix.Length));
                 string r = String.Empty;
                 MySqlParameter p_NewCode = new MySqlParameter("@p_NewCode", MySqlDbType.VarChar) { Value = r };
                 do {
@@ -72,7 +69,7 @@ namespace QueueServer.Controllers {
                     p_NewCode.Value = r;
                 } while (conn.GetScalarValue("SELECT 1 FROM " + QuoteName(req.TableName) + " WHERE ?p_NewCode = " + QuoteName(req.Cond),
                     p_NewCode) != null);
-                return Ok(JSON.Serialize<System.String>(r, JSON.Options));
+                return Ok(JSON.Serialize<string>(r, JSON.Options));
             } catch (Exception ex) { return ex.Result(); }
         }
     }

@@ -67,8 +67,7 @@ namespace QueueServer.Controllers
                     string[] tables = req.TranTables.Split('|');
                     for (int i = 0; i < tables.Length; i++)
                     {
-                        string tt = tables[i];
-                        string[] ts = tt.Split('.');
+                        string[] ts = tables[i].Split('.');
                         string table = ts.Length == 1 ? req.TableName : ts[0];
                         if (conn.ExecuteReadString($"SELECT Id FROM {TConnection.Quote(ts[ts.Length - 1])} AS a LEFT JOIN {TConnection.Quote(table)} As b ON a.{TConnection.Quote(req.TranCond)} = b.Id WHERE b.Id = @Id", par) != null)
                         {
