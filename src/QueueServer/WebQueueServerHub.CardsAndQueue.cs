@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Text;
 using Microsoft.AspNet.SignalR;
@@ -118,7 +119,7 @@ namespace QueueServer
             try
             {
                 clients[Context.ConnectionId].Office.QueueId = 0;
-                bool closed = database.Commit("close_counter",
+                database.Commit("close_counter",
                     new MySqlParameter("@id", MySqlDbType.VarChar) { Value = Context.ConnectionId });
                 Clients.Caller.update(MsgId(), nameof(CloseCounter));
                 Broadcast("offline:" + lane, Role.Admin, Role.Display);
@@ -164,7 +165,7 @@ namespace QueueServer
                 if (clients.TryGetValue(Context.ConnectionId, out rec) && rec.Office != null)
                 {
                     rec.Office.QueueId = state.QueueId;
-                    bool saved = database.Commit("update_counter",
+                    database.Commit("update_counter",
                         new MySqlParameter("@id", MySqlDbType.VarChar) { Value = Context.ConnectionId },
                         new MySqlParameter("@queueid", MySqlDbType.UInt32) { Value = state.QueueId });
                 }
@@ -211,7 +212,7 @@ namespace QueueServer
                 foreach (var item in offices)
                 {
                     output = string.Concat(output, ";", item.Office.Id, ",", item.Office.Name, ",", item.Office.Lane[0], ",", item.Office.MaxNo, ",");
-                    bool created = database.Commit(string.Concat("create_queue_", item.Office.Id, "_waiting"));
+                    database.Commit(string.Concat("create_queue_", item.Office.Id, "_waiting"));
                     using (var reader = database.Read(string.Concat("select_waiting_", item.Office.Id, "_count"), dateParam))
                     {
                         if (reader.Read())
@@ -324,7 +325,7 @@ namespace QueueServer
                     }
                     else
                     {
-                        bool updated = database.Commit(string.Format("update_{0}_ticket", dbname), pid, poffice);
+                        database.Commit(string.Format("update_{0}_ticket", dbname), pid, poffice);
                     }
                 }
             }
@@ -385,7 +386,7 @@ namespace QueueServer
             return GetCalled(officeId, lastCalled, "_last");
         }
 
-        private CalledRec GetCalled(byte officeId, System.Collections.Concurrent.ConcurrentDictionary<byte, CalledRec> cache, string which)
+        private CalledRec GetCalled(byte officeId, ConcurrentDictionary<byte, CalledRec> cache, string which)
         {
             int today = DateTime.Now.ToInt();
             CalledRec rec;
@@ -655,7 +656,7 @@ namespace QueueServer
             uint id = Str.AsUInt(data[1]);
             List<StudLedger> recs = new List<StudLedger>();
             MySqlParameter docParam = new MySqlParameter("@doc", MySqlDbType.Int32) { Value = 0 };
-            int partType = 2;
+            int partType = (int)DocType.Billing;
             try
             {
                 using (var reader = database.Read(string.Format("select_ledger {0}", Program.SiasDb),

@@ -41,8 +41,7 @@ namespace QueueServer
 
         public override Task OnDisconnected(bool stopCalled)
         {
-            ClientRec ret;
-            var removed = clients.TryRemove(Context.ConnectionId, out ret);
+            clients.TryRemove(Context.ConnectionId, out ClientRec _);
 
             try
             {
@@ -59,7 +58,7 @@ namespace QueueServer
             try
             {
                 string sql = "delete from check_device where ed<@time";
-                bool retValue = con.Commit(sql, new MySqlParameter("@time", MySqlDbType.Int32) { Value = DateTime.Now.AddHours(-26280).ToInt() });
+                con.Commit(sql, new MySqlParameter("@time", MySqlDbType.Int32) { Value = DateTime.Now.AddHours(-26280).ToInt() });
 
                 using (var dr = con.Read("select_clients"))
                     while (dr.Read())
@@ -81,7 +80,7 @@ namespace QueueServer
             }
             catch (Exception e)
             {
-                string a = TranslateError(e);
+                TranslateError(e);
             }
         }
 
@@ -338,12 +337,12 @@ namespace QueueServer
             {
                 if (id == 0u)
                 {
-                    bool added = database.Commit("insert_user", ref lastId, ref rows, pars);
+                    database.Commit("insert_user", ref lastId, ref rows, pars);
                     id = (uint)lastId;
                 }
                 else
                 {
-                    bool updated = database.Commit("update_user", pars);
+                    database.Commit("update_user", pars);
                 }
                 Broadcast(string.Format("user:{0}:{1}:{2}:{3}:{4}", id, code, name, role, officeId), Role.Admin, Role.Guard);
             }
@@ -378,7 +377,7 @@ namespace QueueServer
             };
             try
             {
-                bool done = database.Commit("reset_password", pars);
+                database.Commit("reset_password", pars);
                 Clients.Caller.update(MsgId(), "password:" + password);
             }
             catch (Exception e)
@@ -442,7 +441,7 @@ namespace QueueServer
             {
                 if (id == 0)
                 {
-                    bool added = database.Commit("insert_office", ref lastId, ref rows, pars);
+                    database.Commit("insert_office", ref lastId, ref rows, pars);
                     id = (ushort)lastId;
                     CreateOfficeTables(id);
                 }
@@ -619,8 +618,7 @@ namespace QueueServer
 
             public void Update(TLock locker)
             {
-                TConnection con = database;
-                using (var reader = con.Read(string.Concat("select_call_", OfficeId, "_state"),
+                using (var reader = database.Read(string.Concat("select_call_", OfficeId, "_state"),
                     new MySqlParameter("@date", MySqlDbType.Int32) { Value = Date.ToInt() }))
                 {
                     if (reader.Read())
@@ -637,7 +635,7 @@ namespace QueueServer
                     using (locker.Lock())
                     {
                         QueueParam.Value = QueueId;
-                        con.Commit(string.Concat("update_queue_", OfficeId, "_call"),
+                        database.Commit(string.Concat("update_queue_", OfficeId, "_call"),
                             new MySqlParameter("@lane", MySqlDbType.VarChar) { Value = Lane },
                             new MySqlParameter("@flag", MySqlDbType.Int32) { Value = Flag },
                             new MySqlParameter("@counter", MySqlDbType.UInt16) { Value = Counter },
