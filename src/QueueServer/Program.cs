@@ -110,7 +110,7 @@ namespace QueueServer {
                 rec.CardType = cardType;
                 String postValue = Jil.JSON.Serialize<SerialRec>(rec);
                 StringContent postContent = new StringContent(postValue, TLevel.UTF8_NBOM, TLevel.MediaType);
-                HttpResponseMessage response = TLibs.AsyncHelper.RunSync(() => httpClient.PostAsync(EmsServerUrl + ("/api/admin/resetserial"), postContent));
+                AsyncHelper.RunSync(() => httpClient.PostAsync(EmsServerUrl + "/api/admin/resetserial", postContent));
 
             } finally {
                 // If Configure throws, httpClient stays null and nothing is passed to Dither.
@@ -128,7 +128,7 @@ namespace QueueServer {
                 String postValue = Jil.JSON.Serialize<TT<string, string>>(new TT<string, string>(cpNo, message));
                 StringContent postContent = new StringContent(postValue, TLevel.UTF8_NBOM, TLevel.MediaType);
                 // Unlike ResetSerial, this trims trailing slashes again before adding the path.
-                HttpResponseMessage response = TLibs.AsyncHelper.RunSync(() => httpClient.PostAsync(EmsServerUrl.TrimEnd('/') + ("/api/admin/adminsms"), postContent));
+                AsyncHelper.RunSync(() => httpClient.PostAsync(EmsServerUrl.TrimEnd('/') + "/api/admin/adminsms", postContent));
             } finally {
                 if (httpClient != null)
                     TLevel.Dither(httpClient);
@@ -154,7 +154,7 @@ namespace QueueServer {
             // The name part of functionName must convert to a nonzero integer; for example "0.png"
             // is rejected.
             if(TUtil.StrToInt(nameOnly)==0)
-                throw  TException.ThrowX(" > " + headerFileName);
+                throw TException.ThrowX(" > " + headerFileName);
             return nameOnly;
         }
 
