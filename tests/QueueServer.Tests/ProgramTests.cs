@@ -42,7 +42,7 @@ namespace QueueServer.Tests
         }
 
         [Fact]
-        public void TwCalls()
+        public void TwCheckSquareDatabaseSearchAndVersion()
         {
             Assert.Equal(16, TX.PB.CheckSquare(10));
             Assert.Equal(9, TX.PB.CheckSquare(9));

@@ -38,13 +38,13 @@ namespace QueueServer.Tests
         }
 
         [Fact]
-        public void TwinQueriesOfTheFourthFile()
+        public void RequestQueriesAnswerTablesTheTopRowItsFirstColumnAndAScalar()
         {
             string code = Unique("T");
-            Product(code, "Twin");
+            Product(code, "Listed");
             string request = "{\"Sql\":\"" + Base64($"SELECT Code,Name FROM products WHERE Code='{code}'") + "\"}";
-            Assert.Equal($"\"[[[\\\"{code}\\\",\\\"Twin\\\"]]]\"", Post("RequestQueryTables", request, true).Item2);
-            Assert.Equal($"\"[\\\"{code}\\\",\\\"Twin\\\"]\"", Post("RequestQueryTop", request, true).Item2);
+            Assert.Equal($"\"[[[\\\"{code}\\\",\\\"Listed\\\"]]]\"", Post("RequestQueryTables", request, true).Item2);
+            Assert.Equal($"\"[\\\"{code}\\\",\\\"Listed\\\"]\"", Post("RequestQueryTop", request, true).Item2);
             Assert.Equal($"\"[\\\"{code}\\\"]\"", Post("RequestQueryTop1", request, true).Item2);
             Assert.Equal($"\"\\\"{code}\\\"\"", Post("RequestQueryScalar", request, true).Item2);
         }

@@ -47,7 +47,7 @@ namespace QueueServer.Tests
         }
 
         [Fact]
-        public void TwinSearchesOfTheThirdFile()
+        public void TableSearchesLookupsAndInsertOrUpdateFindTheirRows()
         {
             string code = Unique("W");
             uint first = Product(code + "1", code + " one"), second = Product(code + "2", code + " two");
@@ -79,12 +79,12 @@ namespace QueueServer.Tests
         }
 
         [Fact]
-        public void RecordCreateTwinInsertsWithItsActionText()
+        public void RecordCreateInsertsAnActiveRowWithItsActionText()
         {
             string code = Unique("C");
-            string id = Post("RecordCreate", $"{{\"TableName\":\"products\",\"Pars\":[{{\"Name\":\"Code\",\"Type\":0,\"Value\":\"{code}\"}}],\"ExecPar\":255,\"UserId\":1,\"ActInfo\":\"twin\"}}", true).Item2.Trim('"');
+            string id = Post("RecordCreate", $"{{\"TableName\":\"products\",\"Pars\":[{{\"Name\":\"Code\",\"Type\":0,\"Value\":\"{code}\"}}],\"ExecPar\":255,\"UserId\":1,\"ActInfo\":\"created\"}}", true).Item2.Trim('"');
             Assert.Equal("1", Conn.GetStr("SELECT ActiveFlag FROM products WHERE Id=" + id + " AND Code='" + code + "'"));
-            Assert.EndsWith("Id=" + id + ". twin", Conn.GetStr("SELECT ActionInfo FROM action_history ORDER BY Id DESC LIMIT 1"));
+            Assert.EndsWith("Id=" + id + ". created", Conn.GetStr("SELECT ActionInfo FROM action_history ORDER BY Id DESC LIMIT 1"));
         }
 
         [Fact]
@@ -96,8 +96,8 @@ namespace QueueServer.Tests
             Assert.Equal("\"Record not found: Id 999999\"", Post("updaterecord", "{\"TableName\":\"products\",\"Id\":999999,\"Pars\":[{\"Name\":\"Name\",\"Type\":0,\"Value\":\"x\"}]}", true).Item2);
             Post("updatefield", $"{{\"TableName\":\"products\",\"Id\":{id},\"Par\":{{\"Name\":\"Price\",\"Type\":3,\"Value\":\"2.50\"}}}}", true);
             Assert.Equal("2.50", Conn.GetStr("SELECT Price FROM products WHERE Id=" + id));
-            Assert.Equal("\"1\"", Post("RecordUpdate", $"{{\"TableName\":\"products\",\"Id\":{id},\"ExecPar\":255,\"Pars\":[{{\"Name\":\"Name\",\"Type\":0,\"Value\":\"Twin\"}}]}}", true).Item2);
-            Assert.Equal("Twin", Conn.GetStr("SELECT Name FROM products WHERE Id=" + id));
+            Assert.Equal("\"1\"", Post("RecordUpdate", $"{{\"TableName\":\"products\",\"Id\":{id},\"ExecPar\":255,\"Pars\":[{{\"Name\":\"Name\",\"Type\":0,\"Value\":\"Renamed\"}}]}}", true).Item2);
+            Assert.Equal("Renamed", Conn.GetStr("SELECT Name FROM products WHERE Id=" + id));
             Assert.Equal(HttpStatusCode.OK, Post("RecordUpdateField", $"{{\"TableName\":\"products\",\"Field\":\"Mark\",\"columnField\":5,\"ListId\":\"{id}\"}}", true).Item1);
             Assert.Equal("-5", Conn.GetStr("SELECT Mark FROM products WHERE Id=" + id));
             Assert.Equal(HttpStatusCode.OK, Post("updatefields", $"{{\"TableName\":\"products\",\"Id\":{id},\"Pars\":[{{\"Name\":\"Name\",\"Type\":0,\"Value\":\"Both\"}},{{\"Name\":\"Price\",\"Type\":3,\"Value\":\"3.75\"}}]}}", true).Item1);
