@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
@@ -92,7 +93,7 @@ namespace TWebApi
         private string Line(MySqlDataReader reader) => this[0] == (byte)QueryType.Scalar ? TSqlMy.GetString(reader, 0) : string.Join(TConvert.S3N, TConnection.Row(reader));
 
         /// <summary>The texts that item makes of each row (of the first only when firstOnly); null on an error.</summary>
-        private TList<string> Rows(TConnection conn, string sql, System.Func<MySqlDataReader, IEnumerable<string>> item, bool firstOnly)
+        private TList<string> Rows(TConnection conn, string sql, Func<MySqlDataReader, IEnumerable<string>> item, bool firstOnly)
         {
             try
             {
@@ -106,7 +107,7 @@ namespace TWebApi
                     }
                 return rows;
             }
-            catch (System.Exception e)
+            catch (Exception e)
             {
                 conn.LastError = e.Message;
                 return null;
@@ -140,7 +141,7 @@ namespace TWebApi
                 response = TFunc.Str(conn.Scalar(Text, Parameters));
                 return true;
             }
-            catch (System.Exception e)
+            catch (Exception e)
             {
                 response = null;
                 conn.LastError = e.Message;
@@ -152,7 +153,7 @@ namespace TWebApi
         public bool Qs(TConnection conn, out TDictionary<int, TList<string>> rows, out string resultMessage)
         {
             rows = new TDictionary<int, TList<string>>();
-            string[] statements = Text.Split(new[] { ';' }, System.StringSplitOptions.RemoveEmptyEntries);
+            string[] statements = Text.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
             for (int i = 0; i < statements.Length; i++)
             {
                 TList<string> r = Rows(conn, statements[i], reader => new[] { Line(reader) }, false);

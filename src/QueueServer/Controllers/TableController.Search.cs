@@ -12,7 +12,6 @@ using System.Net.Http.Headers;
 using System.Drawing.Imaging;
 using System.Web;
 using System.Web.Hosting;
-using static QueueServer.Controllers.TableController;
 using System.Data;
 
 namespace QueueServer.Controllers {
