@@ -304,7 +304,7 @@ namespace QueueServer.Controllers
 			catch (Exception e)
 			{
 				if (0 != exAftrInfo)
-					conn.CommitError(exAftrInfo, e.Message + ((e.InnerException == null) ? String.Empty : ("\n" + e.InnerException.Message)) + (TLibs.TApp.IsDebug ? "\n    " + e.StackTrace.Replace("\n", "\n    ") : String.Empty));
+					conn.CommitError(exAftrInfo, e.Message + ((e.InnerException == null) ? String.Empty : ("\n" + e.InnerException.Message)) + (TApp.IsDebug ? "\n    " + e.StackTrace.Replace("\n", "\n    ") : String.Empty));
 
 				return Content(HttpStatusCode.BadRequest, String.Empty);
 			}
